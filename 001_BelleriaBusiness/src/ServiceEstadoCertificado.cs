@@ -1,0 +1,319 @@
+using System;
+using System.Collections.Generic;
+using Belleria.Data;
+using Belleria.Utilities;
+using Belleria.Utilities.Entities;
+using Belleria.Utilities.Interfaces;
+
+
+namespace Belleria.Business
+{
+	
+	
+	public class ServiceEstadoCertificado 
+		
+	{
+		private ServiceOCSPCertificado _serviceOcsp;
+        private ServiceCRLCertificado _serviceCrl;
+
+		private const int FirmaInvalida = 3;
+
+		private static class EstadoCertificado
+		{
+			public const int Revocado = 1;
+			public const int Valido = 2;
+			public const int Error = 3;
+		}
+
+		#region Propiedades
+
+		public ServiceOCSPCertificado serviceOcsp
+		{
+			get { return _serviceOcsp; }
+			set { _serviceOcsp = value; }
+		}
+
+        public ServiceCRLCertificado serviceCrl
+		{
+			get { return _serviceCrl; }
+			set { _serviceCrl = value; }
+		}
+		#endregion Propiedades
+
+		public ServiceEstadoCertificado()
+		{
+			serviceOcsp = new ServiceOCSPCertificado();
+			serviceCrl = new ServiceCRLCertificado();
+		}
+
+		public int ValidarEstadoCer(System.Security.Cryptography.X509Certificates.X509Certificate2 certificadoValidador, DateTime? fechaFirma)
+		{
+			int ret = 2;
+
+			try
+			{
+				if (certificadoValidador == null)
+				{
+					return ret = FirmaInvalida;
+				}
+				else
+				{
+                    ret = ValidarRevocamientoCer(certificadoValidador, fechaFirma);
+                    switch (ret)
+					{
+						case EstadoCertificado.Revocado:
+							ret = EstadoCertificado.Revocado;
+							break;
+
+						case EstadoCertificado.Valido:
+							ret = EstadoCertificado.Valido;
+
+							break;
+
+						case EstadoCertificado.Error:
+							ret = EstadoCertificado.Error;
+
+							break;
+
+						default:
+							ret = EstadoCertificado.Error;
+
+							break;
+					}
+				}
+			}
+			catch (Exception)
+			{
+				ret = FirmaInvalida;
+				return ret;
+			}
+
+			return ret;
+		}
+       
+		/// <summary>
+		/// valida que el certificado tenga cadena de confianza.
+		/// </summary>
+		private List<Org.BouncyCastle.X509.X509Certificate> obtenerCadenaConfianza(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+		{
+			var secuenciaCadenaConfianza = new List<Org.BouncyCastle.X509.X509Certificate>();
+
+			try
+			{
+                var certIssuer = new System.Security.Cryptography.X509Certificates.X509Certificate2();
+                certIssuer = GetIssuerX509orBouncy(cert);
+
+				if (certIssuer == null)
+					return null;
+
+                var return_store = new List<Org.BouncyCastle.X509.X509Certificate>();
+                var cert_issuer = fromCertX509ToCertBouncy(cert);
+                var issuer_cert = fromCertX509ToCertBouncy(certIssuer);
+				return_store.Add(cert_issuer);
+				return_store.Add(issuer_cert);
+
+				while (issuer_cert.IssuerDN.ToString() != issuer_cert.SubjectDN.ToString())
+				{
+					cert_issuer = issuer_cert;
+					issuer_cert = fromCertX509ToCertBouncy(GetIssuerX509orBouncy(null,cert_issuer));
+
+					if    (certIssuer == null)
+						return null;
+
+					return_store.Add(issuer_cert);
+				}
+
+				return return_store;
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+		}
+
+		/// <summary>
+		/// valida el revocamiento del certificado (revocado,valido,error).
+		/// </summary>
+		private int ValidarRevocamientoCer(System.Security.Cryptography.X509Certificates.X509Certificate2 cert,DateTime? fechaFirma)
+		{
+			int resultado = 2;
+			var secuenciaCadenaConfianza = obtenerCadenaConfianza(cert);
+
+			if (secuenciaCadenaConfianza == null)
+			{
+				return resultado = FirmaInvalida;
+			}
+			else
+			{
+				int k;
+			    
+    			for (k = secuenciaCadenaConfianza.Count -1; k > 0; k--)
+				{
+					switch (_serviceOcsp.ValidateOCSP(secuenciaCadenaConfianza[k - 1], secuenciaCadenaConfianza[k]))
+					{
+						case ServiceOCSPCertificado.CertificateStatus.Good:
+							resultado = EstadoCertificado.Valido;
+							break;
+
+						case ServiceOCSPCertificado.CertificateStatus.Revoked:
+							if(fechaFirma == null)
+							{
+								return resultado = EstadoCertificado.Revocado;
+							}
+							else
+							{
+								switch(_serviceCrl.CheqRevocamientoCert(cert,fechaFirma))
+								{
+									case EstadoCertificado.Revocado: 
+										return resultado = EstadoCertificado.Revocado;
+									case EstadoCertificado.Valido: 
+										resultado = EstadoCertificado.Valido;
+										break;
+
+									case EstadoCertificado.Error : 
+										resultado = EstadoCertificado.Error;
+										break;
+
+									default: resultado = EstadoCertificado.Error;
+										break;
+								}
+							}
+							
+							break;
+						
+						case ServiceOCSPCertificado.CertificateStatus.Unknown:
+							switch (_serviceCrl.CheqRevocamientoCert(cert, fechaFirma))
+							{
+								case EstadoCertificado.Revocado:
+									return resultado = EstadoCertificado.Revocado;
+								case EstadoCertificado.Valido:
+									resultado = EstadoCertificado.Valido;
+									break;
+
+								case EstadoCertificado.Error:
+									resultado = EstadoCertificado.Error;
+									break;
+
+								default: resultado = EstadoCertificado.Error;
+									break;
+							}
+
+							break;
+
+						default:
+							switch (_serviceCrl.CheqRevocamientoCert(cert, fechaFirma))
+							{
+								case EstadoCertificado.Revocado:
+									return resultado = EstadoCertificado.Revocado;
+								case EstadoCertificado.Valido:
+									resultado = EstadoCertificado.Valido;
+
+									break;
+
+								case EstadoCertificado.Error:
+									resultado = EstadoCertificado.Error;
+
+									break;
+
+								default:
+									resultado = EstadoCertificado.Error;
+
+									break;
+							}
+
+							break;
+					}
+
+				}
+
+
+				return resultado;
+			}
+		}
+
+
+		private System.Security.Cryptography.X509Certificates.X509Certificate2 fromCertBouncyToCertX5092(Org.BouncyCastle.X509.X509Certificate certBouncy)
+		{
+            var certX5092 = new System.Security.Cryptography.X509Certificates.X509Certificate2();
+			try
+			{
+				certX5092.Import(certBouncy.GetEncoded());
+
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+
+			return certX5092;
+
+		}
+
+		private Org.BouncyCastle.X509.X509Certificate fromCertX509ToCertBouncy(System.Security.Cryptography.X509Certificates.X509Certificate2 certX5092)
+		{
+			Org.BouncyCastle.X509.X509Certificate  certBouncy = null;
+			try
+			{
+				var certParser = new Org.BouncyCastle.X509.X509CertificateParser();
+				certBouncy = certParser.ReadCertificate(certX5092.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert));
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+
+			return certBouncy;
+
+		}
+
+		private System.Security.Cryptography.X509Certificates.X509Certificate2 GetIssuer(System.Security.Cryptography.X509Certificates.X509Certificate2 cert)
+		{
+			try
+			{
+
+				var chain = new System.Security.Cryptography.X509Certificates.X509Chain();
+				chain.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
+				chain.Build(cert);
+
+
+
+				System.Security.Cryptography.X509Certificates.X509Certificate2 Issuer = null;
+
+				if (chain.ChainElements.Count > 1)
+				{
+					Issuer = chain.ChainElements[1].Certificate;
+
+				}
+				else
+				{
+					return null;
+				}
+
+				chain.Reset();
+
+				return Issuer;
+			}
+			catch (Exception)
+			{
+				throw;
+			}
+		}
+
+		private System.Security.Cryptography.X509Certificates.X509Certificate2 GetIssuerX509orBouncy(System.Security.Cryptography.X509Certificates.X509Certificate2 certX509 = null, Org.BouncyCastle.X509.X509Certificate certBouncy = null)
+		{
+			if (certX509 == null && certBouncy != null)
+			{
+				certX509 = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBouncy.GetEncoded());
+				return GetIssuer(certX509);
+			}
+
+			if (certX509 != null && certBouncy == null)
+			{
+				return GetIssuer(certX509);
+			}
+
+			return null;
+
+		}
+	}
+}
