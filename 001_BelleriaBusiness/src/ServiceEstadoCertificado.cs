@@ -46,7 +46,7 @@ namespace Belleria.Business
 			serviceCrl = new ServiceCRLCertificado();
 		}
 
-		public int ValidarEstadoCer(System.Security.Cryptography.X509Certificates.X509Certificate2 certificadoValidador, DateTime? fechaFirma)
+		public int ValidarEstadoCer(System.Security.Cryptography.X509Certificates.X509Certificate2 certificadoValidador, DateTime? fechaFirma = null)
 		{
 			int ret = 2;
 

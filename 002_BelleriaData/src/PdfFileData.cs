@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.util;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -41,7 +42,7 @@ namespace Belleria.Data
 			//Aca por ejemplo traigo intenta leer del pdf 
 			//tambien devuelvo si el mismo esta firmado
 			PdfReader reader = new PdfReader(systemFilePath);
-			var metadata = new MetaData { Info = reader.Info };
+			var metadata = new MetaData { Info = new Hashtable((IDictionary)reader.Info) };
 			 
 			isSigned = this.isSigned(reader);
 			reader.Close();
@@ -57,7 +58,7 @@ namespace Belleria.Data
             String filePath = "";
             // busco el nombre del archivo en él se encuentra el path
 
-            int step = result.LastIndexOf('\\');
+            int step = result.LastIndexOf(Path.DirectorySeparatorChar);
             if (step != -1)
             {
                 result = inputFolder.Substring(step);
@@ -114,7 +115,7 @@ namespace Belleria.Data
                     {
                         Debug.Append("Preparando firma nro 1..." + "(" + DateTime.Now.ToString("yyyy-MM-dd hh.mm.ss") + ")" + Environment.NewLine);
                         PdfStamper stamper = PdfStamper.CreateSignature(reader, resultFile, '\0', null, true);
-                        stamper.MoreInfo = metadata.Info;
+                        stamper.MoreInfo = infoPdf(metadata.Info);
                         stamper.XmpMetadata = getStreamedMetaData(metadata);
                         PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
                         var newRandom = random.Next();
@@ -244,7 +245,7 @@ namespace Belleria.Data
                             signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;
                         }
 
-                        PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+                        PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
                         dic.Date = new PdfDate(signatureAppearance.SignDate);
                         string name = digitalCertificate.Name;
                         dic.Name = name;
@@ -260,8 +261,8 @@ namespace Belleria.Data
                         // We do the math to calculate the size of the signature info 
                         // that will be embedded in the document.
                         int blockSize = 6600;
-                        var reserveDictionary = new Hashtable();
-                        reserveDictionary[PdfName.CONTENTS] = (blockSize*2)+2;
+                        var reserveDictionary = new NullValueDictionary<PdfName, int>();
+                        reserveDictionary[PdfName.Contents] = (blockSize*2)+2;
                         signatureAppearance.PreClose(reserveDictionary);
                         
 
@@ -291,7 +292,7 @@ namespace Belleria.Data
                         PdfDictionary dic2 = new PdfDictionary();
 
                         Array.Copy(signed, 0, outc, 0, signed.Length); 
-                        dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+                        dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
                          Debug.Append("Guardando documento:" + result + " .(" + DateTime.Now.ToString("yyyy-MM-dd hh.mm.ss") + ")" + Environment.NewLine);
                         signatureAppearance.Close(dic2);
                         Debug.Append(string.Empty);
@@ -356,7 +357,7 @@ namespace Belleria.Data
 
             if (File.Exists(infoCompleta)) File.Delete(infoCompleta);
 
-            string[] separadas = inputFile.Split('\\');
+            string[] separadas = inputFile.Split(Path.DirectorySeparatorChar);
             string result = separadas.Last();
 
 
@@ -421,7 +422,7 @@ namespace Belleria.Data
                     updateDebug(textBoxDebug, "Preparando firma.");
                     PdfStamper stamper = PdfStamper.CreateSignature(reader, outScope, '\0', null, true);
                     updateDebug(textBoxDebug, "Actualizando metadatos.");
-                    stamper.MoreInfo = metadata.Info;
+                    stamper.MoreInfo = infoPdf(metadata.Info);
                     stamper.XmpMetadata = getStreamedMetaData(metadata);
                     PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
                     var newRandom = random.Next();
@@ -558,7 +559,7 @@ namespace Belleria.Data
                         signatureAppearance.Render = PdfSignatureAppearance.SignatureRender.Description;
                     }
 
-                    PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+                    PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
                     dic.Date = new PdfDate(signatureAppearance.SignDate);
                     string name = digitalCertificate.Name;
                     dic.Name = name;
@@ -574,8 +575,8 @@ namespace Belleria.Data
                     // We do the math to calculate the size of the signature info 
                     // that will be embedded in the document.
                     int blockSize = 16384;
-                    var reserveDictionary = new Hashtable();
-                    reserveDictionary[PdfName.CONTENTS] = (blockSize * 2) + 2;
+                    var reserveDictionary = new NullValueDictionary<PdfName, int>();
+                    reserveDictionary[PdfName.Contents] = (blockSize * 2) + 2;
                     signatureAppearance.PreClose(reserveDictionary);
 
                     SHA1 sha1 = new SHA1CryptoServiceProvider();
@@ -605,7 +606,7 @@ namespace Belleria.Data
                     PdfDictionary dic2 = new PdfDictionary();
 
                     Array.Copy(signed, 0, outc, 0, signed.Length);
-                    dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+                    dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
                     updateDebug(textBoxDebug, "Guardando documento.");
                     signatureAppearance.Close(dic2);
                     updateDebug(textBoxDebug, string.Empty);
@@ -684,7 +685,7 @@ namespace Belleria.Data
         {
             bool isSigned = false;
             AcroFields fields = reader.AcroFields;
-            ArrayList names = fields.GetSignatureNames();
+            IList<string> names = fields.GetSignatureNames();
 
             if (names.Count > 0)
                 isSigned = true;
@@ -729,7 +730,7 @@ namespace Belleria.Data
                 CmsSignedData SignerCms = new CmsSignedData(encoded);
 
                 //este array es para acumular los Signers
-                ArrayList signerList = new ArrayList();
+                var signerList = new List<SignerInformation>();
 
                 //for each signer in the CmsSignedData family of signers
                 foreach (SignerInformation signer in SignerCms.GetSignerInfos().GetSigners())
@@ -740,7 +741,7 @@ namespace Belleria.Data
                     SHA1 sha1 = new SHA1CryptoServiceProvider();
                     byte[] hash = sha1.ComputeHash(encVal);
 
-                    string urlStamping = "http://timestamp.example/";
+                    string urlStamping = buscarUrlStamping();
                     //Ejecuta la rutina que obtiene la marca de tiempo
 
                     byte[] timestamptoken = X509Utils.X509Utils.GetTimestampToken(urlStamping, null, null, hash);
@@ -795,11 +796,11 @@ namespace Belleria.Data
                     //   and store and perhaps modify the TAG .
 
 
-                    Hashtable hashtable = new Hashtable();
+                    var hashtable = new Dictionary<DerObjectIdentifier, object>();
                     Asn1Object derObject = new Asn1InputStream(timestamptoken).ReadObject();
                     DerSet derSet = new DerSet(derObject);
                     Org.BouncyCastle.Asn1.Cms.Attribute attribute = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier(oidTemporal), derSet);
-                    hashtable.Add(oidTemporal, attribute);
+                    hashtable.Add(attribute.AttrType, attribute);
 
                     Org.BouncyCastle.Asn1.Cms.AttributeTable attributeTable = new Org.BouncyCastle.Asn1.Cms.AttributeTable(hashtable);
 
@@ -855,7 +856,7 @@ namespace Belleria.Data
                 CmsSignedData SignerCms = new CmsSignedData(encoded);
 
                 //este array es para acumular los Signers
-                ArrayList signerList = new ArrayList();
+                var signerList = new List<SignerInformation>();
 
                 //for each signer in the CmsSignedData family of signers
                 foreach (SignerInformation signer in SignerCms.GetSignerInfos().GetSigners())
@@ -868,7 +869,7 @@ namespace Belleria.Data
                     byte[] hash = sha1.ComputeHash(encVal);
 
 
-                    string urlStamping = "http://timestamp.example/"; // Url del Servidor que provee la marca de tiempo.
+                    string urlStamping = buscarUrlStamping(); // Url del Servidor que provee la marca de tiempo.
                     //Ejecuta la rutina que obtiene la marca de tiempo.
                     byte[] timestamptoken = X509Utils.X509Utils.GetTimestampToken(urlStamping, null, null, hash);
 
@@ -896,11 +897,11 @@ namespace Belleria.Data
                     //   In other words , it does not undestand what the sequences of bytes mean it's just encoding it to adjust it to its specifications
                     //   and store and perhaps modify the TAG .
 
-                    Hashtable hashtable = new Hashtable();
+                    var hashtable = new Dictionary<DerObjectIdentifier, object>();
                     Asn1Object derObject = new Asn1InputStream(timestamptoken).ReadObject();
                     DerSet derSet = new DerSet(derObject);
                     Org.BouncyCastle.Asn1.Cms.Attribute attribute = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier(oidTemporal), derSet);
-                    hashtable.Add(oidTemporal, attribute);
+                    hashtable.Add(attribute.AttrType, attribute);
 
                     Org.BouncyCastle.Asn1.Cms.AttributeTable attributeTable = new Org.BouncyCastle.Asn1.Cms.AttributeTable(hashtable);
 
@@ -920,6 +921,17 @@ namespace Belleria.Data
 
         }
 
+        ///<summary>
+        ///Copia la metadata (Hashtable) al diccionario que usa iTextSharp
+        ///</summary>
+        private static NullValueDictionary<string, string> infoPdf(Hashtable info)
+        {
+            var diccionario = new NullValueDictionary<string, string>();
+            foreach (DictionaryEntry entrada in info)
+                diccionario[entrada.Key.ToString()] = entrada.Value == null ? null : entrada.Value.ToString();
+            return diccionario;
+        }
+
         private void updateDebug(TextBox textBoxDebug, string message)
         {
             Application.DoEvents();
@@ -933,7 +945,7 @@ namespace Belleria.Data
         private byte[] getStreamedMetaData(MetaData metadata)
         {
             var ms = new MemoryStream();
-            var writer = new XmpWriter(ms, metadata.Info);
+            var writer = new XmpWriter(ms, infoPdf(metadata.Info));
             writer.Close();
             var baos = ms;
 
@@ -977,7 +989,7 @@ namespace Belleria.Data
         void IPdfFile.FirmarDetached(string inputFile, DigitalCertificate digitalCertificate, TextBox textBoxDebug, bool TimeStamping)
         {
             String infoCompleta = inputFile;
-            string[] info = infoCompleta.Split('\\');
+            string[] info = infoCompleta.Split(Path.DirectorySeparatorChar);
             string result = info.Last();
 
 
@@ -1055,7 +1067,7 @@ namespace Belleria.Data
                     CmsSignedData SignerCms = new CmsSignedData(encoded);
 
                     //este array es para acumular los Signers
-                    ArrayList signerList = new ArrayList();
+                    var signerList = new List<SignerInformation>();
 
                     //for each signer in the CmsSignedData family of signers
                     foreach (SignerInformation signer2 in SignerCms.GetSignerInfos().GetSigners())
@@ -1065,7 +1077,7 @@ namespace Belleria.Data
 
                         SHA1 sha1 = new SHA1CryptoServiceProvider();
                         byte[] hash = sha1.ComputeHash(encVal);
-                        string urlStamping = "http://timestamp.example/"; // Url del Servidor que provee la marca de tiempo.
+                        string urlStamping = buscarUrlStamping(); // Url del Servidor que provee la marca de tiempo.
 
                         //Ejecuta la rutina que obtiene la marca de tiempo.
                         byte[] timestamptoken = X509Utils.X509Utils.GetTimestampToken(urlStamping, null, null, hash);
@@ -1090,11 +1102,11 @@ namespace Belleria.Data
                             //Ejecutado si se obtuvo el timestamping
                             TSAState = true;//TSA OK
 
-                            Hashtable hashtable = new Hashtable();
+                            var hashtable = new Dictionary<DerObjectIdentifier, object>();
                             Asn1Object derObject = new Asn1InputStream(timestamptoken).ReadObject();
                             DerSet derSet = new DerSet(derObject);
                             Org.BouncyCastle.Asn1.Cms.Attribute attribute = new Org.BouncyCastle.Asn1.Cms.Attribute(new DerObjectIdentifier(oidTemporal), derSet);
-                            hashtable.Add(oidTemporal, attribute);
+                            hashtable.Add(attribute.AttrType, attribute);
 
                             Org.BouncyCastle.Asn1.Cms.AttributeTable attributeTable = new Org.BouncyCastle.Asn1.Cms.AttributeTable(hashtable);
 

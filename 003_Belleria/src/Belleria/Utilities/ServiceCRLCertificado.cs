@@ -314,7 +314,7 @@ namespace Belleria.Utilities
                 X509Crl x509Crl = binaryReader.ReadCrl(File.ReadAllBytes(CRLFile));
                 NextCRLPublish = x509Crl.NextUpdate.Value;
 
-                Org.BouncyCastle.Utilities.Collections.ISet cRL = x509Crl.GetRevokedCertificates();
+                ISet<X509CrlEntry> cRL = x509Crl.GetRevokedCertificates();
 
                 if (x509Crl.IssuerDN.ToString() == cert.IssuerDN.ToString())
                 {

@@ -169,7 +169,7 @@ namespace Belleria.Utilities
 
             switch (ocspResponse.Status)
             {
-                case OcspRespGenerator.Successful:
+                case OcspRespStatus.Successful:
 
                     // parse resp
                     BasicOcspResp resp = (BasicOcspResp)ocspResponse.GetResponseObject();

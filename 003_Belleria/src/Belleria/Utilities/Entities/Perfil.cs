@@ -62,7 +62,7 @@ namespace Belleria.Utilities.Entities
 
             if (!ExisteImagen(rutaImg))
             {
-                var listaRutaImg = rutaImg.Split('\\');
+                var listaRutaImg = rutaImg.Split(Path.DirectorySeparatorChar);
                 var nombreFile=listaRutaImg[listaRutaImg.Length-1];
 
                 //Obtiene la ruta de Applicaions Data
