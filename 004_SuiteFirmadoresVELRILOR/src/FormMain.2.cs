@@ -40,7 +40,6 @@ namespace SuiteFirmadoresVELRILOR
             else
                 archivo = "";
         }
-        private System.ComponentModel.IContainer components = null;
         /// <summary>
         /// Certificate status validation service
         /// </summary>

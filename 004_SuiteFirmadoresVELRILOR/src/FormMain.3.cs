@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Belleria.Data;
 using Belleria.Utilities;
 using SuiteFirmadoresVELRILOR.Properties;
-using Belleria.Utilities.Helpers;
 using System.Xml;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography.X509Certificates;
@@ -120,11 +119,11 @@ namespace SuiteFirmadoresVELRILOR
                     else
                         paginaSeleccionada = comboBoxPaginas.SelectedItem.ToString();
 
-                    // Substring keeps the leading backslash. For example, an input folder
+                    // Substring keeps the leading separator. For example, an input folder
                     // "C:\Docs\Lote" gives "\Lote". The log path then becomes LocalUserAppDataPath
                     // + "\Lote" + the time stamp + ".txt". The "hh" in the stamp is the 12-hour
-                    // clock. If the path has no backslash, strLogFilePath stays empty.
-                    int lastIndexOf = inputBox.Text.LastIndexOf('\\');
+                    // clock. If the path has no separator, strLogFilePath stays empty.
+                    int lastIndexOf = inputBox.Text.LastIndexOf(Path.DirectorySeparatorChar);
                     String strLogFilePath = string.Empty;
 
                     if (lastIndexOf != -1)

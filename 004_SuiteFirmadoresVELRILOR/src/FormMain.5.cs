@@ -19,10 +19,8 @@ using Belleria.Utilities;
 using PdfDocument = iTextSharp.text.pdf.PdfDocument;
 using TextBox = System.Windows.Forms.TextBox;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
-using FileFormat = Belleria.Utilities.FileFormat;
 using Image = System.Drawing.Image;
 using Belleria.Utilities.Entities;
-using SuiteFirmadoresVELRILOR.Clases;
 using System.Xml.Serialization;
 
 

@@ -13,8 +13,6 @@ using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using Belleria.Utilities;
-using SuiteFirmadoresVELRILOR.serviceMensaje;
-using SuiteFirmadoresVELRILOR.serviceEstadoCertificado;
 using System.Web;
 using iTextSharp.text;
 using System.Drawing.Imaging;

@@ -17,7 +17,6 @@ using System.Drawing;
 using System.Web.Script.Serialization;
 using iTextSharp.text;
 using System.Xml;
-using SignaturesDemo;
 using Entidades;
 using System.Security.Cryptography;
 using Ionic.Zip;

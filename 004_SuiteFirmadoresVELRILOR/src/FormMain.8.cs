@@ -5,8 +5,6 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using Belleria.Business;
 using Belleria.Data;
-using Belleria.Utilities.Descarga;
-using Belleria.Utilities.Logs;
 using GhostscriptSharp;
 using iTextSharp.text.pdf;
 using Ionic.Zip;
@@ -58,7 +56,7 @@ namespace SuiteFirmadoresVELRILOR
                 foreach (String name in fields.GetSignatureNames())
                 {
                     Detalle detalle = new Detalle();
-                    PdfPKCS7 pk = fields.VerifySignature(name);
+                    PdfPkcs7 pk = fields.VerifySignature(name);
                     try
                     {
                         pk = fields.VerifySignature(name);

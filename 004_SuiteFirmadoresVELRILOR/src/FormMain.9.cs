@@ -25,7 +25,6 @@ using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1;
 using Entidades;
 using Org.BouncyCastle.Crypto;
-using SuiteFirmadoresVELRILOR.consultaSriWS;
 using Belleria.Business;
 
 
@@ -394,7 +393,7 @@ namespace SuiteFirmadoresVELRILOR
                             }
                         }
                     }
-                    PdfPKCS7 pdfPkcs7 = new PdfPKCS7(sd);
+                    PdfPkcs7 pdfPkcs7 = new PdfPkcs7(sd);
                     X509Certificate2 cert = new X509Certificate2(sd);
                     object signingCertificate = pdfPkcs7.SigningCertificate.SubjectDN;
                     string cn1 = "";
