@@ -441,13 +441,13 @@ namespace SuiteFirmadoresVELRILOR
             this.cmbCert1FI.FormattingEnabled = true;
             this.cmbCert1FI.Location = new System.Drawing.Point(120, 27);
             this.cmbCert1FI.Name = "cmbCert1FI";
-            this.cmbCert1FI.Size = new System.Drawing.Size(600, 21);
+            this.cmbCert1FI.Size = new System.Drawing.Size(540, 21);
             this.cmbCert1FI.Click += new System.EventHandler(this.cmbCert1FI_Click);
             this.cmbCert1FI.SelectedIndexChanged += new System.EventHandler(this.cmbCert1FI_SelectedIndexChanged);
             this.btnCertificateFI1.Cursor = System.Windows.Forms.Cursors.Hand;
             this.btnCertificateFI1.Enabled = false;
             this.btnCertificateFI1.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.certificateGrey64;
-            this.btnCertificateFI1.Location = new System.Drawing.Point(730, 17);
+            this.btnCertificateFI1.Location = new System.Drawing.Point(670, 17);
             this.btnCertificateFI1.Name = "btnCertificateFI1";
             this.btnCertificateFI1.Size = new System.Drawing.Size(40, 40);
             this.btnCertificateFI1.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
@@ -456,7 +456,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnCertificateFI1.Click += new System.EventHandler(this.btnCertificateFI1_Click);
             this.chk2CertFI.AutoSize = true;
             this.chk2CertFI.Enabled = false;
-            this.chk2CertFI.Location = new System.Drawing.Point(782, 29);
+            this.chk2CertFI.Location = new System.Drawing.Point(722, 29);
             this.chk2CertFI.Name = "chk2CertFI";
             this.chk2CertFI.Text = "Firmar con 2 certificados";
             this.chk2CertFI.UseVisualStyleBackColor = true;
@@ -470,14 +470,14 @@ namespace SuiteFirmadoresVELRILOR
             this.cmbCert2FI.FormattingEnabled = true;
             this.cmbCert2FI.Location = new System.Drawing.Point(120, 69);
             this.cmbCert2FI.Name = "cmbCert2FI";
-            this.cmbCert2FI.Size = new System.Drawing.Size(600, 21);
+            this.cmbCert2FI.Size = new System.Drawing.Size(540, 21);
             this.cmbCert2FI.Visible = false;
             this.cmbCert2FI.Click += new System.EventHandler(this.cmbCert2FI_Click);
             this.cmbCert2FI.SelectedIndexChanged += new System.EventHandler(this.cmbCert2FI_SelectedIndexChanged);
             this.btnCertificateFI2.Cursor = System.Windows.Forms.Cursors.Hand;
             this.btnCertificateFI2.Enabled = false;
             this.btnCertificateFI2.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.certificateGrey64;
-            this.btnCertificateFI2.Location = new System.Drawing.Point(730, 61);
+            this.btnCertificateFI2.Location = new System.Drawing.Point(670, 61);
             this.btnCertificateFI2.Name = "btnCertificateFI2";
             this.btnCertificateFI2.Size = new System.Drawing.Size(40, 40);
             this.btnCertificateFI2.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
@@ -521,6 +521,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnGuardarPerfil1FI.Text = "";
             this.btnGuardarPerfil1FI.UseVisualStyleBackColor = true;
             this.btnGuardarPerfil1FI.Visible = false;
+            this.toolTip1.SetToolTip(this.btnGuardarPerfil1FI, "Editar o guardar el perfil");
             this.btnGuardarPerfil1FI.Click += new System.EventHandler(this.btnGuardarPerfil1FI_Click);
             this.btnBorrarPerfilCert1FI.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.trash24px;
             this.btnBorrarPerfilCert1FI.Location = new System.Drawing.Point(394, 22);
@@ -529,6 +530,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnBorrarPerfilCert1FI.Text = "";
             this.btnBorrarPerfilCert1FI.UseVisualStyleBackColor = true;
             this.btnBorrarPerfilCert1FI.Visible = false;
+            this.toolTip1.SetToolTip(this.btnBorrarPerfilCert1FI, "Borrar el perfil");
             this.btnBorrarPerfilCert1FI.Click += new System.EventHandler(this.btnBorrarPerfilCert1FI_Click);
             this.label24.AutoSize = true;
             this.label24.Location = new System.Drawing.Point(16, 72);
@@ -597,6 +599,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnGuardarPerfil2FI.Text = "";
             this.btnGuardarPerfil2FI.UseVisualStyleBackColor = true;
             this.btnGuardarPerfil2FI.Visible = false;
+            this.toolTip1.SetToolTip(this.btnGuardarPerfil2FI, "Editar o guardar el perfil");
             this.btnGuardarPerfil2FI.Click += new System.EventHandler(this.btnGuardarPerfil2FI_Click);
             this.btnBorrarPerfilCert2FI.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.trash24px;
             this.btnBorrarPerfilCert2FI.Location = new System.Drawing.Point(394, 22);
@@ -605,6 +608,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnBorrarPerfilCert2FI.Text = "";
             this.btnBorrarPerfilCert2FI.UseVisualStyleBackColor = true;
             this.btnBorrarPerfilCert2FI.Visible = false;
+            this.toolTip1.SetToolTip(this.btnBorrarPerfilCert2FI, "Borrar el perfil");
             this.btnBorrarPerfilCert2FI.Click += new System.EventHandler(this.btnBorrarPerfilCert2FI_Click);
             this.label27.AutoSize = true;
             this.label27.Location = new System.Drawing.Point(16, 72);
@@ -822,6 +826,7 @@ namespace SuiteFirmadoresVELRILOR
             this.chkTimeStampFI.Name = "chkTimeStampFI";
             this.chkTimeStampFI.Text = "Agregar sello de tiempo (TSA)";
             this.chkTimeStampFI.UseVisualStyleBackColor = true;
+            this.btnFirmarFI.BackColor = System.Drawing.Color.SteelBlue;
             this.btnFirmarFI.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_siguiente;
             this.btnFirmarFI.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnFirmarFI.ForeColor = System.Drawing.Color.White;
@@ -886,6 +891,7 @@ namespace SuiteFirmadoresVELRILOR
             this.inputBox.Name = "inputBox";
             this.inputBox.Size = new System.Drawing.Size(640, 20);
             this.inputBox.TextChanged += new System.EventHandler(this.inputBox_TextChanged);
+            this.buttonBrowseInput.BackColor = System.Drawing.Color.SteelBlue;
             this.buttonBrowseInput.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_siguiente;
             this.buttonBrowseInput.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.buttonBrowseInput.ForeColor = System.Drawing.Color.White;
@@ -947,13 +953,13 @@ namespace SuiteFirmadoresVELRILOR
             this.comboBoxCertificates1.FormattingEnabled = true;
             this.comboBoxCertificates1.Location = new System.Drawing.Point(120, 25);
             this.comboBoxCertificates1.Name = "comboBoxCertificates1";
-            this.comboBoxCertificates1.Size = new System.Drawing.Size(600, 21);
+            this.comboBoxCertificates1.Size = new System.Drawing.Size(540, 21);
             this.comboBoxCertificates1.Click += new System.EventHandler(this.comboBoxCertificates1_Click);
             this.comboBoxCertificates1.SelectedIndexChanged += new System.EventHandler(this.comboBoxCertificates1_SelectedIndexChanged);
             this.btnCertificateMF1.Cursor = System.Windows.Forms.Cursors.Hand;
             this.btnCertificateMF1.Enabled = false;
             this.btnCertificateMF1.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.certificateGrey64;
-            this.btnCertificateMF1.Location = new System.Drawing.Point(730, 14);
+            this.btnCertificateMF1.Location = new System.Drawing.Point(670, 14);
             this.btnCertificateMF1.Name = "btnCertificateMF1";
             this.btnCertificateMF1.Size = new System.Drawing.Size(40, 40);
             this.btnCertificateMF1.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
@@ -962,7 +968,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnCertificateMF1.Click += new System.EventHandler(this.btnCertificateMF1_Click);
             this.chk2Cert.AutoSize = true;
             this.chk2Cert.Enabled = false;
-            this.chk2Cert.Location = new System.Drawing.Point(782, 27);
+            this.chk2Cert.Location = new System.Drawing.Point(722, 27);
             this.chk2Cert.Name = "chk2Cert";
             this.chk2Cert.Text = "Firmar con 2 certificados";
             this.chk2Cert.UseVisualStyleBackColor = true;
@@ -976,14 +982,14 @@ namespace SuiteFirmadoresVELRILOR
             this.comboBoxCertificate2.FormattingEnabled = true;
             this.comboBoxCertificate2.Location = new System.Drawing.Point(120, 63);
             this.comboBoxCertificate2.Name = "comboBoxCertificate2";
-            this.comboBoxCertificate2.Size = new System.Drawing.Size(600, 21);
+            this.comboBoxCertificate2.Size = new System.Drawing.Size(540, 21);
             this.comboBoxCertificate2.Visible = false;
             this.comboBoxCertificate2.Click += new System.EventHandler(this.comboBoxCertificate2_Click);
             this.comboBoxCertificate2.SelectedIndexChanged += new System.EventHandler(this.comboBoxCertificate2_SelectedIndexChanged);
             this.btnCertificateMF2.Cursor = System.Windows.Forms.Cursors.Hand;
             this.btnCertificateMF2.Enabled = false;
             this.btnCertificateMF2.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.certificateGrey64;
-            this.btnCertificateMF2.Location = new System.Drawing.Point(730, 56);
+            this.btnCertificateMF2.Location = new System.Drawing.Point(670, 56);
             this.btnCertificateMF2.Name = "btnCertificateMF2";
             this.btnCertificateMF2.Size = new System.Drawing.Size(40, 40);
             this.btnCertificateMF2.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
@@ -1027,6 +1033,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnGuardar.Text = "";
             this.btnGuardar.UseVisualStyleBackColor = true;
             this.btnGuardar.Visible = false;
+            this.toolTip1.SetToolTip(this.btnGuardar, "Editar o guardar el perfil");
             this.btnGuardar.Click += new System.EventHandler(this.btnGuardar_Click);
             this.btnBorrar.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.trash24px;
             this.btnBorrar.Location = new System.Drawing.Point(394, 22);
@@ -1035,6 +1042,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnBorrar.Text = "";
             this.btnBorrar.UseVisualStyleBackColor = true;
             this.btnBorrar.Visible = false;
+            this.toolTip1.SetToolTip(this.btnBorrar, "Borrar el perfil");
             this.btnBorrar.Click += new System.EventHandler(this.btnBorrar_Click);
             this.label13.AutoSize = true;
             this.label13.Location = new System.Drawing.Point(16, 72);
@@ -1103,6 +1111,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnGuardarPerfil2.Text = "";
             this.btnGuardarPerfil2.UseVisualStyleBackColor = true;
             this.btnGuardarPerfil2.Visible = false;
+            this.toolTip1.SetToolTip(this.btnGuardarPerfil2, "Editar o guardar el perfil");
             this.btnGuardarPerfil2.Click += new System.EventHandler(this.btnGuardarPerfil2_Click);
             this.btnBorrarPerfil2.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.trash24px;
             this.btnBorrarPerfil2.Location = new System.Drawing.Point(394, 22);
@@ -1111,6 +1120,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnBorrarPerfil2.Text = "";
             this.btnBorrarPerfil2.UseVisualStyleBackColor = true;
             this.btnBorrarPerfil2.Visible = false;
+            this.toolTip1.SetToolTip(this.btnBorrarPerfil2, "Borrar el perfil");
             this.btnBorrarPerfil2.Click += new System.EventHandler(this.btnBorrarPerfil2_Click);
             this.label4.AutoSize = true;
             this.label4.Location = new System.Drawing.Point(16, 72);
@@ -1338,6 +1348,7 @@ namespace SuiteFirmadoresVELRILOR
             this.chkTimeStamp.Name = "chkTimeStamp";
             this.chkTimeStamp.Text = "Agregar sello de tiempo (TSA)";
             this.chkTimeStamp.UseVisualStyleBackColor = true;
+            this.btnFirmar.BackColor = System.Drawing.Color.SteelBlue;
             this.btnFirmar.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_siguiente;
             this.btnFirmar.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnFirmar.ForeColor = System.Drawing.Color.White;
@@ -1446,6 +1457,7 @@ namespace SuiteFirmadoresVELRILOR
             this.txtPathValid.Name = "txtPathValid";
             this.txtPathValid.ReadOnly = true;
             this.txtPathValid.Size = new System.Drawing.Size(200, 20);
+            this.btnExaminarValid.BackColor = System.Drawing.Color.SteelBlue;
             this.btnExaminarValid.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_examinar;
             this.btnExaminarValid.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnExaminarValid.ForeColor = System.Drawing.Color.White;
@@ -1470,6 +1482,7 @@ namespace SuiteFirmadoresVELRILOR
             this.txtPathPKIValid.Name = "txtPathPKIValid";
             this.txtPathPKIValid.ReadOnly = true;
             this.txtPathPKIValid.Size = new System.Drawing.Size(220, 20);
+            this.btnExaminarPKI.BackColor = System.Drawing.Color.SteelBlue;
             this.btnExaminarPKI.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_examinar;
             this.btnExaminarPKI.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnExaminarPKI.ForeColor = System.Drawing.Color.White;
@@ -1478,6 +1491,7 @@ namespace SuiteFirmadoresVELRILOR
             this.btnExaminarPKI.Size = new System.Drawing.Size(86, 30);
             this.btnExaminarPKI.Text = "Examinar...";
             this.btnExaminarPKI.Click += new System.EventHandler(this.btnExaminarPKI_Click);
+            this.btnValidar.BackColor = System.Drawing.Color.SteelBlue;
             this.btnValidar.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_siguiente;
             this.btnValidar.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnValidar.ForeColor = System.Drawing.Color.White;
@@ -1493,6 +1507,7 @@ namespace SuiteFirmadoresVELRILOR
             this.groupBox15.Text = "Firmas del documento";
             this.gvFirmas.AllowUserToAddRows = false;
             this.gvFirmas.AllowUserToDeleteRows = false;
+            this.gvFirmas.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.Fill;
             this.gvFirmas.BackgroundColor = System.Drawing.SystemColors.Window;
             this.gvFirmas.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.gvFirmas.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
@@ -1534,6 +1549,7 @@ namespace SuiteFirmadoresVELRILOR
             this.txtDocEncriptador.Name = "txtDocEncriptador";
             this.txtDocEncriptador.ReadOnly = true;
             this.txtDocEncriptador.Size = new System.Drawing.Size(680, 20);
+            this.btnExaminarEncriptador.BackColor = System.Drawing.Color.SteelBlue;
             this.btnExaminarEncriptador.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_examinar;
             this.btnExaminarEncriptador.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnExaminarEncriptador.ForeColor = System.Drawing.Color.White;
@@ -1557,6 +1573,7 @@ namespace SuiteFirmadoresVELRILOR
             this.txtCertificadoEncriptar.Name = "txtCertificadoEncriptar";
             this.txtCertificadoEncriptar.ReadOnly = true;
             this.txtCertificadoEncriptar.Size = new System.Drawing.Size(680, 20);
+            this.btnExaminarCertificadoEncriptar.BackColor = System.Drawing.Color.SteelBlue;
             this.btnExaminarCertificadoEncriptar.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_examinar;
             this.btnExaminarCertificadoEncriptar.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnExaminarCertificadoEncriptar.ForeColor = System.Drawing.Color.White;
@@ -1580,6 +1597,7 @@ namespace SuiteFirmadoresVELRILOR
             this.txtCarpetaDestino.Name = "txtCarpetaDestino";
             this.txtCarpetaDestino.ReadOnly = true;
             this.txtCarpetaDestino.Size = new System.Drawing.Size(680, 20);
+            this.btnExaminarCarpetaDestino.BackColor = System.Drawing.Color.SteelBlue;
             this.btnExaminarCarpetaDestino.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_examinar;
             this.btnExaminarCarpetaDestino.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnExaminarCarpetaDestino.ForeColor = System.Drawing.Color.White;
@@ -1618,6 +1636,7 @@ namespace SuiteFirmadoresVELRILOR
             this.txtDocDesencriptar.Name = "txtDocDesencriptar";
             this.txtDocDesencriptar.ReadOnly = true;
             this.txtDocDesencriptar.Size = new System.Drawing.Size(680, 20);
+            this.btnExaminarDesencriptar.BackColor = System.Drawing.Color.SteelBlue;
             this.btnExaminarDesencriptar.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_examinar;
             this.btnExaminarDesencriptar.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnExaminarDesencriptar.ForeColor = System.Drawing.Color.White;
@@ -1641,6 +1660,7 @@ namespace SuiteFirmadoresVELRILOR
             this.txtCarpetaDestinoDesencriptar.Name = "txtCarpetaDestinoDesencriptar";
             this.txtCarpetaDestinoDesencriptar.ReadOnly = true;
             this.txtCarpetaDestinoDesencriptar.Size = new System.Drawing.Size(680, 20);
+            this.btnExaminarCarpetaDestinoDesencriptar.BackColor = System.Drawing.Color.SteelBlue;
             this.btnExaminarCarpetaDestinoDesencriptar.BackgroundImage = global::SuiteFirmadoresVELRILOR.Properties.Resources.boton_examinar;
             this.btnExaminarCarpetaDestinoDesencriptar.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.btnExaminarCarpetaDestinoDesencriptar.ForeColor = System.Drawing.Color.White;
@@ -1687,8 +1707,7 @@ namespace SuiteFirmadoresVELRILOR
             // 
             // FormMain
             // 
-            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.ClientSize = new System.Drawing.Size(990, 660);
             this.Controls.Add(this.tbMenu);
             this.Controls.Add(this.lbl_versionado);

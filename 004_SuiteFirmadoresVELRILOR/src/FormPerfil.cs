@@ -34,7 +34,6 @@ namespace SuiteFirmadoresVELRILOR
         // Valores que se devuelven al caller; se leen después de Dispose, por eso no se toman de los TextBox.
         private string nombrePerfil = "";
         private string imagenPerfil = "";
-        private string nombreInicial = "";
 
         public FormPerfil()
         {
@@ -70,7 +69,6 @@ namespace SuiteFirmadoresVELRILOR
         private void FormPerfil_Load(object sender, EventArgs e)
         {
             // Si se cancela, se devuelven los valores con los que se abrió el diálogo.
-            nombreInicial = txtNombrePerfil.Text;
             nombrePerfil = txtNombrePerfil.Text;
             imagenPerfil = txtFotoPerfil.Text;
         }
@@ -102,21 +100,9 @@ namespace SuiteFirmadoresVELRILOR
 
             try
             {
-                List<Perfil> lista = LeerPerfiles();
-                if (nombre == "(Nuevo Perfil)" || (nombre != nombreInicial && lista.Exists(x => x.nombrePerfil == nombre)))
-                {
-                    MessageBox.Show("Ya existe un perfil con ese nombre, ingrese otro.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    txtNombrePerfil.Focus();
-                    return;
-                }
-
                 if (!ModoModificar)
                 {
-                    if (imagen != "" && !File.Exists(imagen))
-                    {
-                        MessageBox.Show("Seleccione un archivo válido", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        return;
-                    }
+                    List<Perfil> lista = LeerPerfiles();
                     if (imagen != "")
                     {
                         CopiarImagen(imagen);
