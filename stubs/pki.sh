@@ -14,6 +14,7 @@ OCSP_PORT=${OCSP_PORT:-8881} HTTP_PORT=${HTTP_PORT:-8882} TSA_PORT=${TSA_PORT:-8
 PASS=${PKI_PASS:-1234}
 if [ -e "$DIR" ] && [ -n "$(ls -A "$DIR")" ]; then
   [ -f "$DIR/ports.env" ] || { echo "pki.sh: $DIR no está vacío y no es una PKI de prueba" >&2; exit 1; }
+  [ -f "$DIR/pids" ] && bash "$(dirname "$0")/servers.sh" stop "$DIR" || true
   rm -rf "$DIR"
 fi
 mkdir -p "$DIR"/{root,inter,tsa,crl,logs}
@@ -117,7 +118,7 @@ openssl crl -in inter.crl.pem -outform DER -out crl/inter.crl
 openssl crl -in root.crl.pem -outform DER -out crl/root.crl
 
 for s in good revoked; do
-  openssl pkcs12 -export -in $s.crt -inkey $s.key -certfile ca.pem -name "$s" -passout "pass:$PASS" \
+  openssl pkcs12 -export -in $s.crt -inkey $s.key -name "$s" -passout "pass:$PASS" \
     -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -out $s.pfx
 done
 rm -f ./*.csr
@@ -135,4 +136,6 @@ for s in good revoked; do
 done
 yes | q certmgr -add -c CA inter.cer
 yes | q certmgr -add -c Trust root.cer
+# Las CRL que la suite guardó de una PKI anterior (ApplicationData\Firmar\CRL) ya no valen.
+rm -rf "$HOME/.config/Firmar/CRL"
 echo "PKI en $DIR (contraseña pfx: $PASS); almacén: $HOME/.config/.mono/certs"

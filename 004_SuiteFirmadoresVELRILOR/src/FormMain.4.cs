@@ -459,6 +459,8 @@ namespace SuiteFirmadoresVELRILOR
         /*Metodo que busca certificados y los agrega en el combo del multifirmador*/
         private Boolean fillComboBoxCertificate1()
         {
+            if (!combosEnCarga.Add(this.comboBoxCertificates1))
+                return true;
             // If there are no certificates, certificate selection is disabled with a red notice
             // and false is returned. Other failures are logged and then rethrown.
             try
@@ -495,11 +497,17 @@ namespace SuiteFirmadoresVELRILOR
                 this.Logging("Error multifirmador. Source: " + ex.Source + " ---- Metodo: " + ex.TargetSite + " ---- Mensaje: " + ex.Message + " ---- InnerException: " + ex.InnerException + " ---- HelpLink: " + ex.HelpLink + " ---- StackTrace: " + ex.StackTrace);
                 throw ex;
             }
+            finally
+            {
+                combosEnCarga.Remove(this.comboBoxCertificates1);
+            }
         }
 
         /*Metodo que busca certificados y llena el combo del perfil 2 au tab del multifirmador*/
         private Boolean fillComboBoxCertificate2()
         {
+            if (!combosEnCarga.Add(this.comboBoxCertificate2))
+                return true;
             try
             {
                 // Unlike the combo-1 loader, an empty store here returns false silently and leaves
@@ -526,6 +534,10 @@ namespace SuiteFirmadoresVELRILOR
             {
                 this.Logging("Error multifirmador. Source: " + ex.Source + " ---- Metodo: " + ex.TargetSite + " ---- Mensaje: " + ex.Message + " ---- InnerException: " + ex.InnerException + " ---- HelpLink: " + ex.HelpLink + " ---- StackTrace: " + ex.StackTrace);
                 throw ex;
+            }
+            finally
+            {
+                combosEnCarga.Remove(this.comboBoxCertificate2);
             }
         }
 

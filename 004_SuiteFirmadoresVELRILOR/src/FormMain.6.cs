@@ -862,8 +862,16 @@ namespace SuiteFirmadoresVELRILOR
             txtUbi.Text = "";
         }
 
+        /// <summary>
+        /// Combos cuya lista de certificados se está cargando. Al cambiar DataSource el combo vuelve
+        /// a lanzar SelectedIndexChanged, que pide otra carga; .NET ignora ese cambio anidado y Mono no.
+        /// </summary>
+        private readonly HashSet<ComboBox> combosEnCarga = new HashSet<ComboBox>();
+
         private void fillComboBoxesCertificados(ComboBox combo)
         {
+            if (!combosEnCarga.Add(combo))
+                return;
             try
             {
                 List<DigitalCertificate> lDigitalCertificate = FactoryBusiness.GetDigitalCertificateBusiness().GetAllDigitalCertificates();
@@ -900,6 +908,10 @@ namespace SuiteFirmadoresVELRILOR
             catch (Exception err)
             {
                 Logging("Error fillComboBoxesCertificados. Source: " + err.Source + " ---- Metodo: " + err.TargetSite + " ---- Mensaje: " + err.Message + " ---- InnerException: " + err.InnerException + " ---- HelpLink: " + err.HelpLink + " ---- StackTrace: " + err.StackTrace);
+            }
+            finally
+            {
+                combosEnCarga.Remove(combo);
             }
         }
     }
