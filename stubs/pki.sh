@@ -20,6 +20,7 @@ fi
 mkdir -p "$DIR"/{root,inter,tsa,crl,logs}
 DIR=$(cd "$DIR" && pwd); cd "$DIR"
 printf 'OCSP_PORT=%s\nHTTP_PORT=%s\nTSA_PORT=%s\nPKI_PASS=%s\n' "$OCSP_PORT" "$HTTP_PORT" "$TSA_PORT" "$PASS" > ports.env
+# Series aleatorias de 64 bits que empiezan por 1 (positivas, distintas en cada ejecución).
 for d in root inter; do touch $d/index.txt; echo 1$(openssl rand -hex 8 | cut -c2-) > $d/serial; echo 01 > $d/crlnumber; done
 echo 01 > tsa/serial
 
@@ -51,6 +52,7 @@ basicConstraints = critical,CA:true
 keyUsage = critical,keyCertSign,cRLSign
 subjectKeyIdentifier = hash
 [ ext_inter ]
+# Sin AIA OCSP: para la intermedia la suite obtiene Unknown y comprueba la CRL del firmante.
 basicConstraints = critical,CA:true,pathlen:0
 keyUsage = critical,keyCertSign,cRLSign
 subjectKeyIdentifier = hash

@@ -11,7 +11,7 @@ export PKI_DIR=$TEST_HOME/pki
 HOME=$TEST_HOME bash stubs/pki.sh "$PKI_DIR" >/dev/null || exit 1
 HOME=$TEST_HOME bash stubs/servers.sh start "$PKI_DIR" || exit 1
 HOME=$TEST_HOME USERPROFILE=$TEST_HOME MONO_IOMAP=all xvfb-run -a \
-  dotnet test tests/SuiteFirmadores.Tests.csproj --no-build --logger "console;verbosity=normal"
+  dotnet test tests/SuiteFirmadores.Tests.csproj --no-build --logger "console;verbosity=normal" "$@"
 rc=$?
 HOME=$TEST_HOME bash stubs/servers.sh stop "$PKI_DIR"
 rm -rf "$TEST_HOME"

@@ -1,0 +1,87 @@
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Belleria.Business;
+using Belleria.Data;
+using Belleria.Utilities.Entities;
+using iTextSharp.text.pdf;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
+using Xunit;
+
+public class RevocacionTests
+{
+    [Fact]
+    public void OcspDistingueFirmanteValidoYRevocado()
+    {
+        var servicio = new ServiceEstadoCertificado();
+        Assert.Equal(2, servicio.ValidarEstadoCer(Entorno.X509("Firmante Prueba")));
+        Assert.Equal(1, servicio.ValidarEstadoCer(Entorno.X509("Firmante Revocado")));
+    }
+
+    [Fact]
+    public void SinOcspLaCrlDetectaElRevocado()
+    {
+        Entorno.Servidor("stop-ocsp");
+        try
+        {
+            var servicio = new ServiceEstadoCertificado();
+            Assert.Equal(1, servicio.ValidarEstadoCer(Entorno.X509("Firmante Revocado")));
+            Assert.Equal(2, servicio.ValidarEstadoCer(Entorno.X509("Firmante Prueba")));
+        }
+        finally
+        {
+            Entorno.Servidor("start");
+        }
+    }
+
+    [Fact]
+    public void SinEmisorEsError()
+    {
+        var raiz = new X509Certificate2(Path.Combine(Entorno.Pki, "root.cer"));
+        Assert.Equal(3, new ServiceEstadoCertificado().ValidarEstadoCer(raiz));
+    }
+
+    [Fact]
+    public void FirmaConSelloDeTiempoLlevaElToken()
+    {
+        Assert.NotNull(Token(FirmarLote(true, out string debug)));
+    }
+
+    [Fact]
+    public void SinTsaYConLaHoraLocalAceptadaFirmaSinToken()
+    {
+        Entorno.Servidor("stop-tsa");
+        Singleton.Instance.respuesta = true;
+        try
+        {
+            string salida = FirmarLote(true, out string debug);
+            Assert.True(File.Exists(salida), debug);
+            Assert.Null(Token(salida));
+        }
+        finally
+        {
+            Singleton.Instance.respuesta = false;
+            Entorno.Servidor("start");
+        }
+    }
+
+    static string FirmarLote(bool selloDeTiempo, out string debug)
+    {
+        string destino = Entorno.Carpeta();
+        var texto = new StringBuilder();
+        FactoryBusiness.GetPdfFileBusiness().Sign(Entorno.Pdf(Entorno.Carpeta()), destino, Entorno.Certificado("Firmante Prueba"),
+            new DigitalSign("", "", "", false, ""), new MetaData(), ref texto, 0, 0, "Sólo en la primera página", selloDeTiempo, false);
+        debug = texto.ToString();
+        return Path.Combine(destino, "documento.pdf");
+    }
+
+    static Org.BouncyCastle.Asn1.Cms.Attribute Token(string pdf)
+    {
+        var campos = Entorno.Firmas(pdf);
+        byte[] contenido = campos.GetSignatureDictionary(campos.GetSignatureNames().Single()).GetAsString(PdfName.Contents).GetOriginalBytes();
+        SignerInformation firmante = new CmsSignedData(contenido).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
+        return firmante.UnsignedAttributes?[PkcsObjectIdentifiers.IdAASignatureTimeStampToken];
+    }
+}
