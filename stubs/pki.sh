@@ -138,6 +138,8 @@ for s in good revoked; do
 done
 yes | q certmgr -add -c CA inter.cer
 yes | q certmgr -add -c Trust root.cer
+# En Windows el nombre del almacén no distingue mayúsculas: el código abre "MY" (X509Store por omisión).
+rm -rf "$HOME/.config/.mono/certs/MY"; ln -s My "$HOME/.config/.mono/certs/MY"
 # Las CRL que la suite guardó de una PKI anterior (ApplicationData\Firmar\CRL) ya no valen.
 rm -rf "$HOME/.config/Firmar/CRL"
 echo "PKI en $DIR (contraseña pfx: $PASS); almacén: $HOME/.config/.mono/certs"
