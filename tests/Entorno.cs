@@ -30,20 +30,27 @@ public static class Entorno
 
     public static string Carpeta()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "firmas-" + Guid.NewGuid().ToString("N"));
+        string dir = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "firmas-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
     }
 
-    public static string Pdf(string carpeta, string nombre = "documento.pdf")
+    /// <summary>Un PDF con una página por tamaño de paginas (por omisión, una A4).</summary>
+    public static string Pdf(string carpeta, string nombre = "documento.pdf", params Rectangle[] paginas)
     {
         string ruta = Path.Combine(carpeta, nombre);
         using (var fs = new FileStream(ruta, FileMode.Create))
         {
-            var doc = new Document(PageSize.A4);
+            var doc = new Document(paginas.FirstOrDefault() ?? PageSize.A4);
             PdfWriter.GetInstance(doc, fs);
             doc.Open();
             doc.Add(new Paragraph("Documento de prueba"));
+            foreach (Rectangle pagina in paginas.Skip(1))
+            {
+                doc.SetPageSize(pagina);
+                doc.NewPage();
+                doc.Add(new Paragraph("Documento de prueba"));
+            }
             doc.Close();
         }
         return ruta;

@@ -98,8 +98,7 @@ namespace SuiteFirmadoresVELRILOR
 
                     foreach (Org.BouncyCastle.X509.X509Certificate certi in certs)
                     {
-                        X509Certificate2 cert1 = new X509Certificate2();
-                        cert1.Import(certi.GetEncoded());
+                        X509Certificate2 cert1 = new X509Certificate2(certi.GetEncoded());
                         cert = cert1;
                     }
 
@@ -265,7 +264,7 @@ namespace SuiteFirmadoresVELRILOR
                         detalle.tieneTieneTimeStamping = true;
                         var timesttamp =
                             "La firma incluye una marca de hora incrustada. " +
-                            "Marca de hora: " + pk.SignDate + ". " +
+                            "Marca de hora: " + hors.TimeStampInfo.GenTime + ". " +
                             System.Environment.NewLine +
                             " Información: " + hors.TimeStampInfo.Tsa.Name;
                         detalle.MensageTimeStamping = timesttamp;

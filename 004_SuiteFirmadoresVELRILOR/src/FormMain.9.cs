@@ -394,7 +394,7 @@ namespace SuiteFirmadoresVELRILOR
                         }
                     }
                     PdfPkcs7 pdfPkcs7 = new PdfPkcs7(sd);
-                    X509Certificate2 cert = new X509Certificate2(sd);
+                    X509Certificate2 cert = signedCms.SignerInfos[0].Certificate;
                     object signingCertificate = pdfPkcs7.SigningCertificate.SubjectDN;
                     string cn1 = "";
                     string ou = "";
