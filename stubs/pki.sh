@@ -97,7 +97,11 @@ ess_cert_id_alg = sha1
 EOF
 export OPENSSL_CONF=$DIR/openssl.cnf
 q() { "$@" 2>>logs/openssl.log >/dev/null; }
-key() { q openssl genrsa -out "$1.key" 2048; }
+# Mono no firma con una clave cuyo D, P, Q, DP, DQ o InverseQ es más corto que su largo completo
+# ("Incomplete private key - missing CRT."): la clave se hace de nuevo hasta que todos lo tengan.
+lleno() { openssl rsa -in "$1.key" -traditional 2>/dev/null | openssl asn1parse | awk -F: '/INTEGER/ { n++; l = length($NF)
+  if ((n == 4 && l != 512) || (n > 4 && l != 256)) mal = 1 } END { exit mal }'; }
+key() { q openssl genrsa -out "$1.key" 2048; lleno "$1" || key "$1"; }
 # csr NOMBRE CN
 csr() { key "$1"; q openssl req -new -key "$1.key" -subj "/C=CL/O=Belleria Pruebas/CN=$2" -out "$1.csr"; }
 # emitir CA(root_ca|inter_ca) NOMBRE EXTENSIÓN
@@ -139,7 +143,9 @@ done
 yes | q certmgr -add -c CA inter.cer
 yes | q certmgr -add -c Trust root.cer
 # En Windows el nombre del almacén no distingue mayúsculas: el código abre "MY" (X509Store por omisión).
-rm -rf "$HOME/.config/.mono/certs/MY"; ln -s My "$HOME/.config/.mono/certs/MY"
+# Se enlaza MY a My sólo donde MY no existe; no se borra ninguna carpeta del almacén.
+MY="$HOME/.config/.mono/certs/MY"
+[ -e "$MY" ] || [ -L "$MY" ] || ln -s My "$MY"
 # Las CRL que la suite guardó de una PKI anterior (ApplicationData\Firmar\CRL) ya no valen.
 rm -rf "$HOME/.config/Firmar/CRL"
 echo "PKI en $DIR (contraseña pfx: $PASS); almacén: $HOME/.config/.mono/certs"

@@ -35,7 +35,7 @@ public static class Entorno
         return dir;
     }
 
-    /// <summary>Un PDF con una página por tamaño de paginas (por omisión, una A4).</summary>
+    /// <summary>Un PDF con una página por tamaño de paginas (por omisión, una A4), de título "Titulo original" y autor "Autor original".</summary>
     public static string Pdf(string carpeta, string nombre = "documento.pdf", params Rectangle[] paginas)
     {
         string ruta = Path.Combine(carpeta, nombre);
@@ -43,6 +43,8 @@ public static class Entorno
         {
             var doc = new Document(paginas.FirstOrDefault() ?? PageSize.A4);
             PdfWriter.GetInstance(doc, fs);
+            doc.AddTitle("Titulo original");
+            doc.AddAuthor("Autor original");
             doc.Open();
             doc.Add(new Paragraph("Documento de prueba"));
             foreach (Rectangle pagina in paginas.Skip(1))

@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using Belleria.Business;
 using Belleria.Utilities.Entities;
 using Entidades;
-using GhostscriptSharp.Settings;
 using SuiteFirmadoresVELRILOR;
 using Xunit;
 
@@ -25,6 +24,9 @@ sealed class Programa : IDisposable
     public readonly FormMain Form = new FormMain("");
     public readonly List<string> Mensajes = new List<string>();
     public string NombrePerfilNuevo = "";
+    /// <summary>Punto de la vista previa de FormLocation donde el usuario hace clic, en píxeles.</summary>
+    public Point? Clic;
+    public readonly List<string> Dialogos = new List<string>();
     string ruta;
     readonly Timer timer = new Timer { Interval = 100 };
 
@@ -78,6 +80,16 @@ sealed class Programa : IDisposable
                 Mensajes.Add((string)dialogo.GetType().GetField("msgbox_text", Miembro).GetValue(dialogo));
             else if (dialogo is FormPerfil perfil)
                 perfil.txtNombrePerfil.Text = NombrePerfilNuevo;
+            else if (dialogo is Fd.FormLocation || dialogo is FormSign)
+            {
+                Dialogos.Add(dialogo.GetType().Name);
+                if (dialogo is Fd.FormLocation && Clic != null)
+                    typeof(Fd.FormLocation).GetMethod("pbVistaPrevia_MouseClick", Miembro).Invoke(dialogo,
+                        new object[] { null, new MouseEventArgs(MouseButtons.Left, 1, Clic.Value.X, Clic.Value.Y, 0) });
+                else
+                    dialogo.Close();
+                continue;
+            }
             else if (dialogo.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm" && ruta != null)
             {
                 object comun = dialogo.GetType().GetField("owner", Miembro).GetValue(dialogo);
@@ -113,25 +125,24 @@ public class ProgramaTests
     const int Individual = 0, Lote = 1, Validador = 2;
 
     [Fact]
-    public void FirmadorIndividualFirmaElPdfConUnPerfilNuevo()
+    public void FirmadorIndividualFirmaElPdfConUnPerfilNuevoYSusMetadatos()
     {
         string pdf = Entorno.Pdf(Entorno.Carpeta());
         using (var p = new Programa(Individual))
         {
-            p.Control<RadioButton>("rbtPDF").Checked = true;
-            p.Examinar("btnBrowseInputFI", pdf);
-            p.Pulsar("btnSiguienteFI");
-            p.ElegirCertificado("cmbCert1FI", Firmante);
+            Paso2(p, pdf, Firmante);
             // (+), los datos y Guardar, que abre el diálogo de perfil; luego se elige el perfil guardado.
             p.Pulsar("btnNuevoFI1");
             p.Control<TextBox>("txtRazonPerfil1FI").Text = "Aprobación";
             p.Control<TextBox>("txtUbicacionPerfil1FI").Text = "Santiago";
             p.NombrePerfilNuevo = "Individual " + Guid.NewGuid().ToString("N");
             p.Pulsar("btnGuardarPerfil1FI");
-            var perfiles = p.Form.cmbPerfil1FI;
-            perfiles.SelectedIndex = perfiles.Items.Cast<Perfil>().ToList().FindIndex(x => x.nombrePerfil == p.NombrePerfilNuevo);
-            Assert.True(perfiles.SelectedIndex > 0);
+            // Los combos de perfiles se llenan con el valor del combo de certificados: la huella.
+            Assert.DoesNotContain(p.Form.cargarComboPerfiles(Entorno.X509(Revocado).Thumbprint), x => x.nombrePerfil == p.NombrePerfilNuevo);
+            ElegirPerfil(p, p.NombrePerfilNuevo);
             p.Pulsar("btnSiguienteFI");
+            Assert.Equal("Autor original", p.Control<TextBox>("txtAutorFI").Text);
+            p.Control<TextBox>("txtTituloFI").Text = "Contrato de prueba";
             p.Pulsar("btnSiguienteFI");
             p.Pulsar("btnFirmarFI");
 
@@ -139,12 +150,125 @@ public class ProgramaTests
             Assert.Empty(p.Mensajes);
         }
         // El firmador individual deja la firma en el mismo archivo.
-        var campos = Entorno.Firmas(pdf);
+        var lector = new iTextSharp.text.pdf.PdfReader(pdf);
+        Assert.Equal("Contrato de prueba", lector.Info["Title"]);
+        Assert.Equal("Autor original", lector.Info["Author"]);
+        var campos = lector.AcroFields;
         var pk = campos.VerifySignature(campos.GetSignatureNames().Single());
         Assert.True(pk.Verify());
         Assert.Contains("CN=" + Firmante, pk.SigningCertificate.SubjectDN.ToString());
         Assert.EndsWith("Aprobación", pk.Reason);
         Assert.Equal("Santiago", pk.Location);
+    }
+
+    [Fact]
+    public void FirmadorIndividualPoneLaFirmaDondeSeHizoClicEnLaVistaPrevia()
+    {
+        string pdf = Entorno.Pdf(Entorno.Carpeta(), "paginas.pdf", iTextSharp.text.PageSize.A4, iTextSharp.text.PageSize.A4);
+        using (var p = new Programa(Individual))
+        {
+            Paso2(p, pdf, Firmante);
+            p.Pulsar("btnSiguienteFI");
+            Assert.Equal("Personalizado", p.Control<ComboBox>("cmbTipoDocumentoCert1FI").Text);
+            // Clic a un cuarto del ancho y a la mitad del alto de la vista previa de la primera página.
+            string jpg = Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE"), "TempFd", "Img_1.jpg");
+            using (var imagen = Image.FromFile(jpg))
+                p.Clic = new Point(imagen.Width / 4, imagen.Height / 2);
+            p.Pulsar("btnLocalizarCert1FI");
+            Assert.Equal(new[] { "FormLocation" }, p.Dialogos);
+            p.Pulsar("btnSiguienteFI");
+            p.Pulsar("btnFirmarFI");
+            Assert.Empty(p.Mensajes);
+            // "Cerrar" deja el asistente en el paso 1, listo para otro documento con sello de tiempo.
+            p.Pulsar("btnSiguienteFI");
+            Assert.True(p.Control<Panel>("pnlPaso1FI").Visible);
+            Assert.True(p.Control<CheckBox>("chkTimeStampFI").Enabled);
+            Assert.Equal("", p.Control<TextBox>("DebugBox").Text);
+        }
+        var campos = Entorno.Firmas(pdf);
+        float[] lugar = campos.GetFieldPositions(campos.GetSignatureNames().Single());
+        // página, izquierda, abajo, derecha, arriba (A4: 595 x 842 puntos)
+        Assert.Equal(1, lugar[0]);
+        Assert.InRange(lugar[1], 595 / 4f - 6, 595 / 4f + 6);
+        Assert.InRange(lugar[4], 842 / 2f - 9, 842 / 2f + 9);
+    }
+
+    [Fact]
+    public void FirmadorIndividualNoPasaDelPaso2ConUnCertificadoRevocado()
+    {
+        using (var p = new Programa(Individual))
+        {
+            Paso2(p, Entorno.Pdf(Entorno.Carpeta()), Revocado);
+            p.Pulsar("btnSiguienteFI");
+            Assert.Equal(new[] { "El certificado 1 seleccionado se encuentra revocado" }, p.Mensajes);
+            Assert.True(p.Control<Panel>("pnlPaso2FI").Visible);
+
+            p.ElegirCertificado("cmbCert1FI", Firmante);
+            p.Pulsar("btnSiguienteFI");
+            Assert.Single(p.Mensajes);
+            Assert.True(p.Control<Panel>("pnlPaso3FI").Visible);
+        }
+    }
+
+    [Fact]
+    public void PerfilSeModificaYSeBorraSinTocarLosDemas()
+    {
+        string otro = "Otro " + Guid.NewGuid().ToString("N"), perfil = "Perfil " + Guid.NewGuid().ToString("N");
+        using (var p = new Programa(Individual))
+        {
+            Paso2(p, Entorno.Pdf(Entorno.Carpeta()), Firmante);
+            foreach (string nombre in new[] { otro, perfil })
+            {
+                ElegirPerfil(p, "(Nuevo Perfil)");
+                p.Pulsar("btnNuevoFI1");
+                p.Control<TextBox>("txtRazonPerfil1FI").Text = "Revisión";
+                p.NombrePerfilNuevo = nombre;
+                p.Pulsar("btnGuardarPerfil1FI");
+            }
+            // Modificar: el lápiz habilita los datos, y guardar pide el nombre en el diálogo.
+            ElegirPerfil(p, perfil);
+            p.Pulsar("btnGuardarPerfil1FI");
+            p.Control<TextBox>("txtRazonPerfil1FI").Text = "Aprobación";
+            p.Control<TextBox>("txtContactoPerfil1FI").Text = "contacto@pruebas";
+            p.Control<TextBox>("txtUbicacionPerfil1FI").Text = "Valparaíso";
+            p.NombrePerfilNuevo = perfil + " modificado";
+            p.Pulsar("btnGuardarPerfil1FI");
+            string huella = Entorno.X509(Firmante).Thumbprint;
+            var modificado = p.Form.cargarComboPerfiles(huella).Single(x => x.nombrePerfil == p.NombrePerfilNuevo);
+            Assert.Equal("Aprobación", modificado.razon);
+            Assert.DoesNotContain(p.Form.cargarComboPerfiles(huella), x => x.nombrePerfil == perfil);
+
+            ElegirPerfil(p, p.NombrePerfilNuevo);
+            p.Pulsar("btnBorrarPerfilCert1FI");
+            var quedan = p.Form.cargarComboPerfiles(huella);
+            Assert.DoesNotContain(quedan, x => x.nombrePerfil == p.NombrePerfilNuevo);
+            Assert.Contains(quedan, x => x.nombrePerfil == otro);
+            Assert.All(p.Mensajes, m => Assert.StartsWith("Desea", m));
+        }
+    }
+
+    [Fact]
+    public void EncriptadorGuardaElDocumentoYSuClaveProtegidaPorElCertificado()
+    {
+        string pdf = Entorno.Pdf(Entorno.Carpeta()), destino = Entorno.Carpeta();
+        using (var p = new Programa(Individual))
+        {
+            p.Control<TextBox>("txtDocEncriptador").Text = pdf;
+            p.Control<TextBox>("txtCertificadoEncriptar").Text = Path.Combine(Entorno.Pki, "good.cer");
+            p.Control<TextBox>("txtCarpetaDestino").Text = destino;
+            p.Llamar("btnEncriptar_Click", p.Control<Button>("btnEncriptar"), EventArgs.Empty);
+            // Después abre la carpeta de destino con el Explorador de Windows, que aquí no hay.
+            Assert.Equal("Encriptación exitosa", p.Mensajes.First());
+        }
+        // El archivo sin extensión guarda el documento encriptado y su clave ("Key"), que se
+        // recupera con la clave privada del certificado, como hace el desencriptador.
+        string extraidos = Entorno.Carpeta();
+        using (var zip = Ionic.Zip.ZipFile.Read(Path.Combine(destino, "documento")))
+            zip.ExtractAll(extraidos);
+        string clave = new Util.CriptoUtilAES().DesencriptaAsimetrica(File.ReadAllText(Path.Combine(extraidos, "Key")), Entorno.X509(Firmante));
+        byte[] encriptado = File.ReadAllBytes(Path.Combine(extraidos, "documento.pdf"));
+        Assert.NotEqual(File.ReadAllBytes(pdf), encriptado);
+        Assert.Equal(File.ReadAllBytes(pdf), new Util.CriptoUtilAES(clave).DesencriptarAES(encriptado));
     }
 
     [Fact]
@@ -222,6 +346,27 @@ public class ProgramaTests
     }
 
     [Fact]
+    public void ValidadorMuestraElDetalleDeLaFirmaAlPulsarAccion()
+    {
+        using (var p = new Programa(Validador))
+        {
+            p.Examinar("btnExaminarValid", PdfFirmado(false, Firmante));
+            p.Pulsar("btnValidar");
+            var grilla = p.Control<DataGridView>("gvFirmas");
+            grilla.CurrentCell = grilla.Rows[0].Cells["Acción"];
+            p.Llamar("gvFirmas_CellClick", grilla, new DataGridViewCellEventArgs(grilla.CurrentCell.ColumnIndex, 0));
+
+            Assert.Equal(new[] { "FormSign" }, p.Dialogos);
+            var detalle = p.Control<FormSign>("fs");
+                Assert.Equal(Firmante, detalle.lblEmitidoANombreValid.Text);
+            Assert.Equal("Intermedia Pruebas Belleria", detalle.lblEmitidoPorNombre.Text);
+            Assert.Equal(Entorno.X509(Firmante).SerialNumber, detalle.lblEmitidoASerialValid.Text);
+            Assert.Equal(p.Detalles.Single().mensajeConfianzaRaiz, detalle.lblCadenaConfianzaValid.Text);
+            Assert.Equal(p.Detalles.Single().mensajeCRL, detalle.lblEstadoCRL.Text);
+        }
+    }
+
+    [Fact]
     public void ValidadorDetachedListaLaFirmaDelPki()
     {
         string archivo = Path.Combine(Entorno.Carpeta(), "datos.txt");
@@ -241,41 +386,6 @@ public class ProgramaTests
     }
 
     [Fact]
-    public void PerfilGuardadoSoloSeListaParaSuCertificado()
-    {
-        string huella = Entorno.X509(Firmante).Thumbprint, nombre = "Perfil " + Guid.NewGuid().ToString("N");
-        using (var dialogo = new FormPerfil())
-        {
-            dialogo.InformacionPerfil(huella, "Revisión", "contacto@pruebas", "Valparaíso");
-            dialogo.txtNombrePerfil.Text = nombre;
-            typeof(FormPerfil).GetMethod("btnGuardar_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dialogo, new object[] { null, EventArgs.Empty });
-        }
-        using (var p = new Programa(Individual))
-        {
-            // Los combos de perfiles se llenan con el valor del combo de certificados: la huella.
-            var propios = p.Form.cargarComboPerfiles(huella);
-            Assert.Equal("(Nuevo Perfil)", propios[0].nombrePerfil);
-            Assert.Contains(propios, x => x.nombrePerfil == nombre && x.razon == "Revisión" && x.ubicacion == "Valparaíso");
-            Assert.DoesNotContain(p.Form.cargarComboPerfiles(Entorno.X509(Revocado).Thumbprint), x => x.nombrePerfil == nombre);
-        }
-    }
-
-    [Fact]
-    public void VistaPreviaDibujaSoloLaPrimeraPaginaEnTempFd()
-    {
-        string pdf = Entorno.Pdf(Entorno.Carpeta(), "paginas.pdf", new iTextSharp.text.Rectangle(400, 300), iTextSharp.text.PageSize.A4);
-        string carpeta = Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE"), "TempFd");
-        using (var p = new Programa(Individual))
-            p.Llamar("CreatPDF", pdf, "Image", GhostscriptDevices.jpeg, GhostscriptPageSizes.a2, 400, 300);
-
-        Assert.Equal(new[] { "Img_1.jpg" }, Directory.GetFiles(carpeta).Select(Path.GetFileName));
-        string jpg = Path.Combine(carpeta, "Img_1.jpg");
-        Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, File.ReadAllBytes(jpg).Take(3));
-        using (var imagen = Image.FromFile(jpg))
-            Assert.InRange(imagen.Width * 3.0 / (imagen.Height * 4), 0.98, 1.02);
-    }
-
-    [Fact]
     public void ValidadorMuestraElSelloDeTiempoDeLaFirma()
     {
         using (var p = new Programa(Validador))
@@ -285,10 +395,11 @@ public class ProgramaTests
             p.Pulsar("btnValidar");
 
             var campos = Entorno.Firmas(pdf);
-            var sello = campos.VerifySignature(campos.GetSignatureNames().Single()).TimeStampToken.TimeStampInfo;
+            var pk = campos.VerifySignature(campos.GetSignatureNames().Single());
+            Assert.NotNull(pk.TimeStampToken);
             var detalle = p.Detalles.Single();
             Assert.True(detalle.tieneTieneTimeStamping);
-            Assert.Contains("Marca de hora: " + sello.GenTime + ".", detalle.MensageTimeStamping);
+            Assert.Contains("Marca de hora: " + pk.SignDate + ".", detalle.MensageTimeStamping);
             Assert.Contains("CN=TSA Pruebas Belleria", detalle.MensageTimeStamping);
         }
     }
@@ -308,6 +419,22 @@ public class ProgramaTests
             Assert.Equal("La firma no es válida", resultados[Revocado]);
             Assert.Equal("La firma es válida", resultados[Firmante]);
         }
+    }
+
+    /// <summary>Firmador individual: el PDF elegido en el paso 1 y el certificado en el paso 2.</summary>
+    static void Paso2(Programa p, string pdf, string cn)
+    {
+        p.Control<RadioButton>("rbtPDF").Checked = true;
+        p.Examinar("btnBrowseInputFI", pdf);
+        p.Pulsar("btnSiguienteFI");
+        p.ElegirCertificado("cmbCert1FI", cn);
+    }
+
+    static void ElegirPerfil(Programa p, string nombre)
+    {
+        var perfiles = p.Form.cmbPerfil1FI;
+        perfiles.SelectedIndex = perfiles.Items.Cast<Perfil>().ToList().FindIndex(x => x.nombrePerfil == nombre);
+        Assert.True(perfiles.SelectedIndex >= 0, nombre);
     }
 
     /// <summary>

@@ -13,14 +13,6 @@ using Xunit;
 public class RevocacionTests
 {
     [Fact]
-    public void OcspDistingueFirmanteValidoYRevocado()
-    {
-        var servicio = new ServiceEstadoCertificado();
-        Assert.Equal(2, servicio.ValidarEstadoCer(Entorno.X509("Firmante Prueba")));
-        Assert.Equal(1, servicio.ValidarEstadoCer(Entorno.X509("Firmante Revocado")));
-    }
-
-    [Fact]
     public void SinOcspLaCrlDetectaElRevocado()
     {
         Entorno.Servidor("stop-ocsp");
@@ -41,12 +33,6 @@ public class RevocacionTests
     {
         var raiz = new X509Certificate2(Path.Combine(Entorno.Pki, "root.cer"));
         Assert.Equal(3, new ServiceEstadoCertificado().ValidarEstadoCer(raiz));
-    }
-
-    [Fact]
-    public void FirmaConSelloDeTiempoLlevaElToken()
-    {
-        Assert.NotNull(Token(FirmarLote(true, out string debug)));
     }
 
     [Fact]

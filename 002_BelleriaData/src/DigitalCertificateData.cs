@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using System.Utilities.Interfaces;
@@ -7,7 +8,7 @@ using Belleria.Utilities.Interfaces;
 namespace Belleria.Data
 {
     /// <summary>
-    /// Certificados del almacén personal (My) del usuario actual.
+    /// Certificados vigentes del almacén personal (My) del usuario actual.
     /// </summary>
     public class DigitalCertificateData : IDigitalCertificate, IFluentInterface
     {
@@ -16,7 +17,8 @@ namespace Belleria.Data
             var certificados = new List<DigitalCertificate>();
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
-            foreach (X509Certificate2 cert in store.Certificates)
+            // Sólo los certificados vigentes, como los busca FormMain.ElegirCertificado.
+            foreach (X509Certificate2 cert in store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false))
             {
                 certificados.Add(new DigitalCertificate(cert.SerialNumber, cert.Subject, cert.Thumbprint));
             }

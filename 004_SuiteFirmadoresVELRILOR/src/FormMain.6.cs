@@ -270,7 +270,7 @@ namespace SuiteFirmadoresVELRILOR
                     cmbCert1FI.SelectedIndex = 0;
                     cmbCert2FI.SelectedIndex = 0;
                     cmbPerfil1FI.SelectedIndex = 0;
-                    cmbPerfil2FI.SelectedIndex = 0;
+                    if (cmbPerfil2FI.Items.Count > 0) cmbPerfil2FI.SelectedIndex = 0;
                     DebugBox.Text = "";
                     chk2CertFI.Checked = false;
                     gpUbicacionCert2FI.Visible = false;
@@ -674,7 +674,15 @@ namespace SuiteFirmadoresVELRILOR
                 DigitalSign digitalSigner = new DigitalSign(txtRazonPerfil1FI.Text, txtContactoPerfil1FI.Text, txtUbicacionPerfil1FI.Text, chkVisiblePerfil1FI.Checked, perfil1.imagen = perfil1.obtenerImagen(perfil1.imagen));
 
                 // Creamos  el objeto
-                MetaData datosFirmante = getMetadata();
+                MetaData datosFirmante = new MetaData
+                {
+                    Author = txtAutorFI.Text,
+                    Title = txtTituloFI.Text,
+                    Subject = txtAsuntoFI.Text,
+                    Keywords = txtPalabrasFI.Text,
+                    Creator = txtCreadorFI.Text,
+                    Producer = txtProductorFI.Text
+                };
 
                 //Firmar
                 string lPaginasCert1 = "";

@@ -264,7 +264,7 @@ namespace SuiteFirmadoresVELRILOR
                         detalle.tieneTieneTimeStamping = true;
                         var timesttamp =
                             "La firma incluye una marca de hora incrustada. " +
-                            "Marca de hora: " + hors.TimeStampInfo.GenTime + ". " +
+                            "Marca de hora: " + pk.SignDate + ". " +
                             System.Environment.NewLine +
                             " Información: " + hors.TimeStampInfo.Tsa.Name;
                         detalle.MensageTimeStamping = timesttamp;

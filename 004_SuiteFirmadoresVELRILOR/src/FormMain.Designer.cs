@@ -1268,10 +1268,7 @@ namespace SuiteFirmadoresVELRILOR
             this.comboBoxPosition.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.comboBoxPosition.FormattingEnabled = true;
             this.comboBoxPosition.Items.AddRange(new object[] {
-            "Arriba a la izquierda",
-            "Arriba a la derecha",
-            "Abajo a la izquierda",
-            "Abajo a la derecha"});
+            "Arriba a la izquierda"});
             this.comboBoxPosition.Location = new System.Drawing.Point(140, 97);
             this.comboBoxPosition.Name = "comboBoxPosition";
             this.comboBoxPosition.Size = new System.Drawing.Size(200, 21);
@@ -1627,7 +1624,7 @@ namespace SuiteFirmadoresVELRILOR
             this.groupBox7.Location = new System.Drawing.Point(12, 24);
             this.groupBox7.Name = "groupBox7";
             this.groupBox7.Size = new System.Drawing.Size(934, 66);
-            this.groupBox7.Text = "Archivo encriptado (.zip)";
+            this.groupBox7.Text = "Archivo encriptado";
             this.label43.AutoSize = true;
             this.label43.Location = new System.Drawing.Point(12, 30);
             this.label43.Name = "label43";

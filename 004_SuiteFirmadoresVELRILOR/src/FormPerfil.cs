@@ -10,9 +10,9 @@ using Belleria.Utilities.Entities;
 namespace SuiteFirmadoresVELRILOR
 {
     /// <summary>
-    /// Diálogo de perfil. Al crear ("Crear Perfil") guarda el perfil nuevo en EditarDocumento.xml
-    /// y copia la imagen a ImagenesPerfil; al modificar ("Modificar Perfil") no guarda nada, FormMain
-    /// guarda lo que devuelven RetornarNombrePerfil y RetornarImagenPerfil.
+    /// Diálogo de perfil. Copia la imagen a ImagenesPerfil; al crear ("Crear Perfil") guarda el perfil
+    /// nuevo en EditarDocumento.xml; al modificar ("Modificar Perfil") FormMain guarda lo que devuelven
+    /// RetornarNombrePerfil y RetornarImagenPerfil.
     /// </summary>
     public class FormPerfil : Form
     {
@@ -100,14 +100,13 @@ namespace SuiteFirmadoresVELRILOR
 
             try
             {
+                if (imagen != "")
+                {
+                    CopiarImagen(imagen);
+                }
                 if (!ModoModificar)
                 {
                     List<Perfil> lista = LeerPerfiles();
-                    if (imagen != "")
-                    {
-                        CopiarImagen(imagen);
-                    }
-
                     Perfil perfil = new Perfil();
                     perfil.nombrePerfil = nombre;
                     perfil.serialNumber = serialNumber;
@@ -162,19 +161,7 @@ namespace SuiteFirmadoresVELRILOR
 
             XmlDocument documento = new XmlDocument();
             documento.XmlResolver = null;
-            if (File.Exists(authorizationFile))
-            {
-                documento.Load(authorizationFile);
-            }
-            else
-            {
-                if (!Directory.Exists(path + "\\\\Firmar\\Xml\\"))
-                {
-                    Directory.CreateDirectory(path + "\\\\Firmar\\Xml\\");
-                }
-                documento.AppendChild(documento.CreateXmlDeclaration("1.0", "utf-8", null));
-                documento.AppendChild(documento.CreateElement("Editar"));
-            }
+            documento.Load(authorizationFile);
 
             XmlElement nuevoNodo = documento.CreateElement("Perfiles");
             XmlElement listaSerializada = documento.CreateElement("listaSerializada");
@@ -199,11 +186,7 @@ namespace SuiteFirmadoresVELRILOR
             {
                 Directory.CreateDirectory(carpeta);
             }
-            string destino = carpeta + Path.GetFileName(imagen);
-            if (!string.Equals(Path.GetFullPath(destino), Path.GetFullPath(imagen), StringComparison.OrdinalIgnoreCase))
-            {
-                File.Copy(imagen, destino, true);
-            }
+            File.Copy(imagen, carpeta + Path.GetFileName(imagen), true);
         }
 
         protected override void Dispose(bool disposing)
@@ -245,7 +228,6 @@ namespace SuiteFirmadoresVELRILOR
             // txtNombrePerfil
             // 
             this.txtNombrePerfil.Location = new Point(130, 49);
-            this.txtNombrePerfil.MaxLength = 100;
             this.txtNombrePerfil.Name = "txtNombrePerfil";
             this.txtNombrePerfil.Size = new Size(300, 20);
             this.txtNombrePerfil.TabIndex = 0;

@@ -167,7 +167,7 @@ namespace SuiteFirmadoresVELRILOR
             this.lblEmitidoAPaisValid = CrearValor(grpEmitidoA, "lblEmitidoAPaisValid", xValor, y, anchoValor, 18); y += paso;
             AgregarTitulo(grpEmitidoA, "Número de serie:", y, anchoTitulo);
             this.lblEmitiadoASerialNumber = CrearValor(grpEmitidoA, "lblEmitiadoASerialNumber", xValor, y, anchoValor, 18); y += paso;
-            AgregarTitulo(grpEmitidoA, "Huella del certificado:", y, anchoTitulo);
+            AgregarTitulo(grpEmitidoA, "Serie del certificado:", y, anchoTitulo);
             this.lblEmitidoASerialValid = CrearValor(grpEmitidoA, "lblEmitidoASerialValid", xValor, y, anchoValor, 18); y += paso;
             AgregarTitulo(grpEmitidoA, "Válido desde:", y, anchoTitulo);
             this.lblValidoDesdeA = CrearValor(grpEmitidoA, "lblValidoDesdeA", xValor, y, anchoValor, 18); y += paso;
