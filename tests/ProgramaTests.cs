@@ -24,8 +24,8 @@ sealed class Programa : IDisposable
     public readonly FormMain Form = new FormMain("");
     public readonly List<string> Mensajes = new List<string>();
     public string NombrePerfilNuevo = "";
-    /// <summary>Punto de la vista previa de FormLocation donde el usuario hace clic, en píxeles.</summary>
-    public Point? Clic;
+    /// <summary>Punto de la vista previa de FormLocation donde el usuario hace clic, en fracción de su ancho y alto.</summary>
+    public PointF? Clic;
     public readonly List<string> Dialogos = new List<string>();
     string ruta;
     readonly Timer timer = new Timer { Interval = 100 };
@@ -84,8 +84,11 @@ sealed class Programa : IDisposable
             {
                 Dialogos.Add(dialogo.GetType().Name);
                 if (dialogo is Fd.FormLocation && Clic != null)
-                    typeof(Fd.FormLocation).GetMethod("pbVistaPrevia_MouseClick", Miembro).Invoke(dialogo,
-                        new object[] { null, new MouseEventArgs(MouseButtons.Left, 1, Clic.Value.X, Clic.Value.Y, 0) });
+                {
+                    Size vista = ((PictureBox)typeof(Fd.FormLocation).GetField("pbVistaPrevia", Miembro).GetValue(dialogo)).ClientSize;
+                    typeof(Fd.FormLocation).GetMethod("pbVistaPrevia_MouseClick", Miembro).Invoke(dialogo, new object[] { null,
+                        new MouseEventArgs(MouseButtons.Left, 1, (int)(vista.Width * Clic.Value.X), (int)(vista.Height * Clic.Value.Y), 0) });
+                }
                 else
                     dialogo.Close();
                 continue;
@@ -171,9 +174,7 @@ public class ProgramaTests
             p.Pulsar("btnSiguienteFI");
             Assert.Equal("Personalizado", p.Control<ComboBox>("cmbTipoDocumentoCert1FI").Text);
             // Clic a un cuarto del ancho y a la mitad del alto de la vista previa de la primera página.
-            string jpg = Path.Combine(Environment.GetEnvironmentVariable("USERPROFILE"), "TempFd", "Img_1.jpg");
-            using (var imagen = Image.FromFile(jpg))
-                p.Clic = new Point(imagen.Width / 4, imagen.Height / 2);
+            p.Clic = new PointF(0.25f, 0.5f);
             p.Pulsar("btnLocalizarCert1FI");
             Assert.Equal(new[] { "FormLocation" }, p.Dialogos);
             p.Pulsar("btnSiguienteFI");
