@@ -42,8 +42,12 @@ public class RevocacionTests
         Singleton.Instance.respuesta = true;
         try
         {
-            string salida = FirmarLote(true, out string debug);
-            Assert.True(File.Exists(salida), debug);
+            string destino = Entorno.Carpeta();
+            var debug = new StringBuilder();
+            FactoryBusiness.GetPdfFileBusiness().Sign(Entorno.Pdf(Entorno.Carpeta()), destino, Entorno.Certificado("Firmante Prueba"),
+                new DigitalSign("", "", "", false, ""), new MetaData(), ref debug, 0, 0, "Sólo en la primera página", true, false);
+            string salida = Path.Combine(destino, "documento.pdf");
+            Assert.True(File.Exists(salida), debug.ToString());
             Assert.Null(Token(salida));
         }
         finally
@@ -51,16 +55,6 @@ public class RevocacionTests
             Singleton.Instance.respuesta = false;
             Entorno.Servidor("start");
         }
-    }
-
-    static string FirmarLote(bool selloDeTiempo, out string debug)
-    {
-        string destino = Entorno.Carpeta();
-        var texto = new StringBuilder();
-        FactoryBusiness.GetPdfFileBusiness().Sign(Entorno.Pdf(Entorno.Carpeta()), destino, Entorno.Certificado("Firmante Prueba"),
-            new DigitalSign("", "", "", false, ""), new MetaData(), ref texto, 0, 0, "Sólo en la primera página", selloDeTiempo, false);
-        debug = texto.ToString();
-        return Path.Combine(destino, "documento.pdf");
     }
 
     static Org.BouncyCastle.Asn1.Cms.Attribute Token(string pdf)
