@@ -70,12 +70,13 @@ namespace Belleria.Data
             PdfReader reader = null;
             FileStream inputFile = null;
             FileStream resultFile = null;
+            FileStream archivo = null;
             try
             {
 
                 Random random = new Random();
                 Debug.Append("Creando archivos ...(" + DateTime.Now.ToString("yyyy-MM-dd hh.mm.ss") + ")");
-                FileStream archivo = new FileStream(inputFolder,
+                archivo = new FileStream(inputFolder,
                                                    FileMode.Open);
 
                 Debug.Append(Environment.NewLine + "Leyendo, determinando números de páginas.(" + DateTime.Now.ToString("yyyy-MM-dd hh.mm.ss") + ")");
@@ -97,13 +98,19 @@ namespace Belleria.Data
                     contadorHojasInicio = cantHojas;
                     contadorHojasFinal = cantHojas;
                 }
+                else
+                {
+                    contadorHojasInicio = 1;
+                    contadorHojasFinal = cantHojas;
+                }
 
 
                 int i;
                 
                 for (i = contadorHojasInicio; i <= contadorHojasFinal; i++)
                 {
-                    inputFile = new FileStream(inputFolder,FileMode.Open);           
+                    // Desde la segunda hoja se firma sobre la copia de trabajo (infoCompleta) con las firmas anteriores
+                    inputFile = new FileStream(i == contadorHojasInicio ? inputFolder : infoCompleta,FileMode.Open);           
 
                     resultFile = new FileStream(filePath,FileMode.Create, FileAccess.Write);
 
@@ -260,7 +267,7 @@ namespace Belleria.Data
 
                         // We do the math to calculate the size of the signature info 
                         // that will be embedded in the document.
-                        int blockSize = 6600;
+                        int blockSize = 16384;
                         var reserveDictionary = new NullValueDictionary<PdfName, int>();
                         reserveDictionary[PdfName.Contents] = (blockSize*2)+2;
                         signatureAppearance.PreClose(reserveDictionary);
@@ -279,6 +286,9 @@ namespace Belleria.Data
                         byte[] signed = SignMsg(sha1.Hash, signerCert, false, TimeStamping, Debug);
 
                         if(signed==null){
+                            reader.Close();
+                            resultFile.Close();
+                            inputFile.Close();
                             return false;
                         }
 
@@ -306,6 +316,7 @@ namespace Belleria.Data
                         inputFile.Close();
                         inputFile.Dispose();
                         Debug.Append("Proceso de firmado finalizado satisfactoriamente en :" + result + " .(" + DateTime.Now.ToString("yyyy-MM-dd hh.mm.ss") + ")" + Environment.NewLine);
+                        if (i < contadorHojasFinal) File.Copy(filePath, infoCompleta, true);
 
                         process = true;
                     }
@@ -324,13 +335,15 @@ namespace Belleria.Data
 
                     }
                 }
+                if (File.Exists(infoCompleta)) File.Delete(infoCompleta);
                 //   Si todo salio bien el archivo original lo eliminamos
-                if (File.Exists(inputFolder)) File.Delete(inputFolder);
+                if (process && File.Exists(inputFolder)) File.Delete(inputFolder);
 
                
             }
             catch (Exception ex)
             {
+                if (archivo != null) archivo.Close();
                 if (reader != null) reader.Close();
                 reader = null;
                 if (inputFile != null)
@@ -359,13 +372,17 @@ namespace Belleria.Data
 
             string[] separadas = inputFile.Split(Path.DirectorySeparatorChar);
             string result = separadas.Last();
+            FileStream archivo = null;
+            FileStream inScope = null;
+            FileStream outScope = null;
+            PdfReader reader = null;
 
 
             try
             {
                 updateDebug(textBoxDebug, "Creando archivos temporales.");
                                
-                FileStream archivo = new FileStream(inputFile,
+                archivo = new FileStream(inputFile,
                                                    FileMode.Open);
 
                 updateDebug(textBoxDebug, "Leyendo archivo.");
@@ -411,14 +428,14 @@ namespace Belleria.Data
                     }                    
 
 
-                    FileStream inScope = new FileStream(infoCompleta,
+                    inScope = new FileStream(infoCompleta,
                                       FileMode.Open);
 
-                    FileStream outScope = new FileStream(outputFile,
+                    outScope = new FileStream(outputFile,
                                        FileMode.Create, FileAccess.Write);
 
 
-                    PdfReader reader = new PdfReader(inScope);
+                    reader = new PdfReader(inScope);
                     updateDebug(textBoxDebug, "Preparando firma.");
                     PdfStamper stamper = PdfStamper.CreateSignature(reader, outScope, '\0', null, true);
                     updateDebug(textBoxDebug, "Actualizando metadatos.");
@@ -626,11 +643,11 @@ namespace Belleria.Data
 
 
                     //   * Si todo sale bien copiamos el archivo firmado sobre el archivo de trabajo (infoCompleta)
-                    //   * y lo eliminamos para poder volver a trabajar de nuevo. 
+                    //   * para firmar la hoja siguiente sobre él; al terminar lo eliminamos. 
                     File.Copy(outputFile, infoCompleta, true);
-                    File.Delete(infoCompleta);
                     
                 }
+                File.Delete(infoCompleta);
 
                 updateDebug(textBoxDebug, string.Empty);
                 updateDebug(textBoxDebug, "Documento < " + result + " > firmado correctamente." + Environment.NewLine);
@@ -646,6 +663,13 @@ namespace Belleria.Data
             catch (Exception ex)
             {
                 updateDebug(textBoxDebug,ex.Message);
+            }
+            finally
+            {
+                if (archivo != null) archivo.Close();
+                if (reader != null) reader.Close();
+                if (inScope != null) inScope.Close();
+                if (outScope != null) outScope.Close();
             }
             return process;
 
