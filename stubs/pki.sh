@@ -52,7 +52,7 @@ basicConstraints = critical,CA:true
 keyUsage = critical,keyCertSign,cRLSign
 subjectKeyIdentifier = hash
 [ ext_inter ]
-# Sin AIA OCSP: para la intermedia la suite obtiene Unknown y comprueba la CRL del firmante.
+# Sin AIA OCSP: para la intermedia la suite obtiene Unknown y comprueba su CRL (la de la raíz).
 basicConstraints = critical,CA:true,pathlen:0
 keyUsage = critical,keyCertSign,cRLSign
 subjectKeyIdentifier = hash

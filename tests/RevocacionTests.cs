@@ -36,6 +36,52 @@ public class RevocacionTests
     }
 
     [Fact]
+    public void ConLaRaizSinConfianzaEsError()
+    {
+        var raiz = new X509Certificate2(Path.Combine(Entorno.Pki, "root.cer"));
+        var confianza = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        var intermedias = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+        confianza.Open(OpenFlags.ReadWrite);
+        intermedias.Open(OpenFlags.ReadWrite);
+        confianza.Remove(raiz);
+        intermedias.Add(raiz);
+        try
+        {
+            Assert.Equal(3, new ServiceEstadoCertificado().ValidarEstadoCer(Entorno.X509("Firmante Prueba")));
+        }
+        finally
+        {
+            intermedias.Remove(raiz);
+            confianza.Add(raiz);
+        }
+    }
+
+    [Fact]
+    public void LaIntermediaSeCompruebaEnLaCrlDeLaRaiz()
+    {
+        string cache = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Firmar", "CRL");
+        var servicio = new ServiceEstadoCertificado();
+        Pki("cp crl/root.crl root.crl.bak && openssl ca -config openssl.cnf -name root_ca -revoke inter.crt && openssl ca -config openssl.cnf -name root_ca -gencrl | openssl crl -outform DER -out crl/root.crl");
+        try
+        {
+            if (Directory.Exists(cache)) Directory.Delete(cache, true);
+            Assert.Equal(1, servicio.ValidarEstadoCer(Entorno.X509("Firmante Prueba")));
+            Entorno.Servidor("stop-crl");
+            Directory.Delete(cache, true);
+            Assert.Equal(3, servicio.ValidarEstadoCer(Entorno.X509("Firmante Prueba")));
+        }
+        finally
+        {
+            Pki("mv root.crl.bak crl/root.crl");
+            if (Directory.Exists(cache)) Directory.Delete(cache, true);
+            Entorno.Servidor("start");
+        }
+    }
+
+    static void Pki(string orden) =>
+        System.Diagnostics.Process.Start("bash", "-c \"cd $PKI_DIR && (" + orden + ") 2>/dev/null\"").WaitForExit();
+
+    [Fact]
     public void SinTsaYConLaHoraLocalAceptadaFirmaSinToken()
     {
         Entorno.Servidor("stop-tsa");

@@ -152,7 +152,7 @@ namespace Belleria.Business
 					switch (_serviceOcsp.ValidateOCSP(secuenciaCadenaConfianza[k - 1], secuenciaCadenaConfianza[k]))
 					{
 						case ServiceOCSPCertificado.CertificateStatus.Good:
-							resultado = EstadoCertificado.Valido;
+							if (resultado != EstadoCertificado.Error) resultado = EstadoCertificado.Valido;
 							break;
 
 						case ServiceOCSPCertificado.CertificateStatus.Revoked:
@@ -162,12 +162,12 @@ namespace Belleria.Business
 							}
 							else
 							{
-								switch(_serviceCrl.CheqRevocamientoCert(cert,fechaFirma))
+								switch(_serviceCrl.CheqRevocamientoCert(fromCertBouncyToCertX5092(secuenciaCadenaConfianza[k - 1]), fechaFirma))
 								{
 									case EstadoCertificado.Revocado: 
 										return resultado = EstadoCertificado.Revocado;
 									case EstadoCertificado.Valido: 
-										resultado = EstadoCertificado.Valido;
+										if (resultado != EstadoCertificado.Error) resultado = EstadoCertificado.Valido;
 										break;
 
 									case EstadoCertificado.Error : 
@@ -182,12 +182,12 @@ namespace Belleria.Business
 							break;
 						
 						case ServiceOCSPCertificado.CertificateStatus.Unknown:
-							switch (_serviceCrl.CheqRevocamientoCert(cert, fechaFirma))
+							switch (_serviceCrl.CheqRevocamientoCert(fromCertBouncyToCertX5092(secuenciaCadenaConfianza[k - 1]), fechaFirma))
 							{
 								case EstadoCertificado.Revocado:
 									return resultado = EstadoCertificado.Revocado;
 								case EstadoCertificado.Valido:
-									resultado = EstadoCertificado.Valido;
+									if (resultado != EstadoCertificado.Error) resultado = EstadoCertificado.Valido;
 									break;
 
 								case EstadoCertificado.Error:
@@ -201,12 +201,12 @@ namespace Belleria.Business
 							break;
 
 						default:
-							switch (_serviceCrl.CheqRevocamientoCert(cert, fechaFirma))
+							switch (_serviceCrl.CheqRevocamientoCert(fromCertBouncyToCertX5092(secuenciaCadenaConfianza[k - 1]), fechaFirma))
 							{
 								case EstadoCertificado.Revocado:
 									return resultado = EstadoCertificado.Revocado;
 								case EstadoCertificado.Valido:
-									resultado = EstadoCertificado.Valido;
+									if (resultado != EstadoCertificado.Error) resultado = EstadoCertificado.Valido;
 
 									break;
 
@@ -234,10 +234,10 @@ namespace Belleria.Business
 
 		private System.Security.Cryptography.X509Certificates.X509Certificate2 fromCertBouncyToCertX5092(Org.BouncyCastle.X509.X509Certificate certBouncy)
 		{
-            var certX5092 = new System.Security.Cryptography.X509Certificates.X509Certificate2();
+            System.Security.Cryptography.X509Certificates.X509Certificate2 certX5092 = null;
 			try
 			{
-				certX5092.Import(certBouncy.GetEncoded());
+				certX5092 = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBouncy.GetEncoded());
 
 			}
 			catch (Exception)
@@ -273,7 +273,10 @@ namespace Belleria.Business
 
 				var chain = new System.Security.Cryptography.X509Certificates.X509Chain();
 				chain.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
-				chain.Build(cert);
+				// la firma se valida también después del vencimiento del certificado
+				chain.ChainPolicy.VerificationFlags = System.Security.Cryptography.X509Certificates.X509VerificationFlags.IgnoreNotTimeValid;
+				if (!chain.Build(cert))
+					return null;
 
 
 
