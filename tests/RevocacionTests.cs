@@ -4,10 +4,18 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Belleria.Business;
 using Belleria.Data;
+using Belleria.Utilities;
 using Belleria.Utilities.Entities;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.X509.Extension;
 using Xunit;
 
 public class RevocacionTests
@@ -26,6 +34,27 @@ public class RevocacionTests
         {
             Entorno.Servidor("start");
         }
+    }
+
+    [Fact]
+    public void LaCrlSeBuscaEnCadaPuntoDeDistribucion()
+    {
+        // El certificado revocado emitido de nuevo por la intermedia con un primer punto de distribución LDAP antes del HTTP.
+        var revocado = DotNetUtilities.FromX509Certificate(Entorno.X509("Firmante Revocado"));
+        var clave = (AsymmetricKeyParameter)new PemReader(File.OpenText(Path.Combine(Entorno.Pki, "inter.key"))).ReadObject();
+        var http = CrlDistPoint.GetInstance(X509ExtensionUtilities.FromExtensionValue(revocado.GetExtensionValue(X509Extensions.CrlDistributionPoints))).GetDistributionPoints()[0];
+        var ldap = new DistributionPoint(new DistributionPointName(new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, "ldap://127.0.0.1/cn=Intermedia"))), null, null);
+        var gen = new X509V3CertificateGenerator();
+        gen.SetSerialNumber(revocado.SerialNumber);
+        gen.SetIssuerDN(revocado.IssuerDN);
+        gen.SetSubjectDN(revocado.SubjectDN);
+        gen.SetNotBefore(revocado.NotBefore);
+        gen.SetNotAfter(revocado.NotAfter);
+        gen.SetPublicKey(revocado.GetPublicKey());
+        gen.AddExtension(X509Extensions.CrlDistributionPoints, false, new CrlDistPoint(new[] { ldap, http }));
+        var cert = DotNetUtilities.ToX509Certificate(gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", clave)));
+
+        Assert.Equal(1, new ServiceCRLCertificado().CheqRevocamientoCert(cert));
     }
 
     [Fact]

@@ -51,7 +51,7 @@ namespace Belleria.Utilities
                 
                 var listaCRLurl = GetCRLURL(X509_cert);
 
-                if (listaCRLurl == null)
+                if (listaCRLurl == null || listaCRLurl.Count == 0)
                 {
                     retorno = 3;
                     return retorno;
@@ -255,6 +255,8 @@ namespace Belleria.Utilities
 
                 DistributionPoint[] distributionPoints = crlDistributionPoint.GetDistributionPoints();
 
+                List<string> crlUris = new List<string>();
+
                 foreach (DistributionPoint distributionPoint in distributionPoints)
                 {
                     DistributionPointName distributionPointName = distributionPoint.DistributionPointName;
@@ -264,8 +266,6 @@ namespace Belleria.Utilities
 
                     GeneralNames generalNames = (GeneralNames)distributionPointName.Name;
                     GeneralName[] generalNamesArray = generalNames.GetNames();
-
-                    List<string> crlUris = new List<string>();
 
                     foreach (GeneralName generalName in generalNamesArray)
                     {
@@ -279,9 +279,9 @@ namespace Belleria.Utilities
                             if(crlUri.ToUpperInvariant().Contains("CRL"))
                                 crlUris.Add(crlUri);
                     }
-
-                    return crlUris;
                 }
+
+                return crlUris;
 
             }
             catch (Exception ex)
@@ -318,6 +318,16 @@ namespace Belleria.Utilities
 
                 if (x509Crl.IssuerDN.ToString() == cert.IssuerDN.ToString())
                 {
+                    //La CRL debe estar firmada por el emisor del certificado (si no, Verify lanza la excepción)
+                    X509Chain cadena = new X509Chain();
+                    cadena.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    cadena.Build(new X509Certificate2(cert.GetEncoded()));
+                    if (cadena.ChainElements.Count < 2)
+                    {
+                        intretorno = 3;
+                        return intretorno;
+                    }
+                    x509Crl.Verify(DotNetUtilities.FromX509Certificate(cadena.ChainElements[1].Certificate).GetPublicKey());
 
                     if (x509Crl.NextUpdate.Value < DateTime.Now)
                     {

@@ -183,6 +183,12 @@ namespace Belleria.Utilities
                     if (resp.Responses.Length == 1)
                     {                        
                         SingleResp singleResp = resp.Responses[0];
+
+                        // the response must be for the requested certificate and current (5 minutes of clock skew, as openssl)
+                        if (!singleResp.GetCertID().Equals(new CertificateID("1.3.14.3.2.26", issuerCert, eeCert.SerialNumber))
+                            || singleResp.ThisUpdate > DateTime.UtcNow.AddMinutes(5) || (singleResp.NextUpdate.HasValue && singleResp.NextUpdate.Value < DateTime.UtcNow.AddMinutes(-5)))
+                            throw new Exception("OCSP response is not for the requested certificate or is not current.");
+
                         object objCertStatus = singleResp.GetCertStatus();
 
 

@@ -16,55 +16,55 @@ namespace Belleria.Utilities.Entities
         public String Author
         {
             get { return (string)Info["Author"]; }
-            set { Info.Add("Author", value); }
+            set { Info["Author"] = value; }
         }
 
         public String Title
         {
             get { return (string)Info["Title"]; }
-            set { Info.Add("Title", value); }
+            set { Info["Title"] = value; }
         }
 
         public String Subject
         {
             get { return (string)Info["Subject"]; }
-            set { Info.Add("Subject", value); }
+            set { Info["Subject"] = value; }
         }
 
         public String Keywords
         {
             get { return (string)Info["Keywords"]; }
-            set { Info.Add("Keywords", value); }
+            set { Info["Keywords"] = value; }
         }
 
         public String Creator
         {
             get { return (string)Info["Creator"]; }
-            set { Info.Add("Creator", value); }
+            set { Info["Creator"] = value; }
         }
 
         public String Producer
         {
             get { return (string)Info["Producer"]; }
-            set { Info.Add("Producer", value); }
+            set { Info["Producer"] = value; }
         }
 
         public String PathIn
         {
             get { return (string)Info["PathIn"]; }
-            set { Info.Add("PathIn", value); }
+            set { Info["PathIn"] = value; }
         }
 
         public String PathOut
         {
             get { return (string)Info["PathOut"]; }
-            set { Info.Add("PathOut", value); }
+            set { Info["PathOut"] = value; }
         }
 
         public String NameDocument
         {
             get { return (string)Info["NameDocument"]; }
-            set { Info.Add("NameDocument", value); }
+            set { Info["NameDocument"] = value; }
         }
 
     }
