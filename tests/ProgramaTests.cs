@@ -24,6 +24,8 @@ sealed class Programa : IDisposable
     public readonly FormMain Form = new FormMain("");
     public readonly List<string> Mensajes = new List<string>();
     public string NombrePerfilNuevo = "";
+    /// <summary>Contesta los MessageBox con Cancelar en vez del botón por omisión.</summary>
+    public bool Cancelar;
     /// <summary>Punto de la vista previa de FormLocation donde el usuario hace clic, en fracción de su ancho y alto.</summary>
     public PointF? Clic;
     public readonly List<string> Dialogos = new List<string>();
@@ -77,7 +79,14 @@ sealed class Programa : IDisposable
             if (!dialogo.Visible || dialogo.DialogResult != DialogResult.None)
                 continue;
             if (dialogo.GetType().Name == "MessageBoxForm")
+            {
                 Mensajes.Add((string)dialogo.GetType().GetField("msgbox_text", Miembro).GetValue(dialogo));
+                if (Cancelar)
+                {
+                    dialogo.DialogResult = DialogResult.Cancel;
+                    continue;
+                }
+            }
             else if (dialogo is FormPerfil perfil)
                 perfil.txtNombrePerfil.Text = NombrePerfilNuevo;
             else if (dialogo is Fd.FormLocation || dialogo is FormSign)
@@ -239,6 +248,16 @@ public class ProgramaTests
             Assert.Equal("Aprobación", modificado.razon);
             Assert.DoesNotContain(p.Form.cargarComboPerfiles(huella), x => x.nombrePerfil == perfil);
 
+            // Cancelar el borrado desde el segundo certificado no deja tomado el archivo de perfiles.
+            p.Control<CheckBox>("chk2CertFI").Checked = true;
+            p.ElegirCertificado("cmbCert2FI", Firmante);
+            var perfiles2 = p.Control<ComboBox>("cmbPerfil2FI");
+            perfiles2.SelectedIndex = perfiles2.Items.Cast<Perfil>().ToList().FindIndex(x => x.nombrePerfil == otro);
+            p.Cancelar = true;
+            p.Pulsar("btnBorrarPerfilCert2FI");
+            p.Cancelar = false;
+            Assert.Contains(p.Form.cargarComboPerfiles(huella), x => x.nombrePerfil == otro);
+
             ElegirPerfil(p, p.NombrePerfilNuevo);
             p.Pulsar("btnBorrarPerfilCert1FI");
             var quedan = p.Form.cargarComboPerfiles(huella);
@@ -252,14 +271,23 @@ public class ProgramaTests
     public void EncriptadorGuardaElDocumentoYSuClaveProtegidaPorElCertificado()
     {
         string pdf = Entorno.Pdf(Entorno.Carpeta()), destino = Entorno.Carpeta();
+        string acta = Entorno.Pdf(Path.GetDirectoryName(pdf), "acta.v2.pdf");
         using (var p = new Programa(Individual))
         {
-            p.Control<TextBox>("txtDocEncriptador").Text = pdf;
-            p.Control<TextBox>("txtCertificadoEncriptar").Text = Path.Combine(Entorno.Pki, "good.cer");
-            p.Control<TextBox>("txtCarpetaDestino").Text = destino;
-            p.Llamar("btnEncriptar_Click", p.Control<Button>("btnEncriptar"), EventArgs.Empty);
+            foreach (string documento in new[] { pdf, acta })
+            {
+                p.Control<TextBox>("txtDocEncriptador").Text = documento;
+                p.Control<TextBox>("txtCertificadoEncriptar").Text = Path.Combine(Entorno.Pki, "good.cer");
+                p.Control<TextBox>("txtCarpetaDestino").Text = destino;
+                p.Llamar("btnEncriptar_Click", p.Control<Button>("btnEncriptar"), EventArgs.Empty);
+            }
             // Después abre la carpeta de destino con el Explorador de Windows, que aquí no hay.
             Assert.Equal("Encriptación exitosa", p.Mensajes.First());
+            // Un nombre con más de un punto llega entero al documento de dentro; al desencriptar
+            // junto al original (el botón elige el certificado con X509Certificate2UI, que Mono no
+            // tiene) queda como copia con su extensión.
+            var archivos = (Dictionary<string, string>)p.Llamar("DeZipearArchivos", Path.Combine(destino, "acta"), Path.GetDirectoryName(acta));
+            Assert.Equal("acta.v2 - copia.pdf", archivos["Doc"]);
         }
         // El archivo sin extensión guarda el documento encriptado y su clave ("Key"), que se
         // recupera con la clave privada del certificado, como hace el desencriptador.
@@ -402,6 +430,37 @@ public class ProgramaTests
             Assert.True(detalle.tieneTieneTimeStamping);
             Assert.Contains("Marca de hora: " + pk.SignDate + ".", detalle.MensageTimeStamping);
             Assert.Contains("CN=TSA Pruebas Belleria", detalle.MensageTimeStamping);
+        }
+    }
+
+    [Fact]
+    public void ValidadorMuestraElSelloDeTiempoSinNombreDeTsa()
+    {
+        // El nombre de la TSA es un campo optativo del sello (tsa_name de openssl ts).
+        string cnf = Path.Combine(Entorno.Pki, "openssl.cnf"), original = File.ReadAllText(cnf);
+        using (var p = new Programa(Validador))
+        {
+            string pdf;
+            File.WriteAllText(cnf, original.Replace("tsa_name = yes", "tsa_name = no"));
+            try { pdf = PdfFirmado(true, Firmante); }
+            finally { File.WriteAllText(cnf, original); }
+            p.Examinar("btnExaminarValid", pdf);
+            p.Pulsar("btnValidar");
+
+            Assert.Empty(p.Mensajes);
+            Assert.True(p.Detalles.Single().tieneTieneTimeStamping);
+        }
+    }
+
+    [Fact]
+    public void ValidadorAvisaDelPdfSinFirmasYLoDejaLibre()
+    {
+        using (var p = new Programa(Validador))
+        {
+            p.Examinar("btnExaminarValid", Entorno.Pdf(Entorno.Carpeta()));
+            p.Pulsar("btnValidar");
+            p.Pulsar("btnValidar");
+            Assert.Equal(new[] { "El documento no ha sido firmado", "El documento no ha sido firmado" }, p.Mensajes);
         }
     }
 

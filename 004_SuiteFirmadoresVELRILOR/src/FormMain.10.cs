@@ -143,17 +143,17 @@ namespace SuiteFirmadoresVELRILOR
                 //Generar y obtener la clase de cripto Aes
                 var criptoAes = GenerarClaseCripto(claveAes);
 
-                //Generamos datos a encriptar
-                var nombreArchivoAEncriptar = Path.GetFileName(txtDocEncriptador.Text);
-                // The whole document is read into memory before encryption.
-                var contenidoArchivoAEncriptar = File.ReadAllBytes(txtDocEncriptador.Text);
-
-                //Generamos path donde se guardará el documento encriptado
-                var nombreArchivo = Path.GetFileNameWithoutExtension(nombreArchivoAEncriptar);
-                var rutaArchivoZip = txtCarpetaDestino.Text + "\\" + nombreArchivo;
-
                 try
                 {
+                    //Generamos datos a encriptar
+                    var nombreArchivoAEncriptar = Path.GetFileName(txtDocEncriptador.Text);
+                    // The whole document is read into memory before encryption.
+                    var contenidoArchivoAEncriptar = File.ReadAllBytes(txtDocEncriptador.Text);
+
+                    //Generamos path donde se guardará el documento encriptado
+                    var nombreArchivo = Path.GetFileNameWithoutExtension(nombreArchivoAEncriptar);
+                    var rutaArchivoZip = txtCarpetaDestino.Text + "\\" + nombreArchivo;
+
                     //Encriptaos el documento 
                     var encriptarArchivoDoc = criptoAes.EncriptarAES(contenidoArchivoAEncriptar);
 
@@ -377,9 +377,10 @@ namespace SuiteFirmadoresVELRILOR
                     // "informe - copia" if that name already exists.
                     nombreArchivo = nombreArchivoExistenteEnc(nombreArchivo, carpetaDestino);
 
-                    var extension = "." + acentNom[1];
-                    // The inner entry carries the same unique base name plus the original
-                    // extension, so "informe - copia" contains "informe - copia.pdf".
+                    var extension = "." + String.Join(".", acentNom.Skip(1));
+                    // The inner entry carries the same unique base name plus everything after the
+                    // first dot, so "informe - copia" contains "informe - copia.pdf" and "acta"
+                    // contains "acta.v2.pdf".
                     zip.AddEntry(nombreArchivo + extension, contenidoArchivoEncriptado);
                     // The encrypted key is stored as a text entry, and the decrypt side reads it
                     // back with File.ReadAllText.
@@ -639,11 +640,11 @@ namespace SuiteFirmadoresVELRILOR
 
 
             string[] nombreArchivo = item.FileName.Split('.');
-            string principal = nombreArchivo[0];
+            string principal = nombreManual;
             string extension = "";
             if (!String.IsNullOrEmpty(Path.GetExtension(item.FileName)))
             {
-                extension = "." + nombreArchivo[1];
+                extension = Path.GetExtension(item.FileName);
             }
 
             var cont = 1;

@@ -128,6 +128,7 @@ namespace SuiteFirmadoresVELRILOR
             try
             {
                 reader = new PdfReader(filepath);
+                reader.Close();
             }
             catch (Exception ex)
             {
@@ -161,6 +162,7 @@ namespace SuiteFirmadoresVELRILOR
                 // is painted.
                 gvFirmas.Rows[e.RowIndex].Height = icon.Height + 1;
                 gvFirmas.Columns[e.ColumnIndex].Width = icon.Width + 1;
+                icon.Dispose();
                 // Marking the event handled stops the grid from painting the default button text
                 // over the icon.
                 e.Handled = true;
@@ -172,7 +174,7 @@ namespace SuiteFirmadoresVELRILOR
         {
 
             //if the read button is clicked
-            if (e.ColumnIndex >= 0 && gvFirmas.Columns[e.ColumnIndex].Name == "Acción")
+            if (e.ColumnIndex >= 0 && gvFirmas.Columns[e.ColumnIndex].Name == "Acción" && e.RowIndex >= 0)
             {
                 try
                 {

@@ -96,6 +96,7 @@ namespace SuiteFirmadoresVELRILOR
                 // becomes 596.
                 int pageWidth = Convert.ToInt32(pageSize1.Width);
                 int pageHeight = Convert.ToInt32(pageSize1.Height);
+                pdfReader.Close();
                 CreatPDF(salida, "Image", GhostscriptSharp.Settings.GhostscriptDevices.jpeg, GhostscriptSharp.Settings.GhostscriptPageSizes.a2, pageWidth, pageHeight);
             }
             catch (Exception e)
@@ -186,6 +187,9 @@ namespace SuiteFirmadoresVELRILOR
                         reader.XmlResolver = null;
                         DataSet ds = new DataSet();
                         ds.ReadXml(reader);                        
+                        // The reader is closed as soon as the XML is read, so neither a Cancel
+                        // answer nor an exception leaves the file open for AgregarNodo's write.
+                        reader.Close();
                         DialogResult result1 = MessageBox.Show("Desea ELIMINAR el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                         if (result1 == DialogResult.OK)
                         {
@@ -203,9 +207,6 @@ namespace SuiteFirmadoresVELRILOR
                             }
 
                             string newJSON = jsSerializer.Serialize(_listaPerfiles);
-                            // The reader still holds the XML file open, so it is closed before
-                            // AgregarNodo writes the new JSON into that same file.
-                            reader.Close();
                             AgregarNodo(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml", newJSON);
 
                             // Both profile combos are rebound because they read from the same
@@ -270,17 +271,15 @@ namespace SuiteFirmadoresVELRILOR
                         if (posComa != -1)
                             strCutCN = strCutCN.Substring(0, posComa);
 
-                        // This is written before the match check, so if no certificate matches it
-                        // holds the CN of the last entry scanned and the other issuer fields stay
-                        // unset.
-                        detalleRaiz.EmitidoPor_Nombre = strCutCN; //EN  Raiz
-
                         // The CN just cut from this store entry must equal the issuer name of the
                         // signature at index, so index has to be a valid position in
                         // listDetallesCertificados or the lookup throws and is only logged.
                         if (strCutCN == listDetallesCertificados[index].EmitidoPor_Nombre) //EmitidoPor_Nombre
                         {
                             certRaiz = certAC;
+                            // Written only on a match, so if no certificate matches the issuer
+                            // fields stay unset.
+                            detalleRaiz.EmitidoPor_Nombre = strCutCN; //EN  Raiz
 
                                 if (certRaiz.SubjectName.Name.Contains("O="))
                                 {
@@ -495,7 +494,7 @@ namespace SuiteFirmadoresVELRILOR
             
                 try
                 {
-                    fs = File.Open(path, FileMode.Open);
+                    fs = File.Open(path, FileMode.Open, FileAccess.Read);
                 }
                 catch (IOException)
                 {
@@ -531,13 +530,14 @@ namespace SuiteFirmadoresVELRILOR
                     return null;
                 }
 
-                FileStream fs = File.Open(path, FileMode.Open);
+                FileStream fs = File.Open(path, FileMode.Open, FileAccess.Read);
                 Stream s = fs;
                 StreamReader sr = new StreamReader(fs);
                 BinaryReader binR = new BinaryReader(s);
                 // The whole file is read into memory. The (int) cast keeps this to files below 2
                 // GB.
                 byte[] contenido = binR.ReadBytes((int)s.Length);
+                sr.Close();
                 listDetallesCertificados = validarPDF(contenido, ref signersCount);
                 
                 if (listDetallesCertificados.Count == 0)
@@ -575,7 +575,6 @@ namespace SuiteFirmadoresVELRILOR
                 // With no signatures the grid has no rows. Indexing row 0 then throws, and the
                 // exception goes to the logging catch after the warning has already been shown.
                 gvFirmas.Rows[0].Selected = false;
-                sr.Close();
             }
             catch (Exception ex)
             {

@@ -266,7 +266,7 @@ namespace SuiteFirmadoresVELRILOR
                             "La firma incluye una marca de hora incrustada. " +
                             "Marca de hora: " + pk.SignDate + ". " +
                             System.Environment.NewLine +
-                            " Información: " + hors.TimeStampInfo.Tsa.Name;
+                            " Información: " + hors.TimeStampInfo.Tsa?.Name;
                         detalle.MensageTimeStamping = timesttamp;
                     }
                     else
@@ -577,7 +577,7 @@ namespace SuiteFirmadoresVELRILOR
 
 
 
-            lDetalle = lDetalle.OrderBy(m => m.fechaFirma).ToList();
+            lDetalle = lDetalle.OrderBy(m => DateTime.Parse(m.fechaFirma)).ToList();
             return lDetalle;
         }
 
@@ -637,6 +637,8 @@ namespace SuiteFirmadoresVELRILOR
                         " ---- InnerException: " + e.InnerException +
                         " ---- HelpLink: " + e.HelpLink + " ---- StackTrace: " +
                         e.StackTrace);
+                mensaje = "Cadena de confianza no completó a la autoridad " + nivel;
+                retorno = false;
             }
             return retorno;
         }

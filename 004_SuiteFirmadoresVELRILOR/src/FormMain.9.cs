@@ -302,7 +302,8 @@ namespace SuiteFirmadoresVELRILOR
                         foreach (X509Certificate2 item in store.Certificates)
                         {
                             string isuuerName = item.Subject.ToString().ToUpper();
-                            if (item.Thumbprint.ToUpper() == "57ABE2D59CA7CF3C0DE828AB488A5468C97CB7F4")
+                            if (item.Thumbprint.ToUpper() == "57ABE2D59CA7CF3C0DE828AB488A5468C97CB7F4" &&
+                                this.compareCertificate(item, cert_ne, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
                             {
                                 detalle.tieneConfianzaIntermedia = true;
                                 detalle.mensajeConfianzaIntermedia = "Cadena de confianza intermedia verificada.";
@@ -428,7 +429,7 @@ namespace SuiteFirmadoresVELRILOR
                     {
                         detalle.tieneTieneTimeStamping = true;
                         string mensajeTimeStamping = "La firma incluye una marca de hora incrustada. Marca de hora: " + pdfPkcs7.TimeStampToken.TimeStampInfo.GenTime + " " + Environment.NewLine + " "
-                            + "Información: " + timeStampToken.TimeStampInfo.Tsa.Name;
+                            + "Información: " + timeStampToken.TimeStampInfo.Tsa?.Name;
                         detalle.MensageTimeStamping = mensajeTimeStamping;
                         detalle.fechaFirma = pdfPkcs7.TimeStampToken.TimeStampInfo.GenTime.ToString();
                     } else 
