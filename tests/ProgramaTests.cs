@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.Pkcs;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Belleria.Business;
 using Belleria.Utilities.Entities;
@@ -24,6 +25,8 @@ sealed class Programa : IDisposable
     public readonly FormMain Form = new FormMain("");
     public readonly List<string> Mensajes = new List<string>();
     public string NombrePerfilNuevo = "";
+    /// <summary>Cuántos de los próximos MessageBox se contestan con Cancelar / No.</summary>
+    public int Cancelar;
     /// <summary>Punto de la vista previa de FormLocation donde el usuario hace clic, en fracción de su ancho y alto.</summary>
     public PointF? Clic;
     public readonly List<string> Dialogos = new List<string>();
@@ -77,7 +80,15 @@ sealed class Programa : IDisposable
             if (!dialogo.Visible || dialogo.DialogResult != DialogResult.None)
                 continue;
             if (dialogo.GetType().Name == "MessageBoxForm")
+            {
                 Mensajes.Add((string)dialogo.GetType().GetField("msgbox_text", Miembro).GetValue(dialogo));
+                if (Cancelar > 0)
+                {
+                    Cancelar--;
+                    ((Button)dialogo.CancelButton).PerformClick();
+                    continue;
+                }
+            }
             else if (dialogo is FormPerfil perfil)
                 perfil.txtNombrePerfil.Text = NombrePerfilNuevo;
             else if (dialogo is Fd.FormLocation || dialogo is FormSign)
@@ -217,16 +228,22 @@ public class ProgramaTests
         string otro = "Otro " + Guid.NewGuid().ToString("N"), perfil = "Perfil " + Guid.NewGuid().ToString("N");
         using (var p = new Programa(Individual))
         {
-            Paso2(p, Entorno.Pdf(Entorno.Carpeta()), Firmante);
-            foreach (string nombre in new[] { otro, perfil })
+            Paso2(p, Entorno.Pdf(Entorno.Carpeta()), Revocado);
+            // El otro certificado tiene perfiles con los nombres que luego se modifican y se borran.
+            foreach (var (cn, nombre) in new[] { (Revocado, perfil), (Revocado, perfil + " modificado"), (Firmante, otro), (Firmante, perfil) })
             {
+                p.ElegirCertificado("cmbCert1FI", cn);
                 ElegirPerfil(p, "(Nuevo Perfil)");
                 p.Pulsar("btnNuevoFI1");
                 p.Control<TextBox>("txtRazonPerfil1FI").Text = "Revisión";
                 p.NombrePerfilNuevo = nombre;
                 p.Pulsar("btnGuardarPerfil1FI");
             }
-            // Modificar: el lápiz habilita los datos, y guardar pide el nombre en el diálogo.
+            // Modificar: el lápiz habilita los datos, y guardar pregunta (una vez se cancela) y pide el nombre en el diálogo.
+            ElegirPerfil(p, perfil);
+            p.Pulsar("btnGuardarPerfil1FI");
+            p.Cancelar = 1;
+            p.Pulsar("btnGuardarPerfil1FI");
             ElegirPerfil(p, perfil);
             p.Pulsar("btnGuardarPerfil1FI");
             p.Control<TextBox>("txtRazonPerfil1FI").Text = "Aprobación";
@@ -240,10 +257,14 @@ public class ProgramaTests
             Assert.DoesNotContain(p.Form.cargarComboPerfiles(huella), x => x.nombrePerfil == perfil);
 
             ElegirPerfil(p, p.NombrePerfilNuevo);
+            p.Cancelar = 1;
+            p.Pulsar("btnBorrarPerfilCert1FI");
             p.Pulsar("btnBorrarPerfilCert1FI");
             var quedan = p.Form.cargarComboPerfiles(huella);
             Assert.DoesNotContain(quedan, x => x.nombrePerfil == p.NombrePerfilNuevo);
             Assert.Contains(quedan, x => x.nombrePerfil == otro);
+            Assert.Equal(new[] { "(Nuevo Perfil)", perfil, perfil + " modificado" },
+                p.Form.cargarComboPerfiles(Entorno.X509(Revocado).Thumbprint).Select(x => x.nombrePerfil));
             Assert.All(p.Mensajes, m => Assert.StartsWith("Desea", m));
         }
     }
@@ -305,6 +326,14 @@ public class ProgramaTests
             p.Examinar("buttonBrowseOutput", destino);
             p.Pulsar("btnSiguiente");
             p.ElegirCertificado("comboBoxCertificates1", Firmante);
+            // Con dos certificados, volver al paso 1 y seguir no basta sin elegir el segundo.
+            p.Control<CheckBox>("chk2Cert").Checked = true;
+            p.ElegirCertificado("comboBoxCertificate2", Firmante);
+            p.Control<ComboBox>("comboBoxCertificate2").SelectedIndex = 0;
+            p.Pulsar("btnAtras");
+            p.Pulsar("btnSiguiente");
+            Assert.False(p.Control<Button>("btnSiguiente").Enabled);
+            p.Control<CheckBox>("chk2Cert").Checked = false;
             p.Pulsar("btnNuevoMF1");
             p.Control<TextBox>("Reasontext").Text = "Lote";
             p.Pulsar("btnSiguiente");
@@ -318,6 +347,9 @@ public class ProgramaTests
             Assert.Equal(new[] { "dos.pdf", "uno.pdf" }, filas.Select(f => f.Cells[0].Value).OrderBy(n => n));
             // Marca de firmado (Resources.check; hoy check.png y cruz.png son el mismo marcador en blanco).
             Assert.All(filas, f => Assert.IsType<Bitmap>(f.Cells[1].Value));
+            // El registro del lote tiene una vez el informe de cada archivo.
+            string log = Regex.Match(p.Control<TextBox>("textBoxResultDos").Text, "Archivo Log creado : (.*)").Groups[1].Value.Trim();
+            Assert.Equal(2, Regex.Matches(File.ReadAllText(log), "Proceso de firmado finalizado satisfactoriamente").Count);
         }
         foreach (string nombre in new[] { "dos.pdf", "uno.pdf" })
         {

@@ -422,11 +422,11 @@ namespace SuiteFirmadoresVELRILOR
                         if (chk2Cert.Checked)
                         {
                             // With two certificates both profiles must be chosen, and Next stays
-                            // disabled only when neither certificate combo has a real selection,
-                            // so one chosen certificate is enough here.
+                            // disabled while either certificate combo lacks a real selection, so
+                            // both certificates must be chosen here.
                             if (comboPerfil1.SelectedIndex >= 0 && comboPerfil2.SelectedIndex >= 0)
                             {
-                                if (comboBoxCertificates1.SelectedIndex <= 0 && comboBoxCertificate2.SelectedIndex <= 0)
+                                if (comboBoxCertificates1.SelectedIndex <= 0 || comboBoxCertificate2.SelectedIndex <= 0)
                                 {
                                     btnSiguiente.Enabled = false;
                                     changeButtonMF();

@@ -25,8 +25,8 @@ namespace SuiteFirmadoresVELRILOR
               /// <summary>
               /// Signs every PDF in listaValida with certificate 1 and, when chk2Cert is checked,
               /// signs the same file again with certificate 2. Each file's result goes to the grid,
-              /// the log file and textBoxResultDos. Any exception ends the whole run and is only
-              /// written through Logging.
+              /// the log file and textBoxResultDos. Any exception ends the whole run: it is written
+              /// through Logging, shown to the user, and Next is left as "Cerrar".
               /// </summary>
               private void btnFirmar_Click(object sender, EventArgs e)
         {
@@ -134,6 +134,8 @@ namespace SuiteFirmadoresVELRILOR
                     }
 
                     int controlNoti = 0;
+                    // Length of myStringBuilder already written to the log file.
+                    int escritoEnLog = 0;
                     // The row count is captured once, before any placeholder rows are removed
                     // inside the loop.
                     int controlGVfila = gvArchivos.Rows.Count;
@@ -164,10 +166,12 @@ namespace SuiteFirmadoresVELRILOR
                         contArch++;
 
                         // myStringBuilder is passed by ref and the signer appends its report to
-                        // it. It is cleared only after the whole batch has finished.
+                        // it. It is cleared only after the whole batch has finished, so only the
+                        // part added since the last write goes to the log file.
                         if (FactoryBusiness.GetPdfFileBusiness().Sign(item.FullName, outputBox.Text, dcSeleccionado, digitalSignSeleccionado, metaDataSeleccionado, ref myStringBuilder, posicionX, posicionY, paginaSeleccionada, chkTimeStamp.Checked, true))
                         {
-                            File.AppendAllText(strLogFilePath, myStringBuilder.ToString());
+                            File.AppendAllText(strLogFilePath, myStringBuilder.ToString(escritoEnLog, myStringBuilder.Length - escritoEnLog));
+                            escritoEnLog = myStringBuilder.Length;
                             if (controlNoti > 1000)
                             {
                                 textBoxResultDos.Text = string.Empty;
@@ -176,7 +180,7 @@ namespace SuiteFirmadoresVELRILOR
 
                                 // Rows whose first cell says "Archivos no encontrados" are removed
                                 // here so that the grid rows line up with the files array again.
-                                for (int fila = 0; fila <= controlGVfila - 1; fila++)
+                                for (int fila = 0; fila < gvArchivos.Rows.Count; fila++)
                                 {
                                     if (gvArchivos.Rows[fila].Cells[0].Value.ToString().Contains("Archivos no encontrados"))
                                     {
@@ -250,14 +254,15 @@ namespace SuiteFirmadoresVELRILOR
                             // profile, position, and page.
                             if (FactoryBusiness.GetPdfFileBusiness().Sign(item.FullName, outputBox.Text, dcFirmaDos, digitalSignFirmaDos, metaDataFirmaDos, ref myStringBuilder, posicionXCert2, posicionYCert2, paginaFirmaDos, chkTimeStamp.Checked, true))
                             {
-                                File.AppendAllText(strLogFilePath, myStringBuilder.ToString());
+                                File.AppendAllText(strLogFilePath, myStringBuilder.ToString(escritoEnLog, myStringBuilder.Length - escritoEnLog));
+                                escritoEnLog = myStringBuilder.Length;
                                 if (controlNoti > 1000)
                                 {
                                     textBoxResultDos.Text = string.Empty;
                                     textBoxResultDos.AppendText("Firmado de 1000 documentos..." + Environment.NewLine);
                                     textBoxResultDos.AppendText("Firmando " + item.Name + ", ");
 
-                                    for (int fila = 0; fila <= controlGVfila - 1; fila++)
+                                    for (int fila = 0; fila < gvArchivos.Rows.Count; fila++)
                                     {
                                         if (gvArchivos.Rows[fila].Cells[0].Value.ToString().Contains("Archivos no encontrados"))
                                         {
@@ -364,6 +369,12 @@ namespace SuiteFirmadoresVELRILOR
                     " ---- StackTrace: ",
                     ex.StackTrace
                 }));
+                Cursor.Current = Cursors.Default;
+                btnFirmar.Visible = false;
+                btnSiguiente.Text = "Cerrar";
+                btnSiguiente.Enabled = true;
+                changeButtonMF();
+                MessageBox.Show("Se produjo un error al procesar la firma: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -673,6 +684,8 @@ namespace SuiteFirmadoresVELRILOR
                         xmlreader.XmlResolver = null;
                         DataSet ds = new DataSet();
                         ds.ReadXml(xmlreader);
+                        // Closed at once, so a cancelled or failed delete leaves the file free.
+                        xmlreader.Close();
 
                         DialogResult dr = MessageBox.Show("Desea ELIMINAR el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
 
@@ -681,12 +694,12 @@ namespace SuiteFirmadoresVELRILOR
 
                             Perfil seleccionado = (Perfil)comboPerfil1.SelectedItem;
 
-                            // Removes only the first profile with a matching name. The break is
-                            // required because changing _listaPerfiles during foreach would throw
-                            // on the next iteration.
+                            // Removes only the first profile with a matching name and certificate.
+                            // The break is required because changing _listaPerfiles during foreach
+                            // would throw on the next iteration.
                             foreach (Perfil p in _listaPerfiles)
                             {
-                                if (p.nombrePerfil == seleccionado.nombrePerfil)
+                                if (p.nombrePerfil == seleccionado.nombrePerfil && p.serialNumber == seleccionado.serialNumber)
                                 {
                                     _listaPerfiles.Remove(p);
                                     break;
@@ -775,6 +788,8 @@ namespace SuiteFirmadoresVELRILOR
                         xmlreader.XmlResolver = null;
                         DataSet ds = new DataSet();
                         ds.ReadXml(xmlreader);
+                        // Closed at once, so a cancelled or failed delete leaves the file free.
+                        xmlreader.Close();
 
                         DialogResult dr = MessageBox.Show("Desea ELIMINAR el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
 
@@ -785,7 +800,7 @@ namespace SuiteFirmadoresVELRILOR
 
                             foreach (Perfil p in _listaPerfiles)
                             {
-                                if (p.nombrePerfil == seleccionado.nombrePerfil)
+                                if (p.nombrePerfil == seleccionado.nombrePerfil && p.serialNumber == seleccionado.serialNumber)
                                 {
                                     _listaPerfiles.Remove(p);
                                     break;

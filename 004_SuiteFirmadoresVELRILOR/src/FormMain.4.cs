@@ -35,10 +35,10 @@ namespace SuiteFirmadoresVELRILOR
             // half updated rather than closing the form.
             try
             {
-                // Index 0 of the profile combo is the placeholder entry. Any other index is a
-                // saved profile, which is shown read-only with its edit and delete buttons
-                // visible.
-                if (comboPerfil2.SelectedIndex != 0)
+                // Index 0 of the profile combo is the placeholder entry and -1 is no selection.
+                // Any index above 0 is a saved profile, which is shown read-only with its edit
+                // and delete buttons visible.
+                if (comboPerfil2.SelectedIndex > 0)
                 {
                     this.btnGuardarPerfil2.Image = this.lapiz;
                     this.btnGuardarPerfil2.Visible = true;
@@ -69,13 +69,12 @@ namespace SuiteFirmadoresVELRILOR
                 }
 
 
-               // With only one certificate, Next is enabled only when certificate combo 1 has no
-               // selection (index below 0). This is the opposite of the test in
-               // chk2Cert_CheckedChanged, so whichever handler runs last decides the button state.
+               // With only one certificate, Next is enabled only when certificate combo 1 has a
+               // real certificate (index above 0).
                if (chk2Cert.Checked==false)
                 {
 
-                    if (comboBoxCertificates1.SelectedIndex < 0)
+                    if (comboBoxCertificates1.SelectedIndex > 0)
                     {
                         btnSiguiente.Enabled = true;
                         changeButtonMF();
@@ -480,9 +479,9 @@ namespace SuiteFirmadoresVELRILOR
                 // this form depends on this entry being first.
                 DigitalCertificate digitalCertificate = new DigitalCertificate("Seleccione un certificado...", "Seleccione un certificado...", "-1");
                 certificates.Insert(0, digitalCertificate);
-                // Items.Clear runs before DataSource is set, while the combo still holds unbound
-                // items. It would throw on a combo that is already data-bound, and the catch below
-                // rethrows that error.
+                // DataSource must be set to null before Items.Clear(). Clearing Items on a
+                // data-bound combo throws.
+                this.comboBoxCertificates1.DataSource = null;
                 this.comboBoxCertificates1.Items.Clear();
                 if (certificates != null && (certificates != null && certificates.Count > 0))
                 {
@@ -521,6 +520,7 @@ namespace SuiteFirmadoresVELRILOR
                 // combos match.
                 DigitalCertificate digitalCertificate = new DigitalCertificate("Seleccione un certificado...", "Seleccione un certificado...", "-1");
                 certificates.Insert(0, digitalCertificate);
+                this.comboBoxCertificate2.DataSource = null;
                 this.comboBoxCertificate2.Items.Clear();
                 if (certificates != null && (certificates != null && certificates.Count > 0))
                 {

@@ -42,7 +42,7 @@ namespace SuiteFirmadoresVELRILOR
                 // including the capital N, or a new profile would be handled as an edit.
                 if (comboPerfil.Text == "(Nuevo Perfil)")
                 {
-                    if (comboCertificado.SelectedValue.ToString() != null || comboCertificado.SelectedValue.ToString() != "")
+                    if (comboCertificado.SelectedValue.ToString() != null && comboCertificado.SelectedValue.ToString() != "")
                     {
                         FormPerfil perfil = new FormPerfil();
                         if (razon.Text.Trim() != "")
@@ -70,8 +70,8 @@ namespace SuiteFirmadoresVELRILOR
                     #region Modificar un perfil existente
 
                     // Editing replaces the stored JSON with a reserialized list; the match is by
-                    // nombrePerfil, so when two profiles share a name only the first one found is
-                    // changed.
+                    // nombrePerfil and certificate, so when two profiles of the certificate share a
+                    // name only the first one found is changed.
                     JavaScriptSerializer js = new JavaScriptSerializer();
                     string authorizationFile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
 
@@ -80,6 +80,8 @@ namespace SuiteFirmadoresVELRILOR
 
                     DataSet ds = new DataSet();
                     ds.ReadXml(reader);
+                    // Closed at once, so a cancelled or failed edit leaves the file free.
+                    reader.Close();
                     // si hay al menos un nodo, deserializa la string, y edita el perfil de las lista con ese nombre.
                     DialogResult result2 = MessageBox.Show("Desea modificar el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                     if (result2 == DialogResult.OK)
@@ -110,7 +112,7 @@ namespace SuiteFirmadoresVELRILOR
                                 {
                                     foreach (Perfil item in lista)
                                     {
-                                        if (item.nombrePerfil == perfilAModificar.nombrePerfil)
+                                        if (item.nombrePerfil == perfilAModificar.nombrePerfil && item.serialNumber == perfilAModificar.serialNumber)
                                         {
                                             FormPerfil perfil = new FormPerfil();
 
@@ -227,6 +229,7 @@ namespace SuiteFirmadoresVELRILOR
                 reader.XmlResolver = null;
                 DataSet ds = new DataSet();
                 ds.ReadXml(reader);
+                reader.Close();
                 JavaScriptSerializer js = new JavaScriptSerializer();
 
                 List<Perfil> lista = new List<Perfil>();
@@ -325,16 +328,19 @@ namespace SuiteFirmadoresVELRILOR
                     reader.XmlResolver = null;
                     DataSet ds = new DataSet();
                     ds.ReadXml(reader);
+                    // Closed at once, so a cancelled or failed delete leaves the file free.
+                    reader.Close();
                     DialogResult result2 = MessageBox.Show("Desea ELIMINAR el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                     if (result2 == DialogResult.OK)
                     {
 
                         Perfil perfilAModificar = (Perfil)cmbPerfil1FI.SelectedItem;
-                        // Removing inside foreach is allowed here only because the loop breaks
-                        // right after the removal, before the enumerator moves again.
+                        // _listaPerfiles holds the profiles of every certificate, so the match is by
+                        // name and certificate. Removing inside foreach is allowed here only because
+                        // the loop breaks right after the removal, before the enumerator moves again.
                         foreach (var item in _listaPerfiles)
                         {
-                            if (item.nombrePerfil == perfilAModificar.nombrePerfil)
+                            if (item.nombrePerfil == perfilAModificar.nombrePerfil && item.serialNumber == perfilAModificar.serialNumber)
                             {
                                 _listaPerfiles.Remove(item);
                                 break;
@@ -464,9 +470,8 @@ namespace SuiteFirmadoresVELRILOR
 
                 string originalPdf = openFileDialog.FileName;
                 txtInputFI.Text = originalPdf;
-                // Only files ending in lowercase ".pdf" get their metadata read; Path.GetExtension
-                // keeps the original case, so ".PDF" is skipped by this exact comparison.
-                if (Path.GetExtension(txtInputFI.Text) == ".pdf")
+                // Only files ending in ".pdf", in any case, get their metadata read.
+                if (Path.GetExtension(txtInputFI.Text).ToLower() == ".pdf")
                 {
                     fillMetadataFI(originalPdf); 
                 }

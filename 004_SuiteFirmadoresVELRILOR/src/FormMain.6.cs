@@ -696,6 +696,7 @@ namespace SuiteFirmadoresVELRILOR
 
                     FactoryBusiness.GetPdfFileBusiness().FirmarDetached(file, certificateDigital, DebugBox,chkTimeStampFI.Checked);
                     DebugBox.Text += myStringBuilderFI;
+                    File.Delete(tempFile);
                    
                         btnFirmarFI.Visible = true;
                         btnFirmarFI.Enabled = false;
@@ -757,10 +758,10 @@ namespace SuiteFirmadoresVELRILOR
 
                     // The second signature reads file again, which by now holds the first
                     // signature copied back from tempFile. The two signatures are therefore
-                    // applied one after the other to the same document. This block runs even when
-                    // the first signature failed, so the second signature then goes onto the
-                    // unsigned file.
-                    if (chk2CertFI.Checked == true)
+                    // applied one after the other to the same document. A failed first signature
+                    // disables btnFirmarFI, so the second one is then not applied to the unsigned
+                    // file.
+                    if (chk2CertFI.Checked == true && btnFirmarFI.Enabled)
                     {
                         // The same tempFile is reused as the output, and the earlier content is
                         // overwritten. Only after simpleCopy does file carry both signatures.
