@@ -194,12 +194,12 @@ namespace SuiteFirmadoresVELRILOR
                         if (result1 == DialogResult.OK)
                         {
                             Perfil perfilE = (Perfil)cmbPerfil2FI.SelectedItem;
-                            // Only the first profile with a matching name is removed. The break is
-                            // required because removing from a list inside its foreach makes the
-                            // next iteration throw.
+                            // Only the first profile with a matching name and certificate is removed.
+                            // The break is required because removing from a list inside its foreach
+                            // makes the next iteration throw.
                             foreach (Perfil per in _listaPerfiles)
                             {
-                                if (per.nombrePerfil == perfilE.nombrePerfil)
+                                if (per.nombrePerfil == perfilE.nombrePerfil && per.serialNumber == perfilE.serialNumber)
                                 {
                                     _listaPerfiles.Remove(per);
                                     break;
