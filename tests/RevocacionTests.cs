@@ -90,7 +90,7 @@ public class RevocacionTests
     {
         string cache = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Firmar", "CRL");
         var servicio = new ServiceEstadoCertificado();
-        Pki("cp crl/root.crl root.crl.bak && openssl ca -config openssl.cnf -name root_ca -revoke inter.crt && openssl ca -config openssl.cnf -name root_ca -gencrl | openssl crl -outform DER -out crl/root.crl");
+        Pki("cp crl/root.crl root.crl.bak && cp root/index.txt root.index.bak && openssl ca -config openssl.cnf -name root_ca -revoke inter.crt && openssl ca -config openssl.cnf -name root_ca -gencrl | openssl crl -outform DER -out crl/root.crl");
         try
         {
             if (Directory.Exists(cache)) Directory.Delete(cache, true);
@@ -101,7 +101,7 @@ public class RevocacionTests
         }
         finally
         {
-            Pki("mv root.crl.bak crl/root.crl");
+            Pki("mv root.crl.bak crl/root.crl && mv root.index.bak root/index.txt");
             if (Directory.Exists(cache)) Directory.Delete(cache, true);
             Entorno.Servidor("start");
         }
