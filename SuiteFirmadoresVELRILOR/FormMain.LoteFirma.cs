@@ -388,7 +388,7 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                Fd.FormLocation formLocation = new Fd.FormLocation(d);
+                Fd.FormLocation formLocation = new Fd.FormLocation(pdfVistaPrevia);
 
                 ReferenciaExternaHeight = formLocation.ReturnReferenciaExternaHeight();
                 ReferenciaExternaWidth = formLocation.ReturnReferenciaExternaWidth();
@@ -413,7 +413,7 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                Fd.FormLocation formLocation = new Fd.FormLocation(d);
+                Fd.FormLocation formLocation = new Fd.FormLocation(pdfVistaPrevia);
 
                 ReferenciaExternaHeight = formLocation.ReturnReferenciaExternaHeight();
                 ReferenciaExternaWidth = formLocation.ReturnReferenciaExternaWidth();

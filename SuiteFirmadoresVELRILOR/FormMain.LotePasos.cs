@@ -29,14 +29,14 @@ namespace SuiteFirmadoresVELRILOR
         /// <summary>
         /// Constructor de la ventana principal.
         /// </summary>
-        /// <param name="arg1"> Parametro de entrada de la aplicación para ser lanzada por consola; es la ruta donde se encuentra
+        /// <param name="rutaArchivo"> Parametro de entrada de la aplicación para ser lanzada por consola; es la ruta donde se encuentra
         /// el archivo que se desea firmar.
         /// </param>
-        public FormMain(string arg1)
+        public FormMain(string rutaArchivo)
         {
             InitializeComponent();
-            if (arg1 != "")
-                archivo = arg1;
+            if (rutaArchivo != "")
+                archivo = rutaArchivo;
             else
                 archivo = "";
         }
@@ -45,9 +45,9 @@ namespace SuiteFirmadoresVELRILOR
         /// </summary>
         ServiceEstadoCertificado serviceEstadoCertificado = new ServiceEstadoCertificado();
         /// <summary>
-        /// Representación de la última imagen guardada en modo imagen prediseñada en el multi-firmador.
+        /// Ruta del PDF cuya primera página se mostró como vista previa para ubicar la firma en el multi-firmador.
         /// </summary>
-        string d = "";
+        string pdfVistaPrevia = "";
         /// <summary>
         /// Representación de prueba multi-firmador.
         /// </summary>
@@ -166,14 +166,14 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                TabControl.TabPageCollection c = new TabControl.TabPageCollection(this.tbMenu);
+                TabControl.TabPageCollection pestanas = new TabControl.TabPageCollection(this.tbMenu);
                 
                 // Tabs are removed by index from the highest first; removing index 3 before index
                 // 4 would shift the later tab down and remove the wrong page. The code assumes the
                 // tab control holds at least five pages at load time, otherwise the indexer throws
                 // and the whole load is skipped into the catch below.
-                c.Remove(tbMenu.TabPages[4]);
-                c.Remove(tbMenu.TabPages[3]);
+                pestanas.Remove(tbMenu.TabPages[4]);
+                pestanas.Remove(tbMenu.TabPages[3]);
                 var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
                 this.lbl_versionado.Text = String.Format("v{0}", version);
                 btnAtras.Visible = false;
@@ -219,13 +219,12 @@ namespace SuiteFirmadoresVELRILOR
                 }
                 else
                 {
-                    string s = string.Empty;
-                    s = "Error, no se encuentran certificados instalados en el sistema." + Environment.NewLine;
-                    s += Environment.NewLine;
-                    s = s + "Por favor, intente instalar certificados en el almacén de certificados de " + Environment.NewLine;
-                    s = s + "Windows y vuelva a ejecutar la aplicación." + Environment.NewLine;
+                    string mensaje = "Error, no se encuentran certificados instalados en el sistema." + Environment.NewLine;
+                    mensaje += Environment.NewLine;
+                    mensaje = mensaje + "Por favor, intente instalar certificados en el almacén de certificados de " + Environment.NewLine;
+                    mensaje = mensaje + "Windows y vuelva a ejecutar la aplicación." + Environment.NewLine;
 
-                    MessageBox.Show(s, "No se encontraron certificados.", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    MessageBox.Show(mensaje, "No se encontraron certificados.", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 
                     this.inputBox.Enabled = false;
                     this.buttonBrowseInput.Enabled = false;
@@ -560,8 +559,8 @@ namespace SuiteFirmadoresVELRILOR
                                 // The first valid document is rendered only when a visible
                                 // signature is needed. When both signatures are visible the
                                 // conversion runs twice and the second result overwrites the first
-                                // in d.
-                                d = ConvertirPDFaJPG(listaValida);
+                                // in pdfVistaPrevia.
+                                pdfVistaPrevia = ConvertirPDFaJPG(listaValida);
                             }
                             if (!chkFirmaVisibleCert2.Checked)
                             {
@@ -580,7 +579,7 @@ namespace SuiteFirmadoresVELRILOR
                                 comboBoxTipoDocumentoCert2.Enabled = true;
                                 comboBoxTipoDocumentoCert2.SelectedIndex = 0;
                                 cmdLocalizarCert2.Enabled = true;
-                                d = ConvertirPDFaJPG(listaValida);
+                                pdfVistaPrevia = ConvertirPDFaJPG(listaValida);
                             }
                             pnlPaso2.Visible = false;
                             pnlPaso1.Visible = false;
@@ -700,7 +699,6 @@ namespace SuiteFirmadoresVELRILOR
                 if (result.Equals(DialogResult.OK))
                 {
                     this.inputBox.Text = folderBrowserDialog.SelectedPath;
-                    Environment.SpecialFolder rootFolder = folderBrowserDialog.RootFolder;
                     gvArchivos.Rows.Clear();
                     showDocumentsLisLoaded();
                     // showDocumentsLisLoaded is expected to always add at least one row, using a
@@ -749,7 +747,6 @@ namespace SuiteFirmadoresVELRILOR
                 if (result.Equals(DialogResult.OK))
                 {
                     this.outputBox.Text = folderBrowserDialog.SelectedPath;
-                    Environment.SpecialFolder rootFolder = folderBrowserDialog.RootFolder;
                 }
             }
             catch (Exception ex)
