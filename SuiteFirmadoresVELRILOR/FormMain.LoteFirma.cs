@@ -63,7 +63,7 @@ namespace SuiteFirmadoresVELRILOR
                     if (chk2Cert.Checked)
                     {
                         // Index 0 of the profile combo is the unsaved placeholder. In that case
-                        // the shared perfilVacio object takes its serial number and name from the
+                        // the shared perfilVacio2 object takes its serial number and name from the
                         // selected certificate, so the signing setup always has a serial number.
                         if (comboPerfil2.SelectedIndex == 0)
                         {
@@ -112,7 +112,7 @@ namespace SuiteFirmadoresVELRILOR
                     var dcSeleccionado = new DigitalCertificate(perfilSeleccionado.serialNumber, comboBoxCertificates1.Text, comboBoxCertificates1.SelectedValue.ToString());
                     var digitalSignSeleccionado = new DigitalSign(Reasontext.Text, Contacttext.Text, Locationtext.Text, checkBoxSignatureVisible.Checked, perfilSeleccionado.obtenerImagen(perfilSeleccionado.imagen));
                     MetaData metaDataSeleccionado = getMetadata();
-                    string paginaSeleccionada = "";
+                    string paginaSeleccionada;
 
                     if (comboBoxPaginas.SelectedItem == null)
                         paginaSeleccionada = "";
@@ -146,8 +146,8 @@ namespace SuiteFirmadoresVELRILOR
                     {
                         for (int i = 0; i < files.Length; i++)
                         {
-                            var reemplazos = listaCorrupta.Where(file => file.Name == files[i].Name).ToList();
-                            if (reemplazos.Count > 0)
+                            var corruptos = listaCorrupta.Where(file => file.Name == files[i].Name).ToList();
+                            if (corruptos.Count > 0)
                             {
                                 gvArchivos.Rows[i].Cells[1].Value = Resources.cruz;
                             }
@@ -190,12 +190,12 @@ namespace SuiteFirmadoresVELRILOR
 
                                 // Finds this file's position in files and marks that grid row.
                                 // This relies on the row index equalling the array index.
-                                var fgv = files.Where(file => file.Name == item.Name)
+                                var indices = files.Where(file => file.Name == item.Name)
                                    .Select(file => Array.IndexOf(files, file))
                                    .ToList();
-                                if (fgv.Count > 0)
+                                if (indices.Count > 0)
                                 {
-                                    gvArchivos.Rows[fgv[0]].Cells[1].Value = Resources.check;
+                                    gvArchivos.Rows[indices[0]].Cells[1].Value = Resources.check;
                                 }
                                 controlNoti = 0;
                             }
@@ -216,12 +216,12 @@ namespace SuiteFirmadoresVELRILOR
                                     }
                                 }
 
-                                var fgv = files.Where(file => file.Name == item.Name)
+                                var indices = files.Where(file => file.Name == item.Name)
                                      .Select(file => Array.IndexOf(files, file))
                                      .ToList();
-                                if (fgv.Count > 0)
+                                if (indices.Count > 0)
                                 {
-                                    gvArchivos.Rows[fgv[0]].Cells[1].Value = Resources.check;
+                                    gvArchivos.Rows[indices[0]].Cells[1].Value = Resources.check;
                                 }
                             }
                         }
@@ -242,12 +242,12 @@ namespace SuiteFirmadoresVELRILOR
                         // the final file to the output folder again.
                         if (chk2Cert.Checked)
                         {
-                            var pathResultFirma1 = System.IO.Path.Combine(outputBox.Text, item.Name);
-                            var pathResultFirma1_2 = System.IO.Path.Combine(inputBox.Text, item.Name);
+                            var rutaFirmado = System.IO.Path.Combine(outputBox.Text, item.Name);
+                            var rutaFirmadoEnOrigen = System.IO.Path.Combine(inputBox.Text, item.Name);
 
                             // This must happen before the second Sign call. Otherwise the second
                             // signature would be applied to the unsigned original.
-                            System.IO.File.Move(pathResultFirma1, pathResultFirma1_2);
+                            System.IO.File.Move(rutaFirmado, rutaFirmadoEnOrigen);
 
 
                             // Same handling as the first signature, but with the certificate 2
@@ -270,12 +270,12 @@ namespace SuiteFirmadoresVELRILOR
                                         }
                                     }
 
-                                    var fgv = files.Where(file => file.Name == item.Name)
+                                    var indices = files.Where(file => file.Name == item.Name)
                                      .Select(file => Array.IndexOf(files, file))
                                      .ToList();
-                                    if (fgv.Count > 0)
+                                    if (indices.Count > 0)
                                     {
-                                        gvArchivos.Rows[fgv[0]].Cells[1].Value = Resources.check;
+                                        gvArchivos.Rows[indices[0]].Cells[1].Value = Resources.check;
                                     }
                                     controlNoti = 0;
                                 }
@@ -293,12 +293,12 @@ namespace SuiteFirmadoresVELRILOR
                                         }
                                     }
 
-                                    var fgv = files.Where(file => file.Name == item.Name)
+                                    var indices = files.Where(file => file.Name == item.Name)
                                   .Select(file => Array.IndexOf(files, file))
                                   .ToList();
-                                    if (fgv.Count > 0)
+                                    if (indices.Count > 0)
                                     {
-                                        gvArchivos.Rows[fgv[0]].Cells[1].Value = Resources.check;
+                                        gvArchivos.Rows[indices[0]].Cells[1].Value = Resources.check;
                                     }
                                 }
                             }
@@ -336,7 +336,7 @@ namespace SuiteFirmadoresVELRILOR
 
                         // The success message is shown only when no corrupt files were found in
                         // this batch.
-                        if (listaCorrupta.Count == 0 && listaCorrupta.Count <= 0)
+                        if (listaCorrupta.Count == 0)
                         {
                             MessageBox.Show("Todos los documentos fueron firmados correctamente!", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             changeButtonAtrasMF();
@@ -706,8 +706,8 @@ namespace SuiteFirmadoresVELRILOR
                                 }
                             }
                             string strJSON = js.Serialize(_listaPerfiles);
-                            // The reader is closed before AgregarNodo rewrites the same file, so
-                            // the file is not held open while it is written.
+                            // The reader was already closed right after reading, so this second
+                            // Close does nothing.
                             xmlreader.Close();
                             AgregarNodo(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml", strJSON);
                             // Both profile combos are reloaded because they are filled from the
@@ -889,7 +889,6 @@ namespace SuiteFirmadoresVELRILOR
                     var cert = (DigitalCertificate)comboBoxCertificates1.SelectedItem;
                     perfilVacio.serialNumber = cert.SerialNumber;
                     perfilVacio.nombrePerfil = cert.Name;
-                    Perfil seleccionado = perfilVacio;
 
                     toolTip1.SetToolTip(comboPerfil1, "Haga click en el botón (+) para crear un nuevo perfil");
                 }
@@ -958,7 +957,6 @@ namespace SuiteFirmadoresVELRILOR
                     var cert = (DigitalCertificate)comboBoxCertificates1.SelectedItem;
                     perfilVacio.serialNumber = cert.SerialNumber;
                     perfilVacio.nombrePerfil = cert.Name;
-                    Perfil seleccionado = perfilVacio;
 
                 }
 
