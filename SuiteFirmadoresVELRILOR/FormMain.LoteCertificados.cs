@@ -548,8 +548,6 @@ namespace SuiteFirmadoresVELRILOR
         {
             //Limpia los datos del multipagSignature
             this.inputBox.Text = "";
-            // contArch is set back to zero with the grid and logs, so a new run starts counting
-            // files from the beginning.
             this.outputBox.Text = "";
             this.gvArchivos.Rows.Clear();
             btnAtras.Enabled = true;
@@ -559,6 +557,8 @@ namespace SuiteFirmadoresVELRILOR
             this.textBoxResultDos.Text = "";
             buttonBrowseOutput.Enabled = false;
             this.btnFirmar.Visible = false;
+            // contArch is set back to zero with the grid and logs, so a new run starts counting
+            // files from the beginning.
             contArch = 0;
         }
 
@@ -697,7 +697,6 @@ namespace SuiteFirmadoresVELRILOR
             // contador is therefore always 1 in the log line.
             try
             {
-                Int32 maxCharacters = this.textBoxResultDos.MaxLength;
                 Int32 contador = 0;
                 while (true)
                 {
@@ -753,7 +752,6 @@ namespace SuiteFirmadoresVELRILOR
             try
             {       
                 gvArchivos.Rows.Clear();
-                string backUp = string.Empty;
                 // loadDocuments fills both files and listaCorrupta. Every PDF is listed by row
                 // index, and invalid ones get a cross in column 1.
                 if (this.loadDocuments() == true)
@@ -794,14 +792,13 @@ namespace SuiteFirmadoresVELRILOR
                 // listaValida is rebuilt on every call, but listaCorrupta only grows. A file that
                 // was once flagged stays marked even after it is fixed.
                 this.listaValida.Clear();
-                string backUp = string.Empty;
                 // The emptiness check counts files of any type. A folder with no PDFs passes this
                 // check, and the method then returns false because listaValida is empty.
                 if (Directory.GetFiles(inputBox.Text).Length > 0)
                 {
                     DirectoryInfo pickDir = new DirectoryInfo(inputBox.Text);
                     files = pickDir.GetFiles("*.pdf");
-                    List<FileInfo> aux, aux2;
+                    List<FileInfo> mismoNombre;
 
                     foreach (FileInfo item in files)
                     {
@@ -821,12 +818,12 @@ namespace SuiteFirmadoresVELRILOR
                         {
                             // Files are matched by Name, so a repeated name appears only once in
                             // listaValida.
-                            aux = listaValida.Where(f => f.Name == item.Name).ToList();
+                            mismoNombre = listaValida.Where(f => f.Name == item.Name).ToList();
                             if (!File.Exists(item.FullName))
                             {
-                                aux.Remove(item);
+                                mismoNombre.Remove(item);
                             }
-                            if (aux.Count == 0)
+                            if (mismoNombre.Count == 0)
                             {
                                 if (File.Exists(item.FullName))
                                 {
@@ -873,24 +870,23 @@ namespace SuiteFirmadoresVELRILOR
             // that file is not a valid PDF, null is returned. An empty list gives "".
             try
             {
-                String result = "";
                 foreach (FileInfo file in list)
                 {
                     if (!IsValidPdf(file.FullName))
                     {
                         return null;
                     }
-                    PdfReader _reader = new PdfReader(file.FullName);
+                    PdfReader reader = new PdfReader(file.FullName);
                     // The first page's size in points becomes the qualityX/qualityY arguments.
                     // These are passed to CreatPDF, which does not use them.
-                    iTextSharp.text.Rectangle _dimensiones = _reader.GetPageSize(1);
-                    int _x = Convert.ToInt32(_dimensiones.Width);
-                    int _y = Convert.ToInt32(_dimensiones.Height);
-                    this.CreatPDF(file.FullName, "Image", GhostscriptSharp.Settings.GhostscriptDevices.jpeg, GhostscriptSharp.Settings.GhostscriptPageSizes.a2, _x, _y);
-                    return result = file.FullName;
+                    iTextSharp.text.Rectangle dimensiones = reader.GetPageSize(1);
+                    int ancho = Convert.ToInt32(dimensiones.Width);
+                    int alto = Convert.ToInt32(dimensiones.Height);
+                    this.CreatPDF(file.FullName, "Image", GhostscriptSharp.Settings.GhostscriptDevices.jpeg, GhostscriptSharp.Settings.GhostscriptPageSizes.a2, ancho, alto);
+                    return file.FullName;
 
                 }
-                return result;
+                return "";
             }
             catch (Exception ex)
             {
@@ -902,31 +898,31 @@ namespace SuiteFirmadoresVELRILOR
         /// <summary>
         /// Genera el pdf
         /// </summary>
-        /// <param name="Path"></param>
+        /// <param name="rutaPdf"></param>
         /// <param name="p"></param>
-        /// <param name="Devise"></param>
+        /// <param name="dispositivo"></param>
         /// <param name="PageFormat"></param>
         /// <param name="qualityX"></param>
         /// <param name="qualityY"></param>
-        private void CreatPDF(string Path, string p, GhostscriptSharp.Settings.GhostscriptDevices Devise, GhostscriptSharp.Settings.GhostscriptPageSizes PageFormat, int qualityX, int qualityY)
+        private void CreatPDF(string rutaPdf, string p, GhostscriptSharp.Settings.GhostscriptDevices dispositivo, GhostscriptSharp.Settings.GhostscriptPageSizes PageFormat, int qualityX, int qualityY)
         {
             try
             {
-                GhostscriptSettings gost = new GhostscriptSettings();
+                GhostscriptSettings ajustes = new GhostscriptSettings();
 
-                gost.Device = Devise;
+                ajustes.Device = dispositivo;
 
-                GhostscriptSharp.Settings.GhostscriptPageSize gpz = new GhostscriptSharp.Settings.GhostscriptPageSize();
-                gpz.Native = PageFormat;
+                GhostscriptSharp.Settings.GhostscriptPageSize tamanoPagina = new GhostscriptSharp.Settings.GhostscriptPageSize();
+                tamanoPagina.Native = PageFormat;
 
-                gost.Size = gpz;
+                ajustes.Size = tamanoPagina;
                 // Only page 1 is rendered, at 72 dpi. The output file name pattern Img_%d
                 // therefore always produces Img_1.jpg.
-                gost.Page.AllPages = false;
-                gost.Page.Start = 1;
-                gost.Page.End = 1;
+                ajustes.Page.AllPages = false;
+                ajustes.Page.Start = 1;
+                ajustes.Page.End = 1;
 
-                gost.Resolution = new Size(72, 72);
+                ajustes.Resolution = new Size(72, 72);
                 String directorioDestino;
                 // TempFd under the user profile is deleted and recreated on every call. This
                 // removes any earlier preview image, and any other file in that folder is lost as
@@ -947,7 +943,7 @@ namespace SuiteFirmadoresVELRILOR
 
                 }
 
-                GhostscriptWrapper.GenerateOutput(Path, directorioDestino + @"/Img_%d.jpg", gost);
+                GhostscriptWrapper.GenerateOutput(rutaPdf, directorioDestino + @"/Img_%d.jpg", ajustes);
                 // Hiding Img_1.jpg requires Ghostscript to have written it. If it did not, this
                 // throws and the error is only logged.
                 File.SetAttributes(directorioDestino + @"/Img_1.jpg", File.GetAttributes(directorioDestino + @"/Img_1.jpg") | FileAttributes.Hidden);
@@ -1013,9 +1009,9 @@ namespace SuiteFirmadoresVELRILOR
                 // Each node is a <Perfiles> element that wraps a single <listaSerializada>
                 // element, whose text is the serialized list.
                 XmlElement nuevoNodo = documento.CreateElement("Perfiles");
-                XmlElement raiz = documento.CreateElement("listaSerializada");
-                raiz.InnerText = lista;
-                nuevoNodo.AppendChild(raiz);                
+                XmlElement listaSerializada = documento.CreateElement("listaSerializada");
+                listaSerializada.InnerText = lista;
+                nuevoNodo.AppendChild(listaSerializada);                
                 return nuevoNodo;
             }
             catch (Exception ex)
