@@ -39,7 +39,7 @@ namespace SuiteFirmadoresVELRILOR
             {
                 #region Crear nuevo Perfil
                 // This text must match the placeholder inserted by cargarComboPerfiles exactly,
-                // including the capital N, or a new profile would be handled as an edit.
+                // including the capital P, or a new profile would be handled as an edit.
                 if (comboPerfil.Text == "(Nuevo Perfil)")
                 {
                     if (comboCertificado.SelectedValue.ToString() != null && comboCertificado.SelectedValue.ToString() != "")
@@ -73,9 +73,9 @@ namespace SuiteFirmadoresVELRILOR
                     // nombrePerfil and certificate, so when two profiles of the certificate share a
                     // name only the first one found is changed.
                     JavaScriptSerializer js = new JavaScriptSerializer();
-                    string authorizationFile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
+                    string archivoPerfiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
 
-                    XmlTextReader reader = new XmlTextReader(authorizationFile);
+                    XmlTextReader reader = new XmlTextReader(archivoPerfiles);
                     reader.XmlResolver = null;
 
                     DataSet ds = new DataSet();
@@ -83,15 +83,15 @@ namespace SuiteFirmadoresVELRILOR
                     // Closed at once, so a cancelled or failed edit leaves the file free.
                     reader.Close();
                     // si hay al menos un nodo, deserializa la string, y edita el perfil de las lista con ese nombre.
-                    DialogResult result2 = MessageBox.Show("Desea modificar el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
-                    if (result2 == DialogResult.OK)
+                    DialogResult confirmacion = MessageBox.Show("Desea modificar el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
+                    if (confirmacion == DialogResult.OK)
                     {
                         try
                         {
                             if (razon.Text.Trim() != "" && contacto.Text.Trim() != "" && ubicacion.Text.Trim() != "")
                             {
                                 Perfil perfilAModificar = (Perfil)comboPerfil.SelectedItem;
-                                List<Belleria.Utilities.Entities.Perfil> lista = new List<Perfil>();
+                                List<Belleria.Utilities.Entities.Perfil> lista;
 
                                 // The whole profile list is read from row 0, column 0, so this
                                 // branch needs the store to hold at least one saved array; an
@@ -104,9 +104,8 @@ namespace SuiteFirmadoresVELRILOR
                                 else
                                     lista = null;
                                 
-                                // The reader is closed before AgregarNodo writes to the same file,
-                                // so the file is no longer held open by this reader during the
-                                // write.
+                                // The reader was already closed right after reading, so this
+                                // second Close does nothing.
                                 reader.Close();
                                 if (lista != null)
                                 {
@@ -192,10 +191,10 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                string authorizationFile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
+                string archivoPerfiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
                 string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
 
-                if (!File.Exists(authorizationFile))
+                if (!File.Exists(archivoPerfiles))
                 {
                     try
                     {
@@ -205,7 +204,7 @@ namespace SuiteFirmadoresVELRILOR
                         }
                         // FileMode.CreateNew throws if the file already exists, so the check above
                         // and this call together never overwrite an existing profile store.
-                        using (var fs = new FileStream(authorizationFile, FileMode.CreateNew))
+                        using (var fs = new FileStream(archivoPerfiles, FileMode.CreateNew))
                         {
                             var nodo = new StringBuilder();
                             nodo.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -223,7 +222,7 @@ namespace SuiteFirmadoresVELRILOR
                     }
                     catch (InvalidOperationException) { }
                 }
-                XmlTextReader reader = new XmlTextReader(authorizationFile);
+                XmlTextReader reader = new XmlTextReader(archivoPerfiles);
                 // Setting XmlResolver to null stops the reader from resolving external entities or
                 // DTDs referenced by the file.
                 reader.XmlResolver = null;
@@ -232,7 +231,7 @@ namespace SuiteFirmadoresVELRILOR
                 reader.Close();
                 JavaScriptSerializer js = new JavaScriptSerializer();
 
-                List<Perfil> lista = new List<Perfil>();
+                List<Perfil> lista;
 
                 List<Perfil> listaPerfiles = new List<Perfil>();
 
@@ -323,32 +322,32 @@ namespace SuiteFirmadoresVELRILOR
                 if (cmbPerfil1FI.SelectedIndex >= 1)
                 {
                     JavaScriptSerializer js = new JavaScriptSerializer();
-                    string authorizationFile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
-                    XmlTextReader reader = new XmlTextReader(authorizationFile);
+                    string archivoPerfiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
+                    XmlTextReader reader = new XmlTextReader(archivoPerfiles);
                     reader.XmlResolver = null;
                     DataSet ds = new DataSet();
                     ds.ReadXml(reader);
                     // Closed at once, so a cancelled or failed delete leaves the file free.
                     reader.Close();
-                    DialogResult result2 = MessageBox.Show("Desea ELIMINAR el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
-                    if (result2 == DialogResult.OK)
+                    DialogResult confirmacion = MessageBox.Show("Desea ELIMINAR el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
+                    if (confirmacion == DialogResult.OK)
                     {
 
-                        Perfil perfilAModificar = (Perfil)cmbPerfil1FI.SelectedItem;
+                        Perfil perfilABorrar = (Perfil)cmbPerfil1FI.SelectedItem;
                         // _listaPerfiles holds the profiles of every certificate, so the match is by
                         // name and certificate. Removing inside foreach is allowed here only because
                         // the loop breaks right after the removal, before the enumerator moves again.
                         foreach (var item in _listaPerfiles)
                         {
-                            if (item.nombrePerfil == perfilAModificar.nombrePerfil && item.serialNumber == perfilAModificar.serialNumber)
+                            if (item.nombrePerfil == perfilABorrar.nombrePerfil && item.serialNumber == perfilABorrar.serialNumber)
                             {
                                 _listaPerfiles.Remove(item);
                                 break;
                             }
                         }
                         string jsonString = js.Serialize(_listaPerfiles);
-                        // Closing the reader here, before AgregarNodo writes the file, keeps the
-                        // read handle from staying open during the write.
+                        // The reader was already closed right after reading, so this second
+                        // Close does nothing.
                         reader.Close();
                         AgregarNodo((System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml"), jsonString);
                         // Both certificate combos are reloaded since the removed profile may have
@@ -604,7 +603,7 @@ namespace SuiteFirmadoresVELRILOR
                 {
                     return;
                 }
-                // IF the selectedValue is a String not the select a propety warning text
+                // "-1" is the value of the "Seleccione un certificado..." prompt entry.
                 if (selectCert == "-1")
                 {
                     groupBox5.Visible = false;
@@ -659,7 +658,7 @@ namespace SuiteFirmadoresVELRILOR
                 {
                     return;
                 }
-                // IF the selectedValue is a String not the select a propety warning text
+                // "-1" is the value of the "Seleccione un certificado..." prompt entry.
                 if (selectCert == "-1")
                 {
                     // A second certificate set to the prompt only blocks Next while the
@@ -752,9 +751,9 @@ namespace SuiteFirmadoresVELRILOR
                     Logging("Error Firmador Individual. Source: " + ex1.Source + " ---- Metodo: " + ex1.TargetSite + " ---- Mensaje: " + ex1.Message + " ---- InnerException: " + ex1.InnerException + " ---- HelpLink: " + ex1.HelpLink + " ---- StackTrace: " + ex1.StackTrace);
 
                 }
-                // This text uses a lowercase "p" while the placeholder is "(Nuevo Perfil)"; the
-                // string comparison is case-sensitive, so the placeholder entry fails this check
-                // and passes the first branch.
+                // perfil stays null for the placeholder at index 0. This text also uses a lowercase
+                // "p" while the placeholder is "(Nuevo Perfil)", and the comparison is
+                // case-sensitive, so the second branch never runs for the placeholder.
                 if (perfil != null && perfil.nombrePerfil!=null && perfil.nombrePerfil!="(Nuevo perfil)")
                 {
                     // ResetCombo is cleared before the certificate combo is set to the profile's
