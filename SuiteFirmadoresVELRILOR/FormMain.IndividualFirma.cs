@@ -58,7 +58,7 @@ namespace SuiteFirmadoresVELRILOR
                     DigitalCertificate certif = (DigitalCertificate)cmbCert2FI.SelectedItem;
                     perfilVacio.serialNumber = certif.SerialNumber;
                     perfilVacio.nombrePerfil = certif.Name;
-                    Perfil perfilSeleccionado = (Perfil)perfilVacio;
+                    Perfil perfilSeleccionado = perfilVacio;
                     btnNuevoFI2.Visible = true;
                     toolTip1.SetToolTip(cmbPerfil2FI, "Haga click en el botón (+) para crear un nuevo perfil");
                     return;
@@ -93,10 +93,10 @@ namespace SuiteFirmadoresVELRILOR
                     }
                 }
 
-                Perfil object_selected = null;
+                Perfil perfil2 = null;
                 try
                 {
-                    object_selected = (Perfil)cmbPerfil2FI.SelectedItem;
+                    perfil2 = (Perfil)cmbPerfil2FI.SelectedItem;
                 }
                 catch (Exception err)
                 {
@@ -105,24 +105,24 @@ namespace SuiteFirmadoresVELRILOR
 
                 // Only a real profile fills the text fields, the certificate and ImageFI. The
                 // "(Nuevo Perfil)" entry is matched by its name.
-                if (object_selected != null && object_selected.nombrePerfil != null && !object_selected.nombrePerfil.Equals("(Nuevo Perfil)"))
+                if (perfil2 != null && perfil2.nombrePerfil != null && !perfil2.nombrePerfil.Equals("(Nuevo Perfil)"))
                 {
                     ResetCombo = false;
                     // Setting the certificate combo by thumbprint makes the second-signer
                     // certificate follow the chosen profile. ResetCombo is cleared first, so any
                     // handler that reads the flag does not reset the profile list while the
                     // certificate changes.
-                    cmbCert2FI.SelectedValue = object_selected.serialNumber;
-                    txtRazonPerfil2FI.Text = object_selected.razon;
-                    txtUbicacionPerfil2FI.Text = object_selected.ubicacion;
-                    txtContactoPerfil2FI.Text = object_selected.contacto;
+                    cmbCert2FI.SelectedValue = perfil2.serialNumber;
+                    txtRazonPerfil2FI.Text = perfil2.razon;
+                    txtUbicacionPerfil2FI.Text = perfil2.ubicacion;
+                    txtContactoPerfil2FI.Text = perfil2.contacto;
                     ProbadoraFI = true;
-                    NumeroCertificadoFI = object_selected.serialNumber;
-                    ImageFI = object_selected.imagen;
+                    NumeroCertificadoFI = perfil2.serialNumber;
+                    ImageFI = perfil2.imagen;
                 }
-                else if (object_selected != null && object_selected.nombrePerfil == "(Nuevo Perfil)")
+                else if (perfil2 != null && perfil2.nombrePerfil == "(Nuevo Perfil)")
                 {
-                    object_selected = perfilVacio;
+                    perfil2 = perfilVacio;
                 }
             }
             catch (Exception err)
@@ -386,12 +386,12 @@ namespace SuiteFirmadoresVELRILOR
                         // the early returns.
                         switch (serviceEstadoCertificado.ValidarEstadoCer(cert1))
                         {
-                            case 1:
+                            case ValidacionCertificado.Revocado:
                                    MessageBox.Show("El certificado 1 seleccionado se encuentra revocado", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                    return;
-                            case 2:
+                            case ValidacionCertificado.Correcto:
                                    break;
-                            case 3:
+                            case ValidacionCertificado.Error:
                                     if (DialogResult.No == MessageBox.Show("No se pudo validar la revocación del certificado 1. ¿Desea continuar igualmente?", "Error", MessageBoxButtons.YesNo, MessageBoxIcon.Question))
                                         return;
                                    break;
@@ -413,12 +413,12 @@ namespace SuiteFirmadoresVELRILOR
                              // this check is never reached.
                              switch (serviceEstadoCertificado.ValidarEstadoCer(cert2))
                              {
-                                 case 1:
+                                 case ValidacionCertificado.Revocado:
                                      MessageBox.Show("El certificado 2 seleccionado se encuentra revocado", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                      return;
-                                 case 2:
+                                 case ValidacionCertificado.Correcto:
                                      break;
-                                 case 3:
+                                 case ValidacionCertificado.Error:
                                      if (DialogResult.No == MessageBox.Show("No se pudo validar la revocación del certificado 2. ¿Desea continuar igualmente?", "Error", MessageBoxButtons.YesNo, MessageBoxIcon.Question))
                                          return;
                                      break;
@@ -430,7 +430,7 @@ namespace SuiteFirmadoresVELRILOR
                              
                            
                             Cursor.Current = Cursors.Default;
-                            Perfil object_selected = (Perfil)cmbPerfil1FI.SelectedItem;
+                            Perfil perfil1 = (Perfil)cmbPerfil1FI.SelectedItem;
                             gpUbicacionCert2FI.Visible = true;
 
                             if (chkVisiblePerfil2FI.Checked == false)
@@ -641,7 +641,7 @@ namespace SuiteFirmadoresVELRILOR
                     DigitalCertificate certif = (DigitalCertificate)cmbCert2FI.SelectedItem;
                     perfilVacio2.serialNumber = certif.SerialNumber;
                     perfilVacio2.nombrePerfil = certif.Name;
-                    perfil = (Perfil)perfilVacio2;
+                    perfil = perfilVacio2;
                     digitalCert = new DigitalCertificate(perfil.serialNumber, cmbCert2FI.Text, cmbCert2FI.SelectedValue.ToString());
                     digitalSign = new DigitalSign(txtRazonPerfil2FI.Text, txtContactoPerfil2FI.Text, txtUbicacionPerfil2FI.Text, chkVisiblePerfil2FI.Checked, perfil.obtenerImagen(perfil.imagen));
                     if (cmbPaginasCert2FI.SelectedItem == null) lPaginasCert2 = ""; else lPaginasCert2 = cmbPaginasCert2FI.SelectedItem.ToString();
@@ -685,7 +685,7 @@ namespace SuiteFirmadoresVELRILOR
                 };
 
                 //Firmar
-                string lPaginasCert1 = "";
+                string lPaginasCert1;
                 if (cmbPaginasCert1FI.SelectedItem == null) lPaginasCert1 = ""; else lPaginasCert1 = cmbPaginasCert1FI.SelectedItem.ToString();
 
                 // The detached path ignores the second certificate, the visible-signature position
