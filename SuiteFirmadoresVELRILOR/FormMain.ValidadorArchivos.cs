@@ -87,7 +87,7 @@ namespace SuiteFirmadoresVELRILOR
                 if (!IsValidPdf(ruta))
                 {
                     MessageBox.Show("Archivo dañado: no se puede firmar el archivo seleccionado...", "Validación", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    return salida = "";
+                    return "";
                 }
 
                 PdfReader pdfReader = new PdfReader(salida);
@@ -193,13 +193,13 @@ namespace SuiteFirmadoresVELRILOR
                         DialogResult result1 = MessageBox.Show("Desea ELIMINAR el perfil existente ?", "Info", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning);
                         if (result1 == DialogResult.OK)
                         {
-                            Perfil perfilE = (Perfil)cmbPerfil2FI.SelectedItem;
+                            Perfil perfilABorrar = (Perfil)cmbPerfil2FI.SelectedItem;
                             // Only the first profile with a matching name and certificate is removed.
                             // The break is required because removing from a list inside its foreach
                             // makes the next iteration throw.
                             foreach (Perfil per in _listaPerfiles)
                             {
-                                if (per.nombrePerfil == perfilE.nombrePerfil && per.serialNumber == perfilE.serialNumber)
+                                if (per.nombrePerfil == perfilABorrar.nombrePerfil && per.serialNumber == perfilABorrar.serialNumber)
                                 {
                                     _listaPerfiles.Remove(per);
                                     break;
@@ -223,12 +223,12 @@ namespace SuiteFirmadoresVELRILOR
                     }
                     else
                     {
-                        DialogResult result1 = MessageBox.Show("No se puede eliminar el perfil seleccionado.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show("No se puede eliminar el perfil seleccionado.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
                 catch (Exception ex)
                 {
-                    DialogResult result1 = MessageBox.Show("No se puede eliminar el perfil seleccionado.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("No se puede eliminar el perfil seleccionado.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     Logging("Error Firmador Invdividual. Source: " + ex.Source + " ---- Metodo: " + ex.TargetSite +
                                                                    " ---- Mensaje: " + ex.Message + " ---- InnerException: " + ex.InnerException
                                                                    + " ---- HelpLink: " + ex.HelpLink + " ---- StackTrace: " + ex.StackTrace);
@@ -238,7 +238,7 @@ namespace SuiteFirmadoresVELRILOR
 
         //Validador
 
-        private Detalle obtenerDetalleRaiz(string IssuerName, int index)
+        private Detalle obtenerDetalleRaiz(string nombreEmisor, int index)
         {
 
             // Scans the current user's intermediate CA store for the certificate whose subject CN
@@ -247,15 +247,14 @@ namespace SuiteFirmadoresVELRILOR
             // filled so far is returned.
             Detalle detalleRaiz = new Detalle();
             X509Certificate2 certRaiz = new X509Certificate2();
-            X509Store storeRaiz = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
-            storeRaiz.Open(OpenFlags.ReadOnly);
+            X509Store storeIntermedias = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+            storeIntermedias.Open(OpenFlags.ReadOnly);
 
             try
             {
-                foreach (X509Certificate2 certAC in storeRaiz.Certificates)
+                foreach (X509Certificate2 certAC in storeIntermedias.Certificates)
                 {
                     string str = certAC.SubjectName.Name;
-                    string dd = certAC.SubjectName.Name;
 
                     #region Obtener Atributos
 
@@ -410,15 +409,15 @@ namespace SuiteFirmadoresVELRILOR
         private X509Certificate2 obtenerCertificadoRaiz(string nombreAC)
         {
             X509Certificate2 certRaiz = null;
-            X509Store storeR = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
+            X509Store storeIntermedias = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
             X509Store storeRaiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-            storeR.Open(OpenFlags.ReadOnly);
+            storeIntermedias.Open(OpenFlags.ReadOnly);
             storeRaiz.Open(OpenFlags.ReadOnly);
 
             try
             {
                 #region Emisor Certificado
-                foreach (X509Certificate2 certAC in storeR.Certificates)
+                foreach (X509Certificate2 certAC in storeIntermedias.Certificates)
                 {
 
                     string str = certAC.SubjectName.Name;
@@ -513,13 +512,14 @@ namespace SuiteFirmadoresVELRILOR
         }
 
         /// <summary>
-        /// Returns the signer count that validarPDF fills through ref. The string stays empty when
-        /// an exception is logged, and null is returned when the file is in use.
+        /// Returns the message that validarPDF sets through ref when it stops early (file not
+        /// opened, no signatures, a signature not verifiable). Otherwise the string stays empty,
+        /// and null is returned when the file is in use.
         /// </summary>
         public string SubirDocumento(string path)
         {
             gvFirmas.Rows.Clear();
-            string signersCount = "";
+            string mensajeError = "";
 
             try
             {
@@ -531,14 +531,13 @@ namespace SuiteFirmadoresVELRILOR
                 }
 
                 FileStream fs = File.Open(path, FileMode.Open, FileAccess.Read);
-                Stream s = fs;
                 StreamReader sr = new StreamReader(fs);
-                BinaryReader binR = new BinaryReader(s);
+                BinaryReader binR = new BinaryReader(fs);
                 // The whole file is read into memory. The (int) cast keeps this to files below 2
                 // GB.
-                byte[] contenido = binR.ReadBytes((int)s.Length);
+                byte[] contenido = binR.ReadBytes((int)fs.Length);
                 sr.Close();
-                listDetallesCertificados = validarPDF(contenido, ref signersCount);
+                listDetallesCertificados = validarPDF(contenido, ref mensajeError);
                 
                 if (listDetallesCertificados.Count == 0)
                 {
@@ -582,7 +581,7 @@ namespace SuiteFirmadoresVELRILOR
                                                         " ---- Mensaje: " + ex.Message + " ---- InnerException: " + ex.InnerException
                                                         + " ---- HelpLink: " + ex.HelpLink + " ---- StackTrace: " + ex.StackTrace);
             }
-            return signersCount;
+            return mensajeError;
         }
 
         //Documento con Firma Desasociada
@@ -590,12 +589,12 @@ namespace SuiteFirmadoresVELRILOR
         public string SubirDocumentoDetached(string path, string pathPKI)
         {
             gvFirmas.Rows.Clear();
-            string signersCount = "";
+            string mensajeError = "";
 
             try
             {
 
-                // signersCount is never assigned on this path, so this method always returns an
+                // mensajeError is never assigned on this path, so this method always returns an
                 // empty string.
                 listDetallesCertificados = ValidarDetached(path, pathPKI);
 
@@ -647,7 +646,7 @@ namespace SuiteFirmadoresVELRILOR
                                                         + " ---- HelpLink: " + ex.HelpLink + " ---- StackTrace: " + ex.StackTrace);
             }
 
-            return signersCount;
+            return mensajeError;
         }
 
         #endregion
