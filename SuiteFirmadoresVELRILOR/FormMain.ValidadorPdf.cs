@@ -98,8 +98,7 @@ namespace SuiteFirmadoresVELRILOR
 
                     foreach (Org.BouncyCastle.X509.X509Certificate certi in certs)
                     {
-                        X509Certificate2 cert1 = new X509Certificate2(certi.GetEncoded());
-                        cert = cert1;
+                        cert = new X509Certificate2(certi.GetEncoded());
                     }
 
 
@@ -117,8 +116,7 @@ namespace SuiteFirmadoresVELRILOR
                                 EmitidoPor_Nombre.Substring(0, indexfin);
                         detalle.EmitidoPor_Nombre = EmitidoPor_Nombre;
                     }
-                    X509Certificate2 Authority = null;
-                    String FechaExpiracion = cert.NotAfter.ToString();
+                    X509Certificate2 autoridadIntermedia = null;
 
 
                     X509Store store = new X509Store(StoreName.CertificateAuthority,
@@ -133,8 +131,6 @@ namespace SuiteFirmadoresVELRILOR
                     {
                         foreach (X509Certificate2 certificate2 in store.Certificates)
                         {
-                            string certinfoOiginal = certificate2.Subject.ToString().ToUpper();
-
                             if (certificate2.Thumbprint.ToUpper() == "57ABE2D59CA7CF3C0DE828AB488A5468C97CB7F4" &&
                                 compareCertificate(certificate2, cert, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensageObter))
                             {
@@ -156,19 +152,19 @@ namespace SuiteFirmadoresVELRILOR
                             if (certinfoOiginal.Contains(detalle.EmitidoPor_Nombre.ToUpper()))
                             {
 
-                                Authority = certificate2;
+                                autoridadIntermedia = certificate2;
                                 if (
-                                    compareCertificate(Authority,
+                                    compareCertificate(autoridadIntermedia,
                                                        cert, "Intermedio: "+detalle.EmitidoPor_Nombre.ToUpper(), ref mensageObter))
                                 {
-                                    X509Certificate2 Authority2 = null;
+                                    X509Certificate2 autoridadRaiz = null;
 
                                     X509Store store2 =
                                         new X509Store(StoreName.Root,
                                                       StoreLocation.CurrentUser);
 
                                     store2.Open(OpenFlags.ReadOnly);
-                                    var certinfoOiginalT = Authority.Subject.ToString().ToUpper();
+                                    var certinfoOiginalT = autoridadIntermedia.Subject.ToString().ToUpper();
 
                                     if (IssuerName.Contains("CN="))
                                     {
@@ -201,11 +197,11 @@ namespace SuiteFirmadoresVELRILOR
 
                                         if (certinfoOiginal2.Contains(certinfoOiginal2CN))
                                         {
-                                            Authority2 = certificate2T;
+                                            autoridadRaiz = certificate2T;
 
                                             if (
-                                                compareCertificate(Authority2,
-                                                                   Authority, "Raiz: "+ certinfoOiginal2CN.ToUpper(), ref mensageObter))
+                                                compareCertificate(autoridadRaiz,
+                                                                   autoridadIntermedia, "Raiz: "+ certinfoOiginal2CN.ToUpper(), ref mensageObter))
                                             {
 
                                                 detalle.tieneConfianzaIntermedia = true;
@@ -257,17 +253,17 @@ namespace SuiteFirmadoresVELRILOR
 
 
 
-                    var hors = pk.TimeStampToken;
+                    var selloDeTiempo = pk.TimeStampToken;
 
-                    if (hors != null)
+                    if (selloDeTiempo != null)
                     {
                         detalle.tieneTieneTimeStamping = true;
-                        var timesttamp =
+                        var mensajeSello =
                             "La firma incluye una marca de hora incrustada. " +
                             "Marca de hora: " + pk.SignDate + ". " +
                             System.Environment.NewLine +
-                            " Información: " + hors.TimeStampInfo.Tsa?.Name;
-                        detalle.MensageTimeStamping = timesttamp;
+                            " Información: " + selloDeTiempo.TimeStampInfo.Tsa?.Name;
+                        detalle.MensageTimeStamping = mensajeSello;
                     }
                     else
                     {
@@ -483,9 +479,7 @@ namespace SuiteFirmadoresVELRILOR
                     detalle.FechaExpiracion = cert.GetExpirationDateString();
                     detalle.HashCert = cert.SerialNumber;
 
-                    var resultado = 0;
-
-                    resultado =
+                    var resultado =
                         serviceEstadoCertificado.
                             ValidarEstadoCer(cert, DateTime.Parse(detalle.fechaFirma));
 
@@ -494,23 +488,23 @@ namespace SuiteFirmadoresVELRILOR
 
                     switch (resultado)
                     {
-                        case 1:
+                        case ValidacionCertificado.Revocado:
                             mensage2 = "-1|La firma no es válida";
-                            detalle.estadoCRL = 1;
+                            detalle.estadoCRL = ValidacionCertificado.Revocado;
                             detalle.mensajeCRL =
                                 "El certificado se encontraba revocado al " +
                                 "momento de efectuar la firma.";
                             firmasV = false;
                             break;
-                        case 2:
+                        case ValidacionCertificado.Correcto:
                             mensage2 = "0|La firma es válida";
-                            detalle.estadoCRL = 2;
+                            detalle.estadoCRL = ValidacionCertificado.Correcto;
                             detalle.mensajeCRL =
                                 "Certificado válido al momento de efectuar la firma.";
                             break;
-                        case 3:
+                        case ValidacionCertificado.Error:
                             mensage2 = "0|La firma es válida";
-                            detalle.estadoCRL = 3;
+                            detalle.estadoCRL = ValidacionCertificado.Error;
                             detalle.mensajeCRL =
                                 "No se pudo validar la revocación del certificado.";
                             break;
@@ -617,10 +611,10 @@ namespace SuiteFirmadoresVELRILOR
                     mensaje = "Cadena de confianza no completó a la autoridad " + nivel + " ";
                     retorno = false;
                 }
-                var b =
+                var autoridadEnCadena =
                     customChain.ChainElements.Cast<X509ChainElement>().
                         Any(a => a.Certificate.Thumbprint == authority.Thumbprint);
-                if (!b)
+                if (!autoridadEnCadena)
                 {
                     mensaje = "Cadena de confianza no completó a la autoridad " + nivel;
                     retorno = false;
@@ -650,10 +644,7 @@ namespace SuiteFirmadoresVELRILOR
         {
             if (certs.Length == 1) return certs;
 
-            Org.BouncyCastle.X509.X509Certificate[] certst =
-                new Org.BouncyCastle.X509.X509Certificate[certs.Length];
-
-            certst = certs;
+            Org.BouncyCastle.X509.X509Certificate[] certst = certs;
 
             try
             {
@@ -661,14 +652,13 @@ namespace SuiteFirmadoresVELRILOR
                 {
                     for (int j = i + 1; j <= certst.Length - 1; j++)
                     {
-                        var fechaExiC1 =
+                        var diasVigenciaC1 =
                             certst[i].NotAfter.Subtract(certst[i].NotBefore).Days;
-                        var fechaExiC2 =
+                        var diasVigenciaC2 =
                             certst[j].NotAfter.Subtract(certst[j].NotBefore).Days;
-                        if (fechaExiC2 > fechaExiC1)
+                        if (diasVigenciaC2 > diasVigenciaC1)
                         {
-                            Org.BouncyCastle.X509.X509Certificate temp = null;
-                            temp = certst[i];
+                            Org.BouncyCastle.X509.X509Certificate temp = certst[i];
                             certst[i] = certst[j];
                             certst[j] = temp;
                         }
@@ -688,7 +678,7 @@ namespace SuiteFirmadoresVELRILOR
         }
 
         /// <summary>
-        /// BTN para guardar datos de perfilDos factor
+        /// Botón para guardar los datos del perfil 2
         /// </summary>
         private void btnGuardarPerfil2FI_Click(object sender, EventArgs e)
         {
