@@ -123,7 +123,7 @@ namespace SuiteFirmadoresVELRILOR
                                                     StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
 
-                    String mensageObter = String.Empty;
+                    String mensajeConfianza = String.Empty;
 
                     bool certCorrecto = false;
 
@@ -132,7 +132,7 @@ namespace SuiteFirmadoresVELRILOR
                         foreach (X509Certificate2 certificate2 in store.Certificates)
                         {
                             if (certificate2.Thumbprint.ToUpper() == "57ABE2D59CA7CF3C0DE828AB488A5468C97CB7F4" &&
-                                compareCertificate(certificate2, cert, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensageObter))
+                                compareCertificate(certificate2, cert, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
                             {
                                 detalle.tieneConfianzaIntermedia = true;
                                 detalle.mensajeConfianzaIntermedia = "Cadena de confianza intermedia verificada.";
@@ -155,7 +155,7 @@ namespace SuiteFirmadoresVELRILOR
                                 autoridadIntermedia = certificate2;
                                 if (
                                     compareCertificate(autoridadIntermedia,
-                                                       cert, "Intermedio: "+detalle.EmitidoPor_Nombre.ToUpper(), ref mensageObter))
+                                                       cert, "Intermedio: "+detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
                                 {
                                     X509Certificate2 autoridadRaiz = null;
 
@@ -201,7 +201,7 @@ namespace SuiteFirmadoresVELRILOR
 
                                             if (
                                                 compareCertificate(autoridadRaiz,
-                                                                   autoridadIntermedia, "Raiz: "+ certinfoOiginal2CN.ToUpper(), ref mensageObter))
+                                                                   autoridadIntermedia, "Raiz: "+ certinfoOiginal2CN.ToUpper(), ref mensajeConfianza))
                                             {
 
                                                 detalle.tieneConfianzaIntermedia = true;
@@ -209,7 +209,7 @@ namespace SuiteFirmadoresVELRILOR
                                                     "Cadena de confianza intermedia verificada";
                                                 detalle.tieneConfianzaRaiz = true;
                                                 detalle.ValidacionNoValida = false;
-                                                detalle.mensajeConfianzaRaiz = mensageObter;
+                                                detalle.mensajeConfianzaRaiz = mensajeConfianza;
 
                                                 break;
                                             }
@@ -220,7 +220,7 @@ namespace SuiteFirmadoresVELRILOR
                                                     "Cadena de confianza intermedia verificada";
                                                 detalle.tieneConfianzaRaiz = false;
                                                 detalle.ValidacionNoValida = true;
-                                                detalle.mensajeConfianzaRaiz = mensageObter;
+                                                detalle.mensajeConfianzaRaiz = mensajeConfianza;
 
                                             }
                                         }
