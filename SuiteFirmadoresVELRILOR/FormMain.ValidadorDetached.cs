@@ -167,15 +167,15 @@ namespace SuiteFirmadoresVELRILOR
                 fs.lblEstadoCRL.Visible = true;
                 switch (listDetallesCertificados[indexFirma].estadoCRL)
                 {
-                    case 1:
+                    case ValidacionCertificado.Revocado:
                         fs.lblEstadoCRL.Text = listDetallesCertificados[indexFirma].mensajeCRL;
                         fs.iconValidezFirma.Image = Properties.Resources.cruz32;
                         fs.lblValidezFimaValid.Text = "La firma no es válida";
                         break;
-                    case 2:
+                    case ValidacionCertificado.Correcto:
                         fs.lblEstadoCRL.Text = listDetallesCertificados[indexFirma].mensajeCRL;
                         break;
-                    case 3:
+                    case ValidacionCertificado.Error:
                         fs.lblEstadoCRL.Text = listDetallesCertificados[indexFirma].mensajeCRL;
                         break;
                     default:
@@ -630,20 +630,20 @@ namespace SuiteFirmadoresVELRILOR
                     string resultado;
                     switch (serviceEstadoCertificado.ValidarEstadoCer(cert, DateTime.Parse(detalle.fechaFirma)))
                     {
-                        case 1:
+                        case ValidacionCertificado.Revocado:
                             resultado = "-1" + "|" + "La firma no es válida";
-                            detalle.estadoCRL = 1;
+                            detalle.estadoCRL = ValidacionCertificado.Revocado;
                             detalle.mensajeCRL = "El certificado se encontraba revocado al momento de efectuar la firma.";
                             coincide = false;
                             break;
-                        case 2:
+                        case ValidacionCertificado.Correcto:
                             resultado = "0" + "|" + "La firma es válida";
-                            detalle.estadoCRL = 2;
+                            detalle.estadoCRL = ValidacionCertificado.Correcto;
                             detalle.mensajeCRL = "Certificado válido al momento de efectuar la firma.";
                             break;
-                        case 3:
+                        case ValidacionCertificado.Error:
                             resultado = "0" + "|" + "La firma es válida";
-                            detalle.estadoCRL = 3;
+                            detalle.estadoCRL = ValidacionCertificado.Error;
                             detalle.mensajeCRL = "No se pudo validar la revocación del certificado.";
                             break;
                         default:

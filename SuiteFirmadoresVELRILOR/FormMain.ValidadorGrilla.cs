@@ -350,22 +350,22 @@ namespace SuiteFirmadoresVELRILOR
 
                     //Validacion estado CRL
                     fs.lblEstadoCRL.Visible = true;
-                    // Only estadoCRL 1 overrides the signature result and marks the signature
+                    // Only estadoCRL Revocado overrides the signature result and marks the signature
                     // invalid. Every other value just shows the CRL message.
                     switch (this.listDetallesCertificados[indice].estadoCRL)
                     {
-                        case 1:
+                        case ValidacionCertificado.Revocado:
 
                             fs.lblEstadoCRL.Text = this.listDetallesCertificados[indice].mensajeCRL;
 
                             fs.iconValidezFirma.Image = global::SuiteFirmadoresVELRILOR.Properties.Resources.cruz32;
                             fs.lblValidezFimaValid.Text = "La firma no es válida";
                             break;
-                        case 2:
+                        case ValidacionCertificado.Correcto:
                             fs.lblEstadoCRL.Text = this.listDetallesCertificados[indice].mensajeCRL;
 
                             break;
-                        case 3:
+                        case ValidacionCertificado.Error:
 
                             fs.lblEstadoCRL.Text = this.listDetallesCertificados[indice].mensajeCRL;
 
