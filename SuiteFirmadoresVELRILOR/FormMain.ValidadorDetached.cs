@@ -218,7 +218,7 @@ namespace SuiteFirmadoresVELRILOR
                 Logging("Error Validador. Source: " + ex.Source + " ---- Metodo: " + ex.TargetSite + " ---- Mensaje: " + ex.Message + " ---- InnerException: " + ex.InnerException + " ---- HelpLink: " + ex.HelpLink + " ---- StackTrace: " + ex.StackTrace + "");
             }
         }
-        private List<Detalle> ValidarDetached(string pathOther, string pathPki)
+        private List<Detalle> ValidarDetached(string pathDocumento, string pathPki)
         {
             List<Detalle> detalles = new List<Detalle>();        
             try
@@ -227,16 +227,16 @@ namespace SuiteFirmadoresVELRILOR
                 bool coincide = false;
                 string[] stringSeparators = new string[] { "|" };
                 string pki = File.ReadAllText(pathPki);
-                byte[] bytesOtros = File.ReadAllBytes(pathOther);              
-                System.Security.Cryptography.Pkcs.ContentInfo contenidoPki = new System.Security.Cryptography.Pkcs.ContentInfo(bytesOtros);
-                SignedCms signedCms = new SignedCms(contenidoPki, true);
+                byte[] bytesDocumento = File.ReadAllBytes(pathDocumento);              
+                System.Security.Cryptography.Pkcs.ContentInfo contenidoDocumento = new System.Security.Cryptography.Pkcs.ContentInfo(bytesDocumento);
+                SignedCms signedCms = new SignedCms(contenidoDocumento, true);
                 signedCms.Decode(Convert.FromBase64String(pki));
                 bool d = signedCms.Detached;
                 signedCms.SignerInfos.ToString();
                 signedCms.Certificates.ToString();
-                X509Certificate2Collection crt = signedCms.Certificates;
-                byte[] sd = signedCms.Encode();
-                CmsSignedData asd = new CmsSignedData(sd);
+                X509Certificate2Collection certificados = signedCms.Certificates;
+                byte[] bytesFirma = signedCms.Encode();
+                CmsSignedData datosFirmados = new CmsSignedData(bytesFirma);
                 SignerInfoCollection signers = signedCms.SignerInfos;
                 content = signedCms.ContentInfo.Content;
                 Detalle detalle = new Detalle();   
@@ -268,14 +268,14 @@ namespace SuiteFirmadoresVELRILOR
                 }
 
 
-                foreach (X509Certificate2 rootCert in crt)
+                foreach (X509Certificate2 rootCert in certificados)
                 {                    
                     X509Certificate2 cert_ne = new X509Certificate2();
                     string cardName;
-                    if (crt.Count > 2)
+                    if (certificados.Count > 2)
                     {
-                        int posToken = crt.Count - 1;
-                        cert_ne = crt[posToken];
+                        int posToken = certificados.Count - 1;
+                        cert_ne = certificados[posToken];
                         cardName = cert_ne.IssuerName.Name;
                     } else
                     {
@@ -291,7 +291,7 @@ namespace SuiteFirmadoresVELRILOR
                             final = final.Substring(0, end);
                         detalle.EmitidoPor_Nombre = final;
                     }
-                    X509Certificate2 cert_ne2 = null;                
+                    X509Certificate2 certIntermedio = null;                
                     X509Store store = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
                     string mensajeConfianza = string.Empty;
@@ -301,7 +301,7 @@ namespace SuiteFirmadoresVELRILOR
                     {
                         foreach (X509Certificate2 item in store.Certificates)
                         {
-                            string isuuerName = item.Subject.ToString().ToUpper();
+                            string sujeto = item.Subject.ToString().ToUpper();
                             if (item.Thumbprint.ToUpper() == "57ABE2D59CA7CF3C0DE828AB488A5468C97CB7F4" &&
                                 this.compareCertificate(item, cert_ne, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
                             {
@@ -320,16 +320,16 @@ namespace SuiteFirmadoresVELRILOR
                     {                        
                         foreach (X509Certificate2 item in store.Certificates)
                         {
-                            string isuuerName = item.Subject.ToString().ToUpper();
-                            if (isuuerName == cardName.ToUpper())
+                            string sujeto = item.Subject.ToString().ToUpper();
+                            if (sujeto == cardName.ToUpper())
                             {
-                                cert_ne2 = item;
-                                if (this.compareCertificate(cert_ne2, cert_ne, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
+                                certIntermedio = item;
+                                if (this.compareCertificate(certIntermedio, cert_ne, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
                                 {
-                                    X509Certificate2 cert_ne3 = null;
-                                    X509Store store2 = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-                                    store2.Open(OpenFlags.ReadOnly);
-                                    string isuuerName2 = cert_ne2.Subject.ToString().ToUpper();
+                                    X509Certificate2 certRaiz = null;
+                                    X509Store storeRaiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+                                    storeRaiz.Open(OpenFlags.ReadOnly);
+                                    string cnEmisor = certIntermedio.Subject.ToString().ToUpper();
                                     if (cardName.Contains("CN="))
                                     {
                                         int start = cardName.IndexOf("CN=") + 3;
@@ -337,9 +337,9 @@ namespace SuiteFirmadoresVELRILOR
                                         int end = final.IndexOf(",");
                                         if (end != -1)
                                             final = final.Substring(0, end);
-                                        isuuerName2 = final;
+                                        cnEmisor = final;
                                     }
-                                    foreach (X509Certificate2 otro in store2.Certificates)
+                                    foreach (X509Certificate2 otro in storeRaiz.Certificates)
                                     {
                                         string subject = otro.Subject.ToString().ToUpper();
                                         string cn = string.Empty;
@@ -352,10 +352,10 @@ namespace SuiteFirmadoresVELRILOR
                                                 final = final.Substring(0, end);
                                             cn = final;
                                         }
-                                        if (subject == cert_ne2.Issuer.ToString().ToUpper())
+                                        if (subject == certIntermedio.Issuer.ToString().ToUpper())
                                         {
-                                            cert_ne3 = otro;
-                                            if (this.compareCertificate(cert_ne3, cert_ne2, "Raiz: " + cn.ToUpper(), ref mensajeConfianza))
+                                            certRaiz = otro;
+                                            if (this.compareCertificate(certRaiz, certIntermedio, "Raiz: " + cn.ToUpper(), ref mensajeConfianza))
                                             {
                                                 detalle.tieneConfianzaIntermedia = true;
                                                 detalle.mensajeConfianzaIntermedia = "Cadena de confianza intermedia verificada";
@@ -394,7 +394,7 @@ namespace SuiteFirmadoresVELRILOR
                             }
                         }
                     }
-                    PdfPkcs7 pdfPkcs7 = new PdfPkcs7(sd);
+                    PdfPkcs7 pdfPkcs7 = new PdfPkcs7(bytesFirma);
                     X509Certificate2 cert = signedCms.SignerInfos[0].Certificate;
                     object signingCertificate = pdfPkcs7.SigningCertificate.SubjectDN;
                     string cn1 = "";
