@@ -172,10 +172,10 @@ namespace SuiteFirmadoresVELRILOR
                     var claveEncriptada = criptoAes.EncriptaAsimetrica(claveAes, cert);
 
                     var nombreStringKeyEncriptado = "Key";
-                    var esOk = ZipearArchivos(nombreArchivoAEncriptar, encriptarArchivoDoc, nombreStringKeyEncriptado, claveEncriptada, rutaArchivoZip, txtCarpetaDestino.Text);
+                    var errorZip = ZipearArchivos(nombreArchivoAEncriptar, encriptarArchivoDoc, nombreStringKeyEncriptado, claveEncriptada, rutaArchivoZip, txtCarpetaDestino.Text);
 
                     // ZipearArchivos reports failure with true.
-                    if (esOk)
+                    if (errorZip)
                     {
                         MessageBox.Show("Ocurrió un error en la compresión de archivos", "Ocurrió un error en la encriptación", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         changeButtonEncriptador(btnEncriptar);
@@ -229,9 +229,7 @@ namespace SuiteFirmadoresVELRILOR
             {
                 RandomGenerator rnd = new RandomGenerator();
 
-                var claveAes = rnd.GetRandom(tamanoClave);
-
-                return claveAes;
+                return rnd.GetRandom(tamanoClave);
             }
             catch (Exception ex)
             {
@@ -245,8 +243,7 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                var criptoUtils = new CriptoUtilAES(claveAes);
-                return criptoUtils;
+                return new CriptoUtilAES(claveAes);
             }
             catch (Exception ex)
             {
@@ -285,7 +282,7 @@ namespace SuiteFirmadoresVELRILOR
             string nombreManual = Path.GetFileNameWithoutExtension(item.Name);
 
             var directory = new DirectoryInfo(rutaDestino);
-            var myFile = directory.GetFiles().ToList();
+            var archivosDestino = directory.GetFiles().ToList();
 
 
             string[] nombreArchivo = item.Name.Split('.');
@@ -299,7 +296,7 @@ namespace SuiteFirmadoresVELRILOR
             var cont = 1;
             // This overload renames the ZipFile itself until no file in the folder has the same
             // name. For example "a.pdf", then "a - copia.pdf", then "a - copia (2).pdf".
-            while (myFile.Where(file => file.Name.Equals(item.Name)).Select(file => file.Name).ToList().Count > 0)
+            while (archivosDestino.Where(file => file.Name.Equals(item.Name)).Select(file => file.Name).ToList().Count > 0)
             {
                 if (cont == 1)
                 {
@@ -323,7 +320,7 @@ namespace SuiteFirmadoresVELRILOR
 
 
             var directory = new DirectoryInfo(rutaDestino);
-            var myFile = directory.GetFiles().ToList();
+            var archivosDestino = directory.GetFiles().ToList();
 
 
             string[] nombreArchivo = itemEncriptar.Split('.');
@@ -340,7 +337,7 @@ namespace SuiteFirmadoresVELRILOR
             // Only the extension-less base name is compared, because that is the name the archive
             // is saved under. With "informe" present, the first pass yields "informe - copia" and
             // later passes yield "informe - copia(2)", "informe - copia(3)".
-            while (myFile.Where(file => file.Name.Equals(nombreAntes)).Select(file => file.Name).ToList().Count > 0)
+            while (archivosDestino.Where(file => file.Name.Equals(nombreAntes)).Select(file => file.Name).ToList().Count > 0)
             {
                 if (cont == 1)
                 {
@@ -358,9 +355,7 @@ namespace SuiteFirmadoresVELRILOR
                 cont += 1;
             }
 
-            itemEncriptar = nombreAntes;
-
-            return itemEncriptar;
+            return nombreAntes;
         }
 
         /*Método para crear un archivo zip*/
@@ -370,14 +365,14 @@ namespace SuiteFirmadoresVELRILOR
             {
                 using (var zip = new ZipFile())
                 {
-                    var acentNom = nombreArchivo.Split('.');
+                    var partesNombre = nombreArchivo.Split('.');
 
                     // The archive name is the base name, made unique against the destination
                     // folder. For example, "informe.pdf" is saved as archive "informe", or as
                     // "informe - copia" if that name already exists.
                     nombreArchivo = nombreArchivoExistenteEnc(nombreArchivo, carpetaDestino);
 
-                    var extension = "." + String.Join(".", acentNom.Skip(1));
+                    var extension = "." + String.Join(".", partesNombre.Skip(1));
                     // The inner entry carries the same unique base name plus everything after the
                     // first dot, so "informe - copia" contains "informe - copia.pdf" and "acta"
                     // contains "acta.v2.pdf".
@@ -634,7 +629,7 @@ namespace SuiteFirmadoresVELRILOR
             string nombreManual = Path.GetFileNameWithoutExtension(item.FileName);
 
             var directory = new DirectoryInfo(rutaDestino);
-            var myFile = directory.GetFiles().ToList();
+            var archivosDestino = directory.GetFiles().ToList();
 
 
 
@@ -651,7 +646,7 @@ namespace SuiteFirmadoresVELRILOR
             // The entry is renamed in place and re-checked against the folder listing taken above.
             // For example "doc.pdf" becomes "doc - copia.pdf", then "doc - copia (2).pdf", until
             // the name is free.
-            while (myFile.Where(file => file.Name.Equals(item.FileName)).Select(file => file.Name).ToList().Count > 0)
+            while (archivosDestino.Where(file => file.Name.Equals(item.FileName)).Select(file => file.Name).ToList().Count > 0)
             {
                 if (cont == 1)
                 {
@@ -674,7 +669,7 @@ namespace SuiteFirmadoresVELRILOR
             string nombreManual = nombreArchivoOriginal;
 
             var directory = new DirectoryInfo(rutaDestino);
-            var myFile = directory.GetFiles().ToList();
+            var archivosDestino = directory.GetFiles().ToList();
 
 
             string[] nombreArchivo = nombreArchivoOriginal.Split('.');
@@ -688,14 +683,13 @@ namespace SuiteFirmadoresVELRILOR
 
             var cont = 1;
             // The loop tests the unchanged original name. With no match it returns an empty
-            // string, and with a match it returns "x - copia" plus the extension, or the "(2)"
-            // form on the second pass.
-            while (myFile.Where(file => file.Name.Equals(nombreArchivoOriginal)).Select(file => file.Name).ToList().Count > 0)
+            // string; with a match it always makes a second pass and returns
+            // "x - copia - copia (2)" plus the extension.
+            while (archivosDestino.Where(file => file.Name.Equals(nombreArchivoOriginal)).Select(file => file.Name).ToList().Count > 0)
             {
                 if (cont == 1)
                 {
                     principal += " - copia";
-                    nombreARetornar = principal;
                 }
                 else
                 {
@@ -829,26 +823,26 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                DateTime aho = DateTime.Now;
+                DateTime ahora = DateTime.Now;
                 var culture = System.Globalization.CultureInfo.CurrentCulture;
-                String mes = culture.DateTimeFormat.GetMonthName(aho.Month);
+                String mes = culture.DateTimeFormat.GetMonthName(ahora.Month);
 
                 // The log path is AppData\Firmar\Logs\<year>\<month name>\Log-dd-MM-yyyy.txt. The
                 // month name follows the current culture, so the folder name changes with the
                 // user's language.
                 string Folder = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Logs";
-                string FolderAho = Folder + "\\" + aho.Year.ToString();
-                string FolderMes = FolderAho + "\\" + mes;
-                string rutaLog = FolderMes + "\\Log-" + string.Format("{0:dd-MM-yyyy}", aho.Date) + ".txt";
+                string FolderAnio = Folder + "\\" + ahora.Year.ToString();
+                string FolderMes = FolderAnio + "\\" + mes;
+                string rutaLog = FolderMes + "\\Log-" + string.Format("{0:dd-MM-yyyy}", ahora.Date) + ".txt";
 
                 //builds the folder structure
                 if (!Directory.Exists(Folder))
                 {
                     Directory.CreateDirectory(Folder);
                 }
-                if (!Directory.Exists(FolderAho))
+                if (!Directory.Exists(FolderAnio))
                 {
-                    Directory.CreateDirectory(FolderAho);
+                    Directory.CreateDirectory(FolderAnio);
                 }
                 if (!Directory.Exists(FolderMes))
                 {
@@ -864,7 +858,7 @@ namespace SuiteFirmadoresVELRILOR
                 }
 
                 StringBuilder escribir = new StringBuilder();
-                escribir.Append(" ----- " + aho.ToString() + " ----- ");
+                escribir.Append(" ----- " + ahora.ToString() + " ----- ");
                 escribir.AppendLine("");
                 escribir.Append(log);
                 escribir.AppendLine("");
