@@ -134,13 +134,13 @@ namespace SuiteFirmadoresVELRILOR
         /// </summary>
         private static List<Perfil> LeerPerfiles()
         {
-            string authorizationFile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
+            string archivoPerfiles = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + "\\Firmar\\Xml\\EditarDocumento.xml";
             List<Perfil> lista = null;
-            if (File.Exists(authorizationFile))
+            if (File.Exists(archivoPerfiles))
             {
                 XmlDocument documento = new XmlDocument();
                 documento.XmlResolver = null;
-                documento.Load(authorizationFile);
+                documento.Load(archivoPerfiles);
                 XmlNode nodo = documento.DocumentElement == null ? null : documento.DocumentElement.SelectSingleNode("Perfiles/listaSerializada");
                 if (nodo != null && nodo.InnerText.Trim() != "")
                 {
@@ -157,11 +157,11 @@ namespace SuiteFirmadoresVELRILOR
         private static void GuardarPerfiles(List<Perfil> lista)
         {
             string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            string authorizationFile = path + "\\Firmar\\Xml\\EditarDocumento.xml";
+            string archivoPerfiles = path + "\\Firmar\\Xml\\EditarDocumento.xml";
 
             XmlDocument documento = new XmlDocument();
             documento.XmlResolver = null;
-            documento.Load(authorizationFile);
+            documento.Load(archivoPerfiles);
 
             XmlElement nuevoNodo = documento.CreateElement("Perfiles");
             XmlElement listaSerializada = documento.CreateElement("listaSerializada");
@@ -173,7 +173,7 @@ namespace SuiteFirmadoresVELRILOR
                 raiz.ReplaceChild(nuevoNodo, raiz.LastChild);
             else
                 raiz.AppendChild(nuevoNodo);
-            documento.Save(authorizationFile);
+            documento.Save(archivoPerfiles);
         }
 
         /// <summary>
