@@ -46,8 +46,8 @@ namespace SuiteFirmadoresVELRILOR
         /// </summary>
         private string Image;
         /// <summary>
-        /// The FI fields parallel NumeroCertificado and Image for a second set of certificate data.
-        /// Keep each pair in step when one side changes.
+        /// The FI fields hold for the individual signer tab (tpFirmadorIndividual) what
+        /// NumeroCertificado and Image hold for the batch signer tab.
         /// </summary>
         private string NumeroCertificadoFI;
         private string ImageFI;
