@@ -724,8 +724,7 @@ namespace SuiteFirmadoresVELRILOR
                     }
                     else
                     {
-                        Exception ex = new Exception("Seleccione un archivo válido");
-                        throw ex;
+                        throw new Exception("Seleccione un archivo válido");
                     }
 
                     foreach (ZipEntry item in zip)
@@ -735,8 +734,7 @@ namespace SuiteFirmadoresVELRILOR
                         // is written.
                         if (!RutaDentroDeCarpeta(rutaDestino, item.FileName))
                         {
-                            Exception ex = new Exception("Seleccione un archivo válido");
-                            throw ex;
+                            throw new Exception("Seleccione un archivo válido");
                         }
 
                         //obtenemos el nombre del archivo
