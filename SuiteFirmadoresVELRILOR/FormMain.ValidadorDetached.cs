@@ -398,7 +398,7 @@ namespace SuiteFirmadoresVELRILOR
                     X509Certificate2 cert = signedCms.SignerInfos[0].Certificate;
                     object signingCertificate = pdfPkcs7.SigningCertificate.SubjectDN;
                     string cn1 = "";
-                    string ou = "";
+                    string cargo = "";
 
                     #region EMITIDO A
                     if (signingCertificate.ToString().Contains("CN="))
@@ -417,7 +417,7 @@ namespace SuiteFirmadoresVELRILOR
                         int end = final.IndexOf(",");
                         if (end != -1)
                             final = final.Substring(0, end);
-                        ou = final;
+                        cargo = final;
                     }
                     #endregion
                     Org.BouncyCastle.Tsp.TimeStampToken timeStampToken = pdfPkcs7.TimeStampToken;
@@ -726,13 +726,13 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                OpenFileDialog fbdDialog = new OpenFileDialog();
-                fbdDialog.Filter = "Archivos PKI *.pki|*.pki";
-                fbdDialog.Multiselect = true;
-                fbdDialog.Title = "Seleccione un archivo";
-                if (fbdDialog.ShowDialog() == DialogResult.OK)
+                OpenFileDialog dialogo = new OpenFileDialog();
+                dialogo.Filter = "Archivos PKI *.pki|*.pki";
+                dialogo.Multiselect = true;
+                dialogo.Title = "Seleccione un archivo";
+                if (dialogo.ShowDialog() == DialogResult.OK)
                 {
-                    txtPathPKIValid.Text = fbdDialog.FileName;
+                    txtPathPKIValid.Text = dialogo.FileName;
                 }
             }
             catch (Exception ex)
