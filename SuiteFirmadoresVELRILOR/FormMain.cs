@@ -55,8 +55,8 @@ namespace SuiteFirmadoresVELRILOR
 
         /// <summary>
         /// This container holds the non-control components, such as the timer and the tooltips, so
-        /// they are released together in Dispose. It stays null if nothing is ever added, which is
-        /// why Dispose checks it.
+        /// they are released together in Dispose. InitializeComponent creates it first, so it is
+        /// null only if Dispose runs before InitializeComponent.
         /// </summary>
         private IContainer components;
         private TabControl tbMenu;
@@ -305,8 +305,8 @@ namespace SuiteFirmadoresVELRILOR
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            // The null check covers a form where no component was ever registered, so components
-            // was never created.
+            // The null check covers a form disposed before InitializeComponent created
+            // components.
             if (disposing && (components != null))
             {
                 components.Dispose();
