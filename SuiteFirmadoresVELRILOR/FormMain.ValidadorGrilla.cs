@@ -202,7 +202,7 @@ namespace SuiteFirmadoresVELRILOR
 
                     // Issuer details are looked up by the issuer name of the selected signature,
                     // and by its index.
-                    var detalleUsar = obtenerDetalleRaiz(this.listDetallesCertificados[indice].EmitidoPor_Nombre, indice);
+                    var detalleRaiz = obtenerDetalleRaiz(this.listDetallesCertificados[indice].EmitidoPor_Nombre, indice);
 
                     fs.lblValidoDesdeA.Visible = true;
                     fs.lblValidoHastaA.Visible = true;
@@ -212,23 +212,23 @@ namespace SuiteFirmadoresVELRILOR
                     // dates come from it only when both it and the detail are found.
                     X509Certificate2 raiz = obtenerCertificadoRaiz(this.listDetallesCertificados[indice].EmitidoPor_Nombre);
 
-                    if (detalleUsar != null && raiz != null)
+                    if (detalleRaiz != null && raiz != null)
                     {                        
 
-                        fs.lblEmitidoPorNombre.Text = detalleUsar.EmitidoPor_Nombre;
-                        fs.lblEmitidoOrgValid.Text = detalleUsar.EmitidoA_Organizacion;
-                        fs.lblEmitidoPorOU.Text = detalleUsar.EmitidoPor_OU;
-                        fs.lblEmitidoPor_SerialNumber.Text = detalleUsar.EmitidoPor_SerialNumber;
+                        fs.lblEmitidoPorNombre.Text = detalleRaiz.EmitidoPor_Nombre;
+                        fs.lblEmitidoOrgValid.Text = detalleRaiz.EmitidoA_Organizacion;
+                        fs.lblEmitidoPorOU.Text = detalleRaiz.EmitidoPor_OU;
+                        fs.lblEmitidoPor_SerialNumber.Text = detalleRaiz.EmitidoPor_SerialNumber;
                         // The state from the signature's own details is preferred. The root
                         // detail's state is used only when that value is an empty string.
                         fs.lblEmitidoEstadoValid.Text = this.listDetallesCertificados[indice].EmitidoPor_Estado;
 
                         if (this.listDetallesCertificados[indice].EmitidoPor_Estado == "")
                         {
-                            fs.lblEmitidoEstadoValid.Text = detalleUsar.EmitidoPor_Estado;
+                            fs.lblEmitidoEstadoValid.Text = detalleRaiz.EmitidoPor_Estado;
                         }
 
-                        fs.lblEmitidoAPaisValid.Text = detalleUsar.EmitidoPor_Pais;
+                        fs.lblEmitidoAPaisValid.Text = detalleRaiz.EmitidoPor_Pais;
 
                         fs.lblEmitidoSerialValid.Text = raiz.SerialNumber.ToString();
                         fs.lblEmitidoDesdeValid.Text = raiz.NotBefore.ToString();
