@@ -167,15 +167,15 @@ namespace SuiteFirmadoresVELRILOR
                 fs.lblEstadoCRL.Visible = true;
                 switch (listDetallesCertificados[indexFirma].estadoCRL)
                 {
-                    case 1:
+                    case ValidacionCertificado.Revocado:
                         fs.lblEstadoCRL.Text = listDetallesCertificados[indexFirma].mensajeCRL;
                         fs.iconValidezFirma.Image = Properties.Resources.cruz32;
                         fs.lblValidezFimaValid.Text = "La firma no es válida";
                         break;
-                    case 2:
+                    case ValidacionCertificado.Correcto:
                         fs.lblEstadoCRL.Text = listDetallesCertificados[indexFirma].mensajeCRL;
                         break;
-                    case 3:
+                    case ValidacionCertificado.Error:
                         fs.lblEstadoCRL.Text = listDetallesCertificados[indexFirma].mensajeCRL;
                         break;
                     default:
@@ -218,7 +218,7 @@ namespace SuiteFirmadoresVELRILOR
                 Logging("Error Validador. Source: " + ex.Source + " ---- Metodo: " + ex.TargetSite + " ---- Mensaje: " + ex.Message + " ---- InnerException: " + ex.InnerException + " ---- HelpLink: " + ex.HelpLink + " ---- StackTrace: " + ex.StackTrace + "");
             }
         }
-        private List<Detalle> ValidarDetached(string pathOther, string pathPki)
+        private List<Detalle> ValidarDetached(string pathDocumento, string pathPki)
         {
             List<Detalle> detalles = new List<Detalle>();        
             try
@@ -227,16 +227,16 @@ namespace SuiteFirmadoresVELRILOR
                 bool coincide = false;
                 string[] stringSeparators = new string[] { "|" };
                 string pki = File.ReadAllText(pathPki);
-                byte[] bytesOtros = File.ReadAllBytes(pathOther);              
-                System.Security.Cryptography.Pkcs.ContentInfo contenidoPki = new System.Security.Cryptography.Pkcs.ContentInfo(bytesOtros);
-                SignedCms signedCms = new SignedCms(contenidoPki, true);
+                byte[] bytesDocumento = File.ReadAllBytes(pathDocumento);              
+                System.Security.Cryptography.Pkcs.ContentInfo contenidoDocumento = new System.Security.Cryptography.Pkcs.ContentInfo(bytesDocumento);
+                SignedCms signedCms = new SignedCms(contenidoDocumento, true);
                 signedCms.Decode(Convert.FromBase64String(pki));
                 bool d = signedCms.Detached;
                 signedCms.SignerInfos.ToString();
                 signedCms.Certificates.ToString();
-                X509Certificate2Collection crt = signedCms.Certificates;
-                byte[] sd = signedCms.Encode();
-                CmsSignedData asd = new CmsSignedData(sd);
+                X509Certificate2Collection certificados = signedCms.Certificates;
+                byte[] bytesFirma = signedCms.Encode();
+                CmsSignedData datosFirmados = new CmsSignedData(bytesFirma);
                 SignerInfoCollection signers = signedCms.SignerInfos;
                 content = signedCms.ContentInfo.Content;
                 Detalle detalle = new Detalle();   
@@ -268,14 +268,14 @@ namespace SuiteFirmadoresVELRILOR
                 }
 
 
-                foreach (X509Certificate2 rootCert in crt)
+                foreach (X509Certificate2 rootCert in certificados)
                 {                    
                     X509Certificate2 cert_ne = new X509Certificate2();
                     string cardName;
-                    if (crt.Count > 2)
+                    if (certificados.Count > 2)
                     {
-                        int posToken = crt.Count - 1;
-                        cert_ne = crt[posToken];
+                        int posToken = certificados.Count - 1;
+                        cert_ne = certificados[posToken];
                         cardName = cert_ne.IssuerName.Name;
                     } else
                     {
@@ -291,7 +291,7 @@ namespace SuiteFirmadoresVELRILOR
                             final = final.Substring(0, end);
                         detalle.EmitidoPor_Nombre = final;
                     }
-                    X509Certificate2 cert_ne2 = null;                
+                    X509Certificate2 certIntermedio = null;                
                     X509Store store = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
                     string mensajeConfianza = string.Empty;
@@ -301,7 +301,7 @@ namespace SuiteFirmadoresVELRILOR
                     {
                         foreach (X509Certificate2 item in store.Certificates)
                         {
-                            string isuuerName = item.Subject.ToString().ToUpper();
+                            string sujeto = item.Subject.ToString().ToUpper();
                             if (item.Thumbprint.ToUpper() == "57ABE2D59CA7CF3C0DE828AB488A5468C97CB7F4" &&
                                 this.compareCertificate(item, cert_ne, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
                             {
@@ -320,16 +320,16 @@ namespace SuiteFirmadoresVELRILOR
                     {                        
                         foreach (X509Certificate2 item in store.Certificates)
                         {
-                            string isuuerName = item.Subject.ToString().ToUpper();
-                            if (isuuerName == cardName.ToUpper())
+                            string sujeto = item.Subject.ToString().ToUpper();
+                            if (sujeto == cardName.ToUpper())
                             {
-                                cert_ne2 = item;
-                                if (this.compareCertificate(cert_ne2, cert_ne, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
+                                certIntermedio = item;
+                                if (this.compareCertificate(certIntermedio, cert_ne, "Intermedio: " + detalle.EmitidoPor_Nombre.ToUpper(), ref mensajeConfianza))
                                 {
-                                    X509Certificate2 cert_ne3 = null;
-                                    X509Store store2 = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-                                    store2.Open(OpenFlags.ReadOnly);
-                                    string isuuerName2 = cert_ne2.Subject.ToString().ToUpper();
+                                    X509Certificate2 certRaiz = null;
+                                    X509Store storeRaiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+                                    storeRaiz.Open(OpenFlags.ReadOnly);
+                                    string cnEmisor = certIntermedio.Subject.ToString().ToUpper();
                                     if (cardName.Contains("CN="))
                                     {
                                         int start = cardName.IndexOf("CN=") + 3;
@@ -337,9 +337,9 @@ namespace SuiteFirmadoresVELRILOR
                                         int end = final.IndexOf(",");
                                         if (end != -1)
                                             final = final.Substring(0, end);
-                                        isuuerName2 = final;
+                                        cnEmisor = final;
                                     }
-                                    foreach (X509Certificate2 otro in store2.Certificates)
+                                    foreach (X509Certificate2 otro in storeRaiz.Certificates)
                                     {
                                         string subject = otro.Subject.ToString().ToUpper();
                                         string cn = string.Empty;
@@ -352,10 +352,10 @@ namespace SuiteFirmadoresVELRILOR
                                                 final = final.Substring(0, end);
                                             cn = final;
                                         }
-                                        if (subject == cert_ne2.Issuer.ToString().ToUpper())
+                                        if (subject == certIntermedio.Issuer.ToString().ToUpper())
                                         {
-                                            cert_ne3 = otro;
-                                            if (this.compareCertificate(cert_ne3, cert_ne2, "Raiz: " + cn.ToUpper(), ref mensajeConfianza))
+                                            certRaiz = otro;
+                                            if (this.compareCertificate(certRaiz, certIntermedio, "Raiz: " + cn.ToUpper(), ref mensajeConfianza))
                                             {
                                                 detalle.tieneConfianzaIntermedia = true;
                                                 detalle.mensajeConfianzaIntermedia = "Cadena de confianza intermedia verificada";
@@ -394,11 +394,11 @@ namespace SuiteFirmadoresVELRILOR
                             }
                         }
                     }
-                    PdfPkcs7 pdfPkcs7 = new PdfPkcs7(sd);
+                    PdfPkcs7 pdfPkcs7 = new PdfPkcs7(bytesFirma);
                     X509Certificate2 cert = signedCms.SignerInfos[0].Certificate;
                     object signingCertificate = pdfPkcs7.SigningCertificate.SubjectDN;
                     string cn1 = "";
-                    string ou = "";
+                    string cargo = "";
 
                     #region EMITIDO A
                     if (signingCertificate.ToString().Contains("CN="))
@@ -417,7 +417,7 @@ namespace SuiteFirmadoresVELRILOR
                         int end = final.IndexOf(",");
                         if (end != -1)
                             final = final.Substring(0, end);
-                        ou = final;
+                        cargo = final;
                     }
                     #endregion
                     Org.BouncyCastle.Tsp.TimeStampToken timeStampToken = pdfPkcs7.TimeStampToken;
@@ -630,20 +630,20 @@ namespace SuiteFirmadoresVELRILOR
                     string resultado;
                     switch (serviceEstadoCertificado.ValidarEstadoCer(cert, DateTime.Parse(detalle.fechaFirma)))
                     {
-                        case 1:
+                        case ValidacionCertificado.Revocado:
                             resultado = "-1" + "|" + "La firma no es válida";
-                            detalle.estadoCRL = 1;
+                            detalle.estadoCRL = ValidacionCertificado.Revocado;
                             detalle.mensajeCRL = "El certificado se encontraba revocado al momento de efectuar la firma.";
                             coincide = false;
                             break;
-                        case 2:
+                        case ValidacionCertificado.Correcto:
                             resultado = "0" + "|" + "La firma es válida";
-                            detalle.estadoCRL = 2;
+                            detalle.estadoCRL = ValidacionCertificado.Correcto;
                             detalle.mensajeCRL = "Certificado válido al momento de efectuar la firma.";
                             break;
-                        case 3:
+                        case ValidacionCertificado.Error:
                             resultado = "0" + "|" + "La firma es válida";
-                            detalle.estadoCRL = 3;
+                            detalle.estadoCRL = ValidacionCertificado.Error;
                             detalle.mensajeCRL = "No se pudo validar la revocación del certificado.";
                             break;
                         default:
@@ -726,13 +726,13 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                OpenFileDialog fbdDialog = new OpenFileDialog();
-                fbdDialog.Filter = "Archivos PKI *.pki|*.pki";
-                fbdDialog.Multiselect = true;
-                fbdDialog.Title = "Seleccione un archivo";
-                if (fbdDialog.ShowDialog() == DialogResult.OK)
+                OpenFileDialog dialogo = new OpenFileDialog();
+                dialogo.Filter = "Archivos PKI *.pki|*.pki";
+                dialogo.Multiselect = true;
+                dialogo.Title = "Seleccione un archivo";
+                if (dialogo.ShowDialog() == DialogResult.OK)
                 {
-                    txtPathPKIValid.Text = fbdDialog.FileName;
+                    txtPathPKIValid.Text = dialogo.FileName;
                 }
             }
             catch (Exception ex)
