@@ -7,49 +7,41 @@ namespace Util.Seguridad
     {
         public static string passwordEncryptSHA(byte[] documento)
         {
-            SHA1CryptoServiceProvider abc = new SHA1CryptoServiceProvider();
-            byte[] sha = documento;
-            sha = abc.ComputeHash(sha);
-            string pass = "";
+            SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
+            byte[] hash = sha1.ComputeHash(documento);
+            string hexa = "";
            
 
 
-            foreach (byte b in sha)
-                pass += b.ToString("x2");
-            pass = pass.ToUpper();
+            foreach (byte b in hash)
+                hexa += b.ToString("x2");
+            hexa = hexa.ToUpper();
 
-            return pass;
+            return hexa;
         }
 
         public static byte[] getHashBytes(byte[] documento)
         {
-            SHA1CryptoServiceProvider abc = new SHA1CryptoServiceProvider();
-            byte[] sha = documento;
-            sha = abc.ComputeHash(sha);
-           
-
-            return sha;
+            SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
+            return sha1.ComputeHash(documento);
         }
 
         public static byte[] getHashSHA256Bytes(byte[] documento)
         {
-            SHA256CryptoServiceProvider abc = new SHA256CryptoServiceProvider();
-            byte[] sha = documento;
-            sha = abc.ComputeHash(sha);
-
-            return sha;
+            SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
+            return sha256.ComputeHash(documento);
         }
 
         public static string getHexaString(byte[] hashBytes)
         {
-            string pass = "";
+            string hexa = "";
           
 
             foreach (byte b in hashBytes)            
-                pass += b.ToString("x2");
-            pass = pass.ToUpper();
+                hexa += b.ToString("x2");
+            hexa = hexa.ToUpper();
 
-            return pass;
+            return hexa;
         }
     }
 }
