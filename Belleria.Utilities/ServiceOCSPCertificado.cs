@@ -50,11 +50,7 @@ namespace Belleria.Utilities
                 byte[] responseByte = PostData(url, ocspRequest.GetEncoded(), "application/ocsp-request", "application/ocsp-response");
 
 
-                var resultadoComprobacion = ProcessOcspResponse(cert, cacert, responseByte);
-
-
-
-                return resultadoComprobacion;
+                return ProcessOcspResponse(cert, cacert, responseByte);
             }
             catch(Exception)
             {
@@ -111,7 +107,7 @@ namespace Belleria.Utilities
                 foreach (Asn1Sequence aiaList in s)
                 {
                     DerObjectIdentifier oid = (DerObjectIdentifier)aiaList[0];
-                    if (oid.Id.Equals("1.3.6.1.5.5.7.48.1"))
+                    if (oid.Id.Equals(X509ObjectIdentifiers.OcspAccessMethod.Id))
                     {
                         //  Build and add a DERString of the GeneralName.
                         Asn1TaggedObject dr = (Asn1TaggedObject)aiaList[1];
@@ -143,7 +139,7 @@ namespace Belleria.Utilities
             
             OcspReqGenerator gen = new OcspReqGenerator();
 
-            CertificateID id = new CertificateID("1.3.14.3.2.26", issuerCert, serialNumber);
+            CertificateID id = new CertificateID(CertificateID.HashSha1, issuerCert, serialNumber);
 
             gen.AddRequest(id);
 
@@ -185,7 +181,7 @@ namespace Belleria.Utilities
                         SingleResp singleResp = resp.Responses[0];
 
                         // the response must be for the requested certificate and current (5 minutes of clock skew, as openssl)
-                        if (!singleResp.GetCertID().Equals(new CertificateID("1.3.14.3.2.26", issuerCert, eeCert.SerialNumber))
+                        if (!singleResp.GetCertID().Equals(new CertificateID(CertificateID.HashSha1, issuerCert, eeCert.SerialNumber))
                             || singleResp.ThisUpdate > DateTime.UtcNow.AddMinutes(5) || (singleResp.NextUpdate.HasValue && singleResp.NextUpdate.Value < DateTime.UtcNow.AddMinutes(-5)))
                             throw new Exception("OCSP response is not for the requested certificate or is not current.");
 
@@ -285,7 +281,7 @@ namespace Belleria.Utilities
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; // Importante!
 
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
-            webRequest.Timeout = 5000; // Agregado para que no se quede colgado.
+            webRequest.Timeout = 5000; // Para que no se quede colgado.
 			webRequest.Method = "POST";
             webRequest.ContentType = contentType;
 			webRequest.ContentLength = data.Length;
