@@ -47,9 +47,9 @@ namespace Belleria.Utilities
                
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; // Importante!                                
 
-                Org.BouncyCastle.X509.X509Certificate X509_cert = DotNetUtilities.FromX509Certificate(cer);
+                Org.BouncyCastle.X509.X509Certificate certBouncy = DotNetUtilities.FromX509Certificate(cer);
                 
-                var listaCRLurl = GetCRLURL(X509_cert);
+                var listaCRLurl = GetCRLURL(certBouncy);
 
                 if (listaCRLurl == null || listaCRLurl.Count == 0)
                 {
@@ -60,8 +60,7 @@ namespace Belleria.Utilities
 
 
                 //Obtiene la ruta de Applicaions Data
-                DirectoryInfo CRLFolder = null;
-                CRLFolder = System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Firmar\CRL");
+                DirectoryInfo CRLFolder = System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Firmar\CRL");
 
 
 
@@ -94,7 +93,7 @@ namespace Belleria.Utilities
 
                         if (fechaFirma.HasValue)
                         {
-                            switch (CRLProc(CRLFolder.FullName + "//" + nombreCRLFile, X509_cert, fechaFirma))
+                            switch (CRLProc(CRLFolder.FullName + "//" + nombreCRLFile, certBouncy, fechaFirma))
                             {
                                 case 1:
                                     retorno = 1;
@@ -113,7 +112,7 @@ namespace Belleria.Utilities
                         }
                         else
                         {
-                            switch (CRLProc(CRLFolder.FullName + "//" + nombreCRLFile, X509_cert))
+                            switch (CRLProc(CRLFolder.FullName + "//" + nombreCRLFile, certBouncy))
                             {
                                 case 1:
                                     retorno = 1;
@@ -135,7 +134,7 @@ namespace Belleria.Utilities
                     }
                     if (files.Length > 0)
                     {                        
-                        //Existe el CRL lo comparamos con la url descargada y validamos fecha 
+                        //Existe el CRL: si está vencido lo volvemos a descargar 
 
                         //Leemos el contenido del DER
 
@@ -143,8 +142,8 @@ namespace Belleria.Utilities
                         
 
 
-                        var binaryReader = new Org.BouncyCastle.X509.X509CrlParser();
-                        X509Crl x509CrlFile = binaryReader.ReadCrl(File.ReadAllBytes(CRLFolder.FullName + "//" + nombreCRLFile));
+                        var crlParser = new Org.BouncyCastle.X509.X509CrlParser();
+                        X509Crl x509CrlFile = crlParser.ReadCrl(File.ReadAllBytes(CRLFolder.FullName + "//" + nombreCRLFile));
 
 
                         if (DateTime.Now > DateTime.Parse(x509CrlFile.NextUpdate.ToString()))
@@ -169,7 +168,7 @@ namespace Belleria.Utilities
                         
                         if (fechaFirma.HasValue)
                         {
-                            switch (CRLProc(CRLFolder.FullName + "//" + nombreCRLFile, X509_cert, fechaFirma))
+                            switch (CRLProc(CRLFolder.FullName + "//" + nombreCRLFile, certBouncy, fechaFirma))
                             {
                                 case 1:
                                     retorno = 1;
@@ -188,7 +187,7 @@ namespace Belleria.Utilities
                         }
                         else
                         {
-                            switch (CRLProc(CRLFolder.FullName + "//" + nombreCRLFile, X509_cert))
+                            switch (CRLProc(CRLFolder.FullName + "//" + nombreCRLFile, certBouncy))
                             {
                                 case 1:
                                     retorno = 1;
@@ -306,15 +305,13 @@ namespace Belleria.Utilities
 
             try
             {
-                intretorno = 2;
-
                 DateTime NextCRLPublish = DateTime.Now;
 
-                var binaryReader = new Org.BouncyCastle.X509.X509CrlParser();
-                X509Crl x509Crl = binaryReader.ReadCrl(File.ReadAllBytes(CRLFile));
+                var crlParser = new Org.BouncyCastle.X509.X509CrlParser();
+                X509Crl x509Crl = crlParser.ReadCrl(File.ReadAllBytes(CRLFile));
                 NextCRLPublish = x509Crl.NextUpdate.Value;
 
-                ISet<X509CrlEntry> cRL = x509Crl.GetRevokedCertificates();
+                ISet<X509CrlEntry> revocados = x509Crl.GetRevokedCertificates();
 
                 if (x509Crl.IssuerDN.ToString() == cert.IssuerDN.ToString())
                 {
@@ -336,17 +333,15 @@ namespace Belleria.Utilities
                     }
 
 
-                    if (cRL != null)
+                    if (revocados != null)
                     {
-                        foreach (var crlEntry in cRL)
+                        foreach (X509CrlEntry crlEntry in revocados)
                         {
-                            X509CrlEntry tempCrlEntry = (X509CrlEntry)crlEntry;
-
-                            string tempCRLSerialNumber = tempCrlEntry.SerialNumber.ToString();
+                            string tempCRLSerialNumber = crlEntry.SerialNumber.ToString();
 
                             if (fechaFirma.HasValue)
                             {
-                                if (tempCRLSerialNumber == cert.SerialNumber.ToString() && fechaFirma > tempCrlEntry.RevocationDate)
+                                if (tempCRLSerialNumber == cert.SerialNumber.ToString() && fechaFirma > crlEntry.RevocationDate)
                                 {
                                     intretorno = 1; //El certificado está revocado.
                                     return intretorno;
@@ -374,7 +369,7 @@ namespace Belleria.Utilities
             }
             catch (Exception ex)
             {
-                //Llega hasta aqui no ha podido recuperar el fichero
+                //Llega hasta aqui si no ha podido leer o verificar la CRL
 
                 intretorno = 3;
             }
