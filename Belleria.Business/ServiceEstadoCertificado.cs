@@ -48,7 +48,7 @@ namespace Belleria.Business
 
 		public int ValidarEstadoCer(System.Security.Cryptography.X509Certificates.X509Certificate2 certificadoValidador, DateTime? fechaFirma = null)
 		{
-			int ret = 2;
+			int ret = EstadoCertificado.Valido;
 
 			try
 			{
@@ -100,30 +100,28 @@ namespace Belleria.Business
 
 			try
 			{
-                var certIssuer = new System.Security.Cryptography.X509Certificates.X509Certificate2();
-                certIssuer = GetIssuerX509orBouncy(cert);
+                var certIssuer = GetIssuerX509orBouncy(cert);
 
 				if (certIssuer == null)
 					return null;
 
-                var return_store = new List<Org.BouncyCastle.X509.X509Certificate>();
-                var cert_issuer = fromCertX509ToCertBouncy(cert);
-                var issuer_cert = fromCertX509ToCertBouncy(certIssuer);
-				return_store.Add(cert_issuer);
-				return_store.Add(issuer_cert);
+                var certActual = fromCertX509ToCertBouncy(cert);
+                var certEmisor = fromCertX509ToCertBouncy(certIssuer);
+				secuenciaCadenaConfianza.Add(certActual);
+				secuenciaCadenaConfianza.Add(certEmisor);
 
-				while (issuer_cert.IssuerDN.ToString() != issuer_cert.SubjectDN.ToString())
+				while (certEmisor.IssuerDN.ToString() != certEmisor.SubjectDN.ToString())
 				{
-					cert_issuer = issuer_cert;
-					issuer_cert = fromCertX509ToCertBouncy(GetIssuerX509orBouncy(null,cert_issuer));
+					certActual = certEmisor;
+					certEmisor = fromCertX509ToCertBouncy(GetIssuerX509orBouncy(null,certActual));
 
 					if    (certIssuer == null)
 						return null;
 
-					return_store.Add(issuer_cert);
+					secuenciaCadenaConfianza.Add(certEmisor);
 				}
 
-				return return_store;
+				return secuenciaCadenaConfianza;
 			}
 			catch (Exception)
 			{
@@ -136,7 +134,7 @@ namespace Belleria.Business
 		/// </summary>
 		private int ValidarRevocamientoCer(System.Security.Cryptography.X509Certificates.X509Certificate2 cert,DateTime? fechaFirma)
 		{
-			int resultado = 2;
+			int resultado = EstadoCertificado.Valido;
 			var secuenciaCadenaConfianza = obtenerCadenaConfianza(cert);
 
 			if (secuenciaCadenaConfianza == null)
