@@ -49,19 +49,19 @@ namespace Belleria.Data
 			return metadata;
 		}
 
-		bool IPdfFile.Sign(string inputFolder, string outputFolder, DigitalCertificate digitalCertificate, DigitalSign digitalSign,
+		bool IPdfFile.Sign(string inputPath, string outputFolder, DigitalCertificate digitalCertificate, DigitalSign digitalSign,
 			MetaData metadata, ref StringBuilder Debug, int posicionX, int posicionY, string paginas, bool TimeStamping, bool segFirma)
 		{
 			bool process = false;
-            String result = inputFolder;
+            String result = inputPath;
             String infoCompleta = "";
             String filePath = "";
             // busco el nombre del archivo en él se encuentra el path
 
-            int step = result.LastIndexOf(Path.DirectorySeparatorChar);
-            if (step != -1)
+            int ultimoSeparador = result.LastIndexOf(Path.DirectorySeparatorChar);
+            if (ultimoSeparador != -1)
             {
-                result = inputFolder.Substring(step);
+                result = inputPath.Substring(ultimoSeparador);
                 infoCompleta = Application.LocalUserAppDataPath + result;
                 filePath = outputFolder + result;
             }
@@ -76,13 +76,12 @@ namespace Belleria.Data
 
                 Random random = new Random();
                 Debug.Append("Creando archivos ...(" + DateTime.Now.ToString("yyyy-MM-dd hh.mm.ss") + ")");
-                archivo = new FileStream(inputFolder,
+                archivo = new FileStream(inputPath,
                                                    FileMode.Open);
 
                 Debug.Append(Environment.NewLine + "Leyendo, determinando números de páginas.(" + DateTime.Now.ToString("yyyy-MM-dd hh.mm.ss") + ")");
                 PdfReader readerPaginas = new PdfReader(archivo);
-                int cantHojas =0; 
-                cantHojas = readerPaginas.NumberOfPages;
+                int cantHojas = readerPaginas.NumberOfPages;
                 readerPaginas.Close();
                 archivo.Flush();
                 archivo.Close();
@@ -110,7 +109,7 @@ namespace Belleria.Data
                 for (i = contadorHojasInicio; i <= contadorHojasFinal; i++)
                 {
                     // Desde la segunda hoja se firma sobre la copia de trabajo (infoCompleta) con las firmas anteriores
-                    inputFile = new FileStream(i == contadorHojasInicio ? inputFolder : infoCompleta,FileMode.Open);           
+                    inputFile = new FileStream(i == contadorHojasInicio ? inputPath : infoCompleta,FileMode.Open);           
 
                     resultFile = new FileStream(filePath,FileMode.Create, FileAccess.Write);
 
@@ -145,7 +144,6 @@ namespace Belleria.Data
 
                            
                             
-                            pagRot2 = false;
 
                             
                             if(reader.GetPageRotation(1)==0){
@@ -167,11 +165,10 @@ namespace Belleria.Data
                             }
 
 
-                            float width = reader.GetPageSize(1).Width;
-                            float height = reader.GetPageSize(1).Height;
-
-                            float x = (posicionPunteroX * width / 100);
-                            float y = height - ((posicionPunteroY * height / 100)) - alto;
+                            float width;
+                            float height;
+                            float x;
+                            float y;
 
                             if (pagRot2)
                             {
@@ -203,15 +200,14 @@ namespace Belleria.Data
                         Org.BouncyCastle.X509.X509Certificate[] chain = DigitalCertificateManager.GetCertificateChainByCertificate(signerCert);
                         signatureAppearance.SetCrypto(null, chain, null, null);
 
-                        X509ExtensionCollection extensions = new X509ExtensionCollection();
-                        extensions = signerCert.Extensions; //Se listan los OIDs de la extensiones del certificado
+                        X509ExtensionCollection extensions = signerCert.Extensions; //Se listan los OIDs de la extensiones del certificado
 
-                        Oid oidSanRioDeCP = new Oid("2.5.29.17"); 
+                        Oid oidSubjectAltName = new Oid("2.5.29.17"); 
                         string alternateNames = "";
 
                         foreach (X509Extension ext in extensions)
                         { //Recorro extensiones
-                            if (ext.Oid.Value == oidSanRioDeCP.Value)
+                            if (ext.Oid.Value == oidSubjectAltName.Value)
                             { //Si es la extension SubjectAltName
                                 AsnEncodedData asndata = new AsnEncodedData(ext.RawData);
                                 String result2 = asndata.Format(false);
@@ -254,8 +250,7 @@ namespace Belleria.Data
 
                         PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
                         dic.Date = new PdfDate(signatureAppearance.SignDate);
-                        string name = digitalCertificate.Name;
-                        dic.Name = name;
+                        dic.Name = digitalCertificate.Name;
                         if (signatureAppearance.Reason != null)
                             dic.Reason = signatureAppearance.Reason;
                         if (signatureAppearance.Location != null)
@@ -277,7 +272,7 @@ namespace Belleria.Data
                         Stream s = signatureAppearance.RangeStream;
                         int read = 0;
                         byte[] buff = new byte[8192];
-                        while ((read = s.Read(buff, 0, 8192)) > 0)
+                        while ((read = s.Read(buff, 0, buff.Length)) > 0)
                         {
                             sha1.TransformBlock(buff, 0, read, buff, 0);
                         }
@@ -337,7 +332,7 @@ namespace Belleria.Data
                 }
                 if (File.Exists(infoCompleta)) File.Delete(infoCompleta);
                 //   Si todo salio bien el archivo original lo eliminamos
-                if (process && File.Exists(inputFolder)) File.Delete(inputFolder);
+                if (process && File.Exists(inputPath)) File.Delete(inputPath);
 
                
             }
@@ -354,7 +349,7 @@ namespace Belleria.Data
                 if (resultFile != null) resultFile.Close();
                 if (inputFile != null) inputFile.Dispose();
                 if (File.Exists(filePath)) File.Delete(filePath);
-                Debug.Append("Error en la firma del documento:" + inputFolder + ", "+ex.Message);
+                Debug.Append("Error en la firma del documento:" + inputPath + ", "+ex.Message);
                 
             }
             return process;
@@ -387,8 +382,7 @@ namespace Belleria.Data
 
                 updateDebug(textBoxDebug, "Leyendo archivo.");
                 PdfReader readerPaginas = new PdfReader(archivo);
-                int cantHojas=0;
-                cantHojas = readerPaginas.NumberOfPages;
+                int cantHojas = readerPaginas.NumberOfPages;
                 readerPaginas.Close();
                 archivo.Flush();
                 archivo.Close();
@@ -451,17 +445,6 @@ namespace Belleria.Data
 
                         //variables para figurar en que posicion imprimir la firma
                         bool pagRot2;
-                        Rectangle rectang = reader.GetPageSizeWithRotation(1);
-                        pagRot2 = false;
-
-
-                        float rectWidth = rectang.Width;
-                        float rectHeight = rectang.Height;
-
-                        float widthmm = iTextSharp.text.Utilities.PointsToMillimeters(rectWidth);
-                        float heightmm = iTextSharp.text.Utilities.PointsToMillimeters(rectHeight);
-
-                        float ratio = widthmm + heightmm;
 
                                           
 
@@ -527,15 +510,14 @@ namespace Belleria.Data
                     X509Certificate2 signerCert = DigitalCertificateManager.GetCertificateByThumbprint(digitalCertificate.Thumbprint);
                     Org.BouncyCastle.X509.X509Certificate[] chain = DigitalCertificateManager.GetCertificateChainByCertificate(signerCert);
                     signatureAppearance.SetCrypto(null, chain, null, null);
-                    X509ExtensionCollection extensions = new X509ExtensionCollection();
-                    extensions = signerCert.Extensions; //Se listan los OIDs de la extensiones del certificado
+                    X509ExtensionCollection extensions = signerCert.Extensions; //Se listan los OIDs de la extensiones del certificado
 
-                    Oid oidSanRioDeCP = new Oid("2.5.29.17");
+                    Oid oidSubjectAltName = new Oid("2.5.29.17");
                     string alternateNames = "";
 
                     foreach (X509Extension ext in extensions)
                     { //Recorro extensiones
-                        if (ext.Oid.Value == oidSanRioDeCP.Value)
+                        if (ext.Oid.Value == oidSubjectAltName.Value)
                         { //Si es la extension SubjectAltName
                             AsnEncodedData asndata = new AsnEncodedData(ext.RawData);
                             String result2 = asndata.Format(false);
@@ -578,8 +560,7 @@ namespace Belleria.Data
 
                     PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
                     dic.Date = new PdfDate(signatureAppearance.SignDate);
-                    string name = digitalCertificate.Name;
-                    dic.Name = name;
+                    dic.Name = digitalCertificate.Name;
                     if (signatureAppearance.Reason != null)
                         dic.Reason = signatureAppearance.Reason;
                     if (signatureAppearance.Location != null)
@@ -600,7 +581,7 @@ namespace Belleria.Data
                     Stream s = signatureAppearance.RangeStream;
                     int read = 0;
                     byte[] buff = new byte[16384];
-                    while ((read = s.Read(buff, 0, 16384)) > 0)
+                    while ((read = s.Read(buff, 0, buff.Length)) > 0)
                     {
                         sha1.TransformBlock(buff, 0, read, buff, 0);
                     }
