@@ -952,9 +952,8 @@ namespace Belleria.Data
             var ms = new MemoryStream();
             var writer = new XmpWriter(ms, infoPdf(metadata.Info));
             writer.Close();
-            var baos = ms;
 
-            return baos.ToArray();
+            return ms.ToArray();
         }
 
         ///<summary>
@@ -975,7 +974,6 @@ namespace Belleria.Data
                 {
                     if (attr.Oid.Value == "1.2.840.113549.1.9.5")
                     {
-                        AsnEncodedData qq = attr.Values[0];
                         msgSigningTime = (Pkcs9SigningTime)attr.Values[0];
                         fecha = msgSigningTime.SigningTime.ToLocalTime().ToString();
                         byte[] timeUTC = BitConverter.GetBytes(msgSigningTime.SigningTime.ToLocalTime().Ticks);
@@ -993,8 +991,7 @@ namespace Belleria.Data
 
         void IPdfFile.FirmarDetached(string inputFile, DigitalCertificate digitalCertificate, TextBox textBoxDebug, bool TimeStamping)
         {
-            String infoCompleta = inputFile;
-            string[] info = infoCompleta.Split(Path.DirectorySeparatorChar);
+            string[] info = inputFile.Split(Path.DirectorySeparatorChar);
             string result = info.Last();
 
 
@@ -1158,12 +1155,9 @@ namespace Belleria.Data
 
 
                 String destino = Path.GetDirectoryName(inputFile);
-                string fileName = Path.GetFileName(inputFile);
-                string nombreDelArchivo = fileName.Split('.')[0].ToString();
 
 
-                String resultado = destino + result + "." + nuevosn + ".pki";
-                resultado = destino + "\\" + nombreArchivoExistente(result + "." + nuevosn + ".pki", destino);
+                String resultado = destino + "\\" + nombreArchivoExistente(result + "." + nuevosn + ".pki", destino);
                 System.IO.File.WriteAllBytes(resultado, bytes);
                 updateDebug(textBoxDebug, "Archivo pki guardado: " + resultado);
             }
@@ -1221,16 +1215,15 @@ namespace Belleria.Data
 
         private string buscarUrlStamping()
         {
-            int lineas = 0;
             String urlStamping = String.Empty;
             
             try
             {
-                string rutaArchivoPrueba = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Firmar\\config";
-                if (File.Exists(rutaArchivoPrueba))
+                string rutaConfig = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Firmar\\config";
+                if (File.Exists(rutaConfig))
                 {
                     string line;
-                    StreamReader archivo = new StreamReader(rutaArchivoPrueba);
+                    StreamReader archivo = new StreamReader(rutaConfig);
                     while ((line = archivo.ReadLine()) != null)
                     {
                         if (line.ToLower().Contains("stamping"))
@@ -1238,7 +1231,6 @@ namespace Belleria.Data
                             line = archivo.ReadLine();
                             urlStamping = line;
                         }
-                        lineas++;
                     }
                     archivo.Close();
                 }
