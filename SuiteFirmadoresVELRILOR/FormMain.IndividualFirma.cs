@@ -103,7 +103,7 @@ namespace SuiteFirmadoresVELRILOR
                     Logging("Error Firmador Individual. Source: " + err.Source + " ---- Metodo: " + err.TargetSite + " ---- Mensaje: " + err.Message + " ---- InnerException: " + err.InnerException + " ---- HelpLink: " + err.HelpLink + " ---- StackTrace: " + err.StackTrace);
                 }
 
-                // Only a real profile fills the text fields, the certificate and ImageFI. The
+                // Only a real profile fills the text fields, the certificate and ImagenPerfilFI. The
                 // "(Nuevo Perfil)" entry is matched by its name.
                 if (perfil2 != null && perfil2.nombrePerfil != null && !perfil2.nombrePerfil.Equals("(Nuevo Perfil)"))
                 {
@@ -118,7 +118,7 @@ namespace SuiteFirmadoresVELRILOR
                     txtContactoPerfil2FI.Text = perfil2.contacto;
                     ProbadoraFI = true;
                     NumeroCertificadoFI = perfil2.serialNumber;
-                    ImageFI = perfil2.imagen;
+                    ImagenPerfilFI = perfil2.imagen;
                 }
                 else if (perfil2 != null && perfil2.nombrePerfil == "(Nuevo Perfil)")
                 {
@@ -135,19 +135,19 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                if (archivoUtilizado(dFI))
+                if (archivoUtilizado(pdfVistaPreviaFI))
                 {
                     MessageBox.Show("Archivo en uso, por favor cierre el documento para poder continuar.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
 
-                if (IsValidPdf(dFI) == false)
+                if (IsValidPdf(pdfVistaPreviaFI) == false)
                 {
                     MessageBox.Show("Archivo corrupto, por favor seleccione otro.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
 
-                FormLocation formLocal = new FormLocation(dFI);
+                FormLocation formLocal = new FormLocation(pdfVistaPreviaFI);
                 // The reference size is read before ShowDialog, so it reflects the dialog's
                 // construction rather than anything done by the user. The X/Y values, however, are
                 // read after the dialog closes. Disposing the dialog last keeps its getters usable
@@ -172,19 +172,19 @@ namespace SuiteFirmadoresVELRILOR
         {
             try
             {
-                if (archivoUtilizado(dFI))
+                if (archivoUtilizado(pdfVistaPreviaFI))
                 {
                     MessageBox.Show("Archivo en uso, por favor cierre el documento para poder continuar.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
 
-                if (IsValidPdf(dFI) == false)
+                if (IsValidPdf(pdfVistaPreviaFI) == false)
                 {
                     MessageBox.Show("Archivo corrupto, por favor seleccione otro.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
 
-                FormLocation formLocal = new FormLocation(dFI);
+                FormLocation formLocal = new FormLocation(pdfVistaPreviaFI);
                 ReferenciaExternaHeight = formLocal.ReturnReferenciaExternaHeight();
                 ReferenciaExternaWidth = formLocal.ReturnReferenciaExternaWidth();
                 formLocal.ShowDialog();
@@ -485,8 +485,8 @@ namespace SuiteFirmadoresVELRILOR
                             {
                                 // The page image is generated only when a visible signature is
                                 // wanted on a PDF. The location dialog (FormLocation) is built
-                                // from dFI, so the positioning buttons depend on this conversion.
-                                dFI = ConvertirPDFaJPGFI(txtInputFI.Text);
+                                // from pdfVistaPreviaFI, so the positioning buttons depend on this conversion.
+                                pdfVistaPreviaFI = ConvertirPDFaJPGFI(txtInputFI.Text);
                             }
                         }
 
@@ -518,8 +518,8 @@ namespace SuiteFirmadoresVELRILOR
                             if (rbtPDF.Checked == true)
                             {
                                 // When both signers are visible, the PDF is converted a second
-                                // time and dFI is overwritten with the newer image path.
-                                dFI = ConvertirPDFaJPGFI(txtInputFI.Text);
+                                // time and pdfVistaPreviaFI gets the same PDF path again.
+                                pdfVistaPreviaFI = ConvertirPDFaJPGFI(txtInputFI.Text);
                             }
                         }
 
@@ -549,9 +549,9 @@ namespace SuiteFirmadoresVELRILOR
 
                         if (pnlPaso3FI.Visible == true)
                         {
-                            // dFI now points at the rendered page image. If it is still open
+                            // pdfVistaPreviaFI points at the PDF whose page image was rendered. If it is still open
                             // elsewhere, the step does not advance.
-                            if (archivoUtilizado(dFI))
+                            if (archivoUtilizado(pdfVistaPreviaFI))
                             {
                                 MessageBox.Show("Archivo en uso, por favor cierre el documento para poder continuar.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 return;
@@ -660,9 +660,9 @@ namespace SuiteFirmadoresVELRILOR
 
                 //Setear file
                 string file = txtInputFI.Text;
-                // dFI is reset to the input path here. During step 2 it may have held the JPG
-                // produced by ConvertirPDFaJPGFI, which the location dialogs read.
-                dFI = file;
+                // pdfVistaPreviaFI is reset to the input path here. During step 2 it held the path that
+                // ConvertirPDFaJPGFI returned, which the location dialogs read.
+                pdfVistaPreviaFI = file;
                 
                 // Creao archivo vacio para guardar en el
                         string tempFile = Path.GetTempFileName();

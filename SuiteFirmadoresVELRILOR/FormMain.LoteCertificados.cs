@@ -126,7 +126,7 @@ namespace SuiteFirmadoresVELRILOR
                     // values of the previous profile.
                     this.Probadora = true;
                     this.NumeroCertificado = perfil2.serialNumber;
-                    this.Image = perfil2.imagen;
+                    this.ImagenPerfil = perfil2.imagen;
 
                 }
                 else if (perfil2 != null && perfil2.nombrePerfil == "(Nuevo Perfil)")
@@ -878,11 +878,11 @@ namespace SuiteFirmadoresVELRILOR
                     }
                     PdfReader reader = new PdfReader(file.FullName);
                     // The first page's size in points becomes the qualityX/qualityY arguments.
-                    // These are passed to CreatPDF, which does not use them.
+                    // These are passed to GenerarVistaPrevia, which does not use them.
                     iTextSharp.text.Rectangle dimensiones = reader.GetPageSize(1);
                     int ancho = Convert.ToInt32(dimensiones.Width);
                     int alto = Convert.ToInt32(dimensiones.Height);
-                    this.CreatPDF(file.FullName, "Image", GhostscriptSharp.Settings.GhostscriptDevices.jpeg, GhostscriptSharp.Settings.GhostscriptPageSizes.a2, ancho, alto);
+                    this.GenerarVistaPrevia(file.FullName, "Image", GhostscriptSharp.Settings.GhostscriptDevices.jpeg, GhostscriptSharp.Settings.GhostscriptPageSizes.a2, ancho, alto);
                     return file.FullName;
 
                 }
@@ -904,7 +904,7 @@ namespace SuiteFirmadoresVELRILOR
         /// <param name="PageFormat"></param>
         /// <param name="qualityX"></param>
         /// <param name="qualityY"></param>
-        private void CreatPDF(string rutaPdf, string p, GhostscriptSharp.Settings.GhostscriptDevices dispositivo, GhostscriptSharp.Settings.GhostscriptPageSizes PageFormat, int qualityX, int qualityY)
+        private void GenerarVistaPrevia(string rutaPdf, string p, GhostscriptSharp.Settings.GhostscriptDevices dispositivo, GhostscriptSharp.Settings.GhostscriptPageSizes PageFormat, int qualityX, int qualityY)
         {
             try
             {

@@ -950,7 +950,7 @@ namespace SuiteFirmadoresVELRILOR
                     Contacttext.Text = p.contacto;
                     Probadora = true;
                     NumeroCertificado = p.serialNumber;
-                    Image = p.imagen;
+                    ImagenPerfil = p.imagen;
                 }
                 else if (p != null && p.nombrePerfil == "(Nuevo Perfil)")
                 {

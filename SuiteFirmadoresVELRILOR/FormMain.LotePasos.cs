@@ -143,7 +143,7 @@ namespace SuiteFirmadoresVELRILOR
         int posicionYFI = 0;
         int posicionXCert2FI = 0;
         int posicionYCert2FI = 0;
-        string dFI = "";
+        string pdfVistaPreviaFI = "";
         StringBuilder myStringBuilderFI = new StringBuilder();
 
 

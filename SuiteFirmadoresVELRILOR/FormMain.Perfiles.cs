@@ -764,11 +764,11 @@ namespace SuiteFirmadoresVELRILOR
                     txtRazonPerfil1FI.Text = perfil.razon;
                     txtUbicacionPerfil1FI.Text = perfil.ubicacion;
                     txtContactoPerfil1FI.Text = perfil.contacto;
-                    // ProbadoraFI, NumeroCertificadoFI and ImageFI carry the chosen profile's
+                    // ProbadoraFI, NumeroCertificadoFI and ImagenPerfilFI carry the chosen profile's
                     // certificate and image into the later signing steps.
                     ProbadoraFI = true;
                     NumeroCertificadoFI = perfil.serialNumber;
-                    ImageFI = perfil.imagen;
+                    ImagenPerfilFI = perfil.imagen;
                 }
                 else if(perfil != null && perfil.nombrePerfil== "(Nuevo perfil)")
                 {

@@ -97,7 +97,7 @@ namespace SuiteFirmadoresVELRILOR
                 int pageWidth = Convert.ToInt32(pageSize1.Width);
                 int pageHeight = Convert.ToInt32(pageSize1.Height);
                 pdfReader.Close();
-                CreatPDF(salida, "Image", GhostscriptSharp.Settings.GhostscriptDevices.jpeg, GhostscriptSharp.Settings.GhostscriptPageSizes.a2, pageWidth, pageHeight);
+                GenerarVistaPrevia(salida, "Image", GhostscriptSharp.Settings.GhostscriptDevices.jpeg, GhostscriptSharp.Settings.GhostscriptPageSizes.a2, pageWidth, pageHeight);
             }
             catch (Exception e)
             {

@@ -681,7 +681,7 @@ namespace SuiteFirmadoresVELRILOR
                             detalle.ValidacionNoValida = true;
                         }
                     }
-                    string shaAcrobat = Util.Seguridad.SHA1Util.passwordEncryptSHA(content);
+                    string shaAcrobat = Util.Seguridad.SHA1Util.getHashSHA1Hexa(content);
                     detalles.Add(detalle);
                     break;                
                 }

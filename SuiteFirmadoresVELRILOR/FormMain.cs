@@ -44,13 +44,13 @@ namespace SuiteFirmadoresVELRILOR
         /// call such as Image.FromFile here would bind to this string and not compile. Use
         /// System.Drawing.Image in full in this class.
         /// </summary>
-        private string Image;
+        private string ImagenPerfil;
         /// <summary>
         /// The FI fields hold for the individual signer tab (tpFirmadorIndividual) what
-        /// NumeroCertificado and Image hold for the batch signer tab.
+        /// NumeroCertificado and ImagenPerfil hold for the batch signer tab.
         /// </summary>
         private string NumeroCertificadoFI;
-        private string ImageFI;
+        private string ImagenPerfilFI;
         #endregion
 
         /// <summary>

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace Fd
 {
     /// <summary>
-    /// Muestra la vista previa de la primera página (la imagen que FormMain.CreatPDF genera en
+    /// Muestra la vista previa de la primera página (la imagen que FormMain.GenerarVistaPrevia genera en
     /// %USERPROFILE%/TempFd/Img_1.jpg). Un clic sobre la vista previa fija la posición de la firma,
     /// en porcentaje del ancho y del alto desde la esquina superior izquierda, y cierra el diálogo.
     /// </summary>
@@ -33,7 +33,7 @@ namespace Fd
 
             InitializeComponent();
 
-            // Se copia la imagen a memoria para no dejar bloqueado el archivo (CreatPDF borra TempFd).
+            // Se copia la imagen a memoria para no dejar bloqueado el archivo (GenerarVistaPrevia borra TempFd).
             using (FileStream fs = new FileStream(rutaImagen, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (MemoryStream ms = new MemoryStream())
             {

@@ -1,5 +1,5 @@
 // Reemplazo de la biblioteca GhostscriptSharp, que el registro de paquetes no sirve.
-// Solo los miembros que usa FormMain.CreatPDF; la conversión la hace el programa `gs`
+// Solo los miembros que usa FormMain.GenerarVistaPrevia; la conversión la hace el programa `gs`
 // (paquete ghostscript de Debian).
 using System;
 using System.Diagnostics;

@@ -5,7 +5,7 @@ namespace Util.Seguridad
 {
     public class SHA1Util
     {
-        public static string passwordEncryptSHA(byte[] documento)
+        public static string getHashSHA1Hexa(byte[] documento)
         {
             SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
             byte[] hash = sha1.ComputeHash(documento);
